@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+
+namespace QuadaRio.Themes
+{
+	public partial class DarkTheme : global::Xamarin.Forms.ResourceDictionary
+	{
+		public DarkTheme()
+		{
+			// Loads the XAML colours; skipping it leaves this dictionary empty.
+			InitializeComponent();
+		}
+	}
+}
