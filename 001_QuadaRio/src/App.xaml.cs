@@ -49,7 +49,7 @@ namespace QuadaRio
                 _theme = value;
 
                 // Clear before Add so the light and dark dictionaries never stay merged together.
-                themeDictionary.Clear();
+                themeDictionary.MergedDictionaries.Clear();
 
                 if (_theme == Theme.Dark)
                 {
@@ -72,7 +72,7 @@ namespace QuadaRio
         {
             // Colons become underscores because resource keys cannot contain ':'; a missing key
             // falls back to @default.
-            string translation = Resources.I18n.ResourceManager.GetString(code.Replace(':', '_'), LocalizationResourceManager.Current.CurrentCulture) ?? @default;
+            string translation = QuadaRio.Resources.I18n.ResourceManager.GetString(code.Replace(':', '_'), LocalizationResourceManager.Current.CurrentCulture) ?? @default;
             // A value starting with "<<<" redirects to another code, e.g. "<<<Common:Save"
             // resolves "Common_Save"; a loop between codes never ends.
             if (translation != null && translation.StartsWith("<<<"))
@@ -88,9 +88,9 @@ namespace QuadaRio
             // resource lookups agree.
             LocalizationResourceManager.Current.PropertyChanged += (_, _) =>
             {
-                Resources.I18n.Culture = LocalizationResourceManager.Current.CurrentCulture;
+                QuadaRio.Resources.I18n.Culture = LocalizationResourceManager.Current.CurrentCulture;
             };
-            LocalizationResourceManager.Current.Init(Resources.I18n.ResourceManager);
+            LocalizationResourceManager.Current.Init(QuadaRio.Resources.I18n.ResourceManager);
 
             Languages.LoadLanguage();
 

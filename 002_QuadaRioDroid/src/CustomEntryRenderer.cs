@@ -8,6 +8,8 @@ using Xamarin.Forms.Platform.Android;
 using AView = Android.Views.View;
 using Entry = Xamarin.Forms.Entry;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Entry), typeof(QuadaRio.Droid.CustomEntryRenderer))]
+
 namespace QuadaRio.Droid
 {
 	public class CustomEntryRenderer : EntryRenderer

@@ -134,7 +134,7 @@ namespace QuadaRio.Droid
 			if (!reset && AlarmLevelHelper.IsAlarmCritical(status))
 			{
 				// Create an alarm sound full screen activity
-				bundle.PutString("title", status.StartsWith("prealarm") ? I18n.PreAlarm : App.TranslateCode("status_" + status));
+				bundle.PutString("title", status.StartsWith("prealarm") ? I18n.PreAlarm : QuadaRio.App.TranslateCode("status_" + status));
 				bundle.PutInt("message_id", tick);
 				// Splitting on ".\n" puts at most the first two sentences on the alarm screen's
 				// two sub-title lines.

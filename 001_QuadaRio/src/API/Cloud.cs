@@ -48,7 +48,8 @@ namespace QuadaRio.API
 		{
 		}
 
-		static readonly string[] BaseAddresses = new[]
+		// QUADARIO_CLOUD_URL, when set, replaces both addresses (a cloud on this machine).
+		static readonly string[] BaseAddresses = Environment.GetEnvironmentVariable("QUADARIO_CLOUD_URL") is string cloudUrl ? new[] { cloudUrl } : new[]
 		{
 			"https://login.primary-cloud.example/cloud/webapp_mobile/api/",
 			"https://login.secondary-cloud.example/cloud/webapp_mobile/api/",
@@ -165,11 +166,11 @@ namespace QuadaRio.API
 			// even when another address was unreachable.
 			if ( loginFailed == 1 )
 			{
-				throw new CloudException(ErrorCodes.login_failed, loginResponse, properties: properties);
+				throw new CloudException(ErrorCodes.login_failed, loginResponse, additionalData: properties);
 			}
 			else
 			{
-				throw new CloudException(ErrorCodes.server_error, "Server inaccessible", properties: properties);
+				throw new CloudException(ErrorCodes.server_error, "Server inaccessible", additionalData: properties);
 			}
 		}
 
@@ -356,8 +357,8 @@ namespace QuadaRio.API
 							// A numeric 500 error code is treated as an expired session. It is
 							// retried after re-login while attempts is 0 or 1, giving up to three
 							// sends in all.
-							case int errCode:
-								if ( errCode == 500 )
+							case int or long:
+								if ( Convert.ToInt64(err.ErrorCode) == 500 )
 								{
 									if ( attempts < 2 )
 									{
@@ -368,14 +369,14 @@ namespace QuadaRio.API
 								throw new CloudException(
 									ErrorCodes.server_error,
 									err.ErrorMessage,
-									properties: new Dictionary<string, string>()
+									additionalData: new Dictionary<string, string>()
 									{
 										{ "Category", "ServerError" },
 										{ "ErrorCodeRaw", err.ErrorCode.ToString() }
 									}
 								);
 							default:
-								if( Enum.TryParse(err?.ErrorCode.ToString(), out ErrorCodes code) )
+								if( Enum.TryParse(err?.ErrorCode?.ToString(), out ErrorCodes code) )
 								{
 									switch( code )
 									{
@@ -446,7 +447,7 @@ namespace QuadaRio.API
 			catch ( HttpRequestException err )
 			{
 				X2Log.WriteLine("Http error...");
-				throw new CloudException(ErrorCodes.app_internal, inner: err, properties: new Dictionary<string, string>()
+				throw new CloudException(ErrorCodes.app_internal, err: err, additionalData: new Dictionary<string, string>()
 				{
 					{ "Category", "Internal" },
 					{ "Method", $"{message.Method}" },
@@ -457,7 +458,7 @@ namespace QuadaRio.API
 			{
 				X2Log.WriteLine("App error...");
 				X2Log.WriteError(err);
-				throw new CloudException(ErrorCodes.app_internal, inner: err, properties: new Dictionary<string, string>()
+				throw new CloudException(ErrorCodes.app_internal, err: err, additionalData: new Dictionary<string, string>()
 				{
 					{ "Category", "Internal" },
 					{ "Method", $"{message.Method}" },

@@ -192,7 +192,7 @@ namespace QuadaRio.Controls
                     // keeps its own requested height.
                     var child_height = FillRows ? row_height : layout.measures[index].Request.Height;
                     var region = new Rectangle(column_x, row_y, layout.columnWidth, child_height);
-                    Layout.LayoutChildIntoBoundingRegion(children[index], region);
+                    Xamarin.Forms.Layout.LayoutChildIntoBoundingRegion(children[index], region);
 
                     column_x += layout.columnWidth + ColumnSpacing;
                 }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
-using QuadaRio.ExceptionSystem;
 using QuadaRio.Resources;
 using QuadaRio.Utils;
 using Xamarin.CommunityToolkit.Helpers;
@@ -425,8 +424,8 @@ namespace QuadaRio.Model
         /// Changes of 3 degrees or more in either direction are shown. TemperatureChangeNotShow is
         /// the exact opposite.
         /// </summary>
-        public bool TemperatureChangeShow => Values.TemperatureChange != null && Math.Abs(Values.TemperatureChange.Value) >= 3f;
-        public bool TemperatureChangeNotShow => Values.TemperatureChange == null || Math.Abs(Values.TemperatureChange.Value) < 3f;
+        public bool TemperatureChangeShow => Values.TemperatureChange != null && Math.Abs((float)Values.TemperatureChange.Value) >= 3f;
+        public bool TemperatureChangeNotShow => Values.TemperatureChange == null || Math.Abs((float)Values.TemperatureChange.Value) < 3f;
 
         public bool HumidityFound => GetRawExtra("extra_humidity") != null;
 

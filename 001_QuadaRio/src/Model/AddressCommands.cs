@@ -70,7 +70,7 @@ namespace QuadaRio.Model
       {
         param = await DefaultPrompt(title);
       }
-      else if (method.Invoke(this, null) is Task<string> task)
+      else if (method.Invoke(this, method.GetParameters().Length == 1 ? new object[] { title } : null) is Task<string> task)
       {
         param = await task;
       }

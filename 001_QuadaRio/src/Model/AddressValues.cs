@@ -44,7 +44,7 @@ namespace QuadaRio.Model
         /// </summary>
         public void OnChangeSignaled(object source, string[] changes)
         {
-            ChangeSignalService.QueueChange(this);
+            ChangeSignalService.QueueChange(this, null);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace QuadaRio.Model
                         .ToLocalTime();
 
                     var subvalue = systemNamePair[0] + " (" + systemNamePair[1] + ", " + timestamp.ToInvariantString() + ")";
-                    yield return new ValueEntry("SystemName", subvalue, "\uF519", temporal: timestamp);
+                    yield return new ValueEntry("SystemName", subvalue, "\uF519", timestamp: timestamp);
                 }
                 else
                 {
@@ -433,7 +433,7 @@ namespace QuadaRio.Model
                     .Parse(m.Groups[2].Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
                     .ToLocalTime();
 
-                return new ValueEntry("extra_raw_temp", $"{value:0.0} °C", "\uF2C9", temporal: timestamp, number: value);
+                return new ValueEntry("extra_raw_temp", $"{value:0.0} °C", "\uF2C9", timestamp: timestamp, value: value);
             }
         }
 
@@ -588,7 +588,7 @@ namespace QuadaRio.Model
                     timestampStr = "+" + timestampStr;
                 }
 
-                return new ValueEntry("extra_temp_change", timestampStr ?? "", "\uF2C9", temporal: timestamp, number: value);
+                return new ValueEntry("extra_temp_change", timestampStr ?? "", "\uF2C9", timestamp: timestamp, value: value);
             }
         }
 
@@ -860,7 +860,7 @@ namespace QuadaRio.Model
                     .Parse(m.Groups[2].Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
                     .ToLocalTime();
 
-                return new ValueEntry("extra_vapour_diff", value, "\uF73D", temporal: since);
+                return new ValueEntry("extra_vapour_diff", value, "\uF73D", timestamp: since);
             }
         }
 
@@ -881,7 +881,7 @@ namespace QuadaRio.Model
                 }
                 // The ADC range is 0..4095, so dividing by 40.95 gives a percentage. For example,
                 // 2048 shows "50% (2048/4095)".
-                return new ValueEntry("extra_analogval_1", $"{value / 40.95:F0}% ({value}/4095)", "\uF83E", number: value);
+                return new ValueEntry("extra_analogval_1", $"{value / 40.95:F0}% ({value}/4095)", "\uF83E", value: value);
             }
         }
 
@@ -898,7 +898,7 @@ namespace QuadaRio.Model
                 {
                     return null;
                 }
-                return new ValueEntry("extra_analogval_2", $"{value / 40.95:F0}% ({value}/4095)", "\uF83E", number: value);
+                return new ValueEntry("extra_analogval_2", $"{value / 40.95:F0}% ({value}/4095)", "\uF83E", value: value);
             }
         }
 

@@ -88,7 +88,7 @@ namespace QuadaRio.Model
         {
             get
             {
-                return PendingValue != null && !(PendingValue == CurrentValue);
+                return PendingValue != null && !Equals(PendingValue, CurrentValue);
             }
         }
 

@@ -15,36 +15,36 @@ namespace QuadaRio.Model {
 	public static class ConfigTemplates {
 
 		/// <summary>
-		/// Settings kept in the cloud for each device. Entries with a show delegate appear only for
+		/// Settings kept in the cloud for each device. Entries with a default predicate appear only for
 		/// devices that pass it, so the GWP type gets description and coordinates, while outdoor
 		/// unit and both exclusion flags are hidden from it. Meter id and meter offset appear only
 		/// for the energy flow, water flow and water alarm types. Name and the building, district,
 		/// area and water tank fields need only the USER right; the rest need TECH_STAFF. Defaults
-		/// are given either as a string (str) or as a typed object (obj), for example "0" for floor
+		/// are given either as a string or as a typed object, for example "0" for floor
 		/// and the include value for the analyze and report flags. The pulse factors use four
 		/// decimals and the meter offset three, so "{0:F3}" renders an offset of 12.5 as "12.500".
 		/// Timeout is formatted with a localized minutes string, so its unit text follows the app
 		/// language.
 		/// </summary>
 		public static readonly ConfigEntry[] CloudConfigs = new[]{
-			new ConfigEntry(false, API.Right.USER, "name", "\uF031", new StringConfig(){}, new LocalizedString(() => Resources.I18n.Name), str: ""), // Name
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_description", "?", new StringConfig(){}, str: "", show: (addr) => addr.IsType(API.DeviceType.GWP)), // Description                  
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_location", "\uF59F", new StringConfig(){}, str: ""), // Site                         
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_coordinates", "\uF3C5", new LatLngConfig(){}, obj: default(Position), show: (addr) => addr.IsType(API.DeviceType.GWP)), // Coordinates               
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_floor", "\uF5FD", new NumericConfig(){ StringFormat = "{0}" }, str: "0"), // Floor                        
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_area_type", "\uF66F", new EnumConfig<AreaType>(){}, obj: AreaType.area_none), // Area type                    
+			new ConfigEntry(false, API.Right.USER, "name", "\uF031", new StringConfig(){}, new LocalizedString(() => Resources.I18n.Name), defaultValue: ""), // Name
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_description", "?", new StringConfig(){}, defaultValue: "", defaultPredicate: (addr) => addr.IsType(API.DeviceType.GWP)), // Description                  
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_location", "\uF59F", new StringConfig(){}, defaultValue: ""), // Site                         
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_coordinates", "\uF3C5", new LatLngConfig(){}, defaultValue: default(Position), defaultPredicate: (addr) => addr.IsType(API.DeviceType.GWP)), // Coordinates               
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_floor", "\uF5FD", new NumericConfig(){ StringFormat = "{0}" }, defaultValue: "0"), // Floor                        
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_area_type", "\uF66F", new EnumConfig<AreaType>(){}, defaultValue: AreaType.area_none), // Area type                    
 			new ConfigEntry(false, API.Right.TECH_STAFF, "config_input_alarm_type_in1", "\uF0F3", new EnumConfig<InputAlarmType>(){}), // Bell Detector on IN-1        
 			new ConfigEntry(false, API.Right.TECH_STAFF, "config_input_alarm_type_in2", "\uF0F3", new EnumConfig<InputAlarmType>(){}), // Bell Detector on IN-2
 			new ConfigEntry(false, API.Right.TECH_STAFF, "config_burglary_type", "\uF0F3", new EnumConfig<BurglaryType>(){}), // Burglary Alarm Type
 			new ConfigEntry(false, API.Right.TECH_STAFF, "config_anonymous_name", "\uF5B7", new StringConfig(){}), // Anonymous Name
 			new ConfigEntry(false, API.Right.TECH_STAFF, "config_input_pulse_factor_in1", "\uF83E", new NumericConfig(){ StringFormat = "{0:F4}", Integer = false, Decimals = 4 }), // Pulse Factor on IN-1
 			new ConfigEntry(false, API.Right.TECH_STAFF, "config_input_pulse_factor_in2", "\uF83E", new NumericConfig(){ StringFormat = "{0:F4}", Integer = false, Decimals = 4 }), // Pulse Factor on IN-2
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_mlt_machine_type", "\uF275", new EnumStringConfig<MLTMachineType>("config_mlt_machine_"){}, obj: MLTMachineType.config_mlt_machine_other, show: address => address.IsMLT), // Machine type                 
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_outdoor_unit", "\uF1BB", new EnumConfig<OutdoorUnit>(){}, obj: OutdoorUnit.config_outdoor_no, show: (addr) => !addr.IsType(API.DeviceType.GWP)), // Outdoor unit                 
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_exclude_analyze", "\uF05E", new EnumConfig<IncludeExclude>(){}, obj: IncludeExclude.config_include, show: (addr) => !addr.IsType(API.DeviceType.GWP)), // Analyze service              
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_exclude_reports", "\uF05E", new EnumConfig<IncludeExclude>(){}, obj: IncludeExclude.config_include, show: (addr) => !addr.IsType(API.DeviceType.GWP)), // Service reports              
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_meter_id", "\uF2C2", new StringConfig(){}, str: "", show: (addr) => addr.IsType(API.DeviceType.X2_EnergyFlow,API.DeviceType.X2_WaterFlow,API.DeviceType.X2_WaterAlarm)), // Meter id                     
-			new ConfigEntry(false, API.Right.TECH_STAFF, "config_meter_offset", "+", new NumericConfig(){ Integer=false, StringFormat="{0:F3}", Decimals=3 }, str: "0", show: (addr) => addr.IsType(API.DeviceType.X2_EnergyFlow,API.DeviceType.X2_WaterFlow,API.DeviceType.X2_WaterAlarm)), // Meter offset
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_mlt_machine_type", "\uF275", new EnumStringConfig<MLTMachineType>("config_mlt_machine_"){}, defaultValue: MLTMachineType.config_mlt_machine_other, defaultPredicate: address => address.IsMLT), // Machine type                 
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_outdoor_unit", "\uF1BB", new EnumConfig<OutdoorUnit>(){}, defaultValue: OutdoorUnit.config_outdoor_no, defaultPredicate: (addr) => !addr.IsType(API.DeviceType.GWP)), // Outdoor unit                 
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_exclude_analyze", "\uF05E", new EnumConfig<IncludeExclude>(){}, defaultValue: IncludeExclude.config_include, defaultPredicate: (addr) => !addr.IsType(API.DeviceType.GWP)), // Analyze service              
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_exclude_reports", "\uF05E", new EnumConfig<IncludeExclude>(){}, defaultValue: IncludeExclude.config_include, defaultPredicate: (addr) => !addr.IsType(API.DeviceType.GWP)), // Service reports              
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_meter_id", "\uF2C2", new StringConfig(){}, defaultValue: "", defaultPredicate: (addr) => addr.IsType(API.DeviceType.X2_EnergyFlow,API.DeviceType.X2_WaterFlow,API.DeviceType.X2_WaterAlarm)), // Meter id                     
+			new ConfigEntry(false, API.Right.TECH_STAFF, "config_meter_offset", "+", new NumericConfig(){ Integer=false, StringFormat="{0:F3}", Decimals=3 }, defaultValue: "0", defaultPredicate: (addr) => addr.IsType(API.DeviceType.X2_EnergyFlow,API.DeviceType.X2_WaterFlow,API.DeviceType.X2_WaterAlarm)), // Meter offset
 			new ConfigEntry(false, API.Right.USER, "config_buildingnr", "\uF1AD", new StringConfig(){}), // Building number
 			new ConfigEntry(false, API.Right.USER, "config_buildingname", "\uF1AD", new StringConfig(){}), // Building name
 			new ConfigEntry(false, API.Right.USER, "config_district", "\uF279", new StringConfig(){}), // District 
@@ -162,10 +162,10 @@ namespace QuadaRio.Model {
 		/// kind of text, so phone, mail and URL entry get their own layouts.
 		/// </summary>
 		public static readonly ConfigEntry[] UserInfo = new[]{
-			new ConfigEntry(readonlyDevice: false, requiredCloudRight: API.Right.USER, name: "userinfo_tel", icon: "\uF095", editor: new StringConfig{ Keyboard = Keyboard.Telephone }), // Tel
-			new ConfigEntry(readonlyDevice: false, requiredCloudRight: API.Right.USER, name: "userinfo_mail", icon: "\uF0E0", editor: new StringConfig{ Keyboard = Keyboard.Email }), // Mail
-			new ConfigEntry(readonlyDevice: false, requiredCloudRight: API.Right.USER, name: "userinfo_free", icon: "\uF141", editor: new StringConfig{ Keyboard = Keyboard.Default }), // Free text
-			new ConfigEntry(readonlyDevice: false, requiredCloudRight: API.Right.USER, name: "userinfo_url", icon: "\uF0C1", editor: new StringConfig{ Keyboard = Keyboard.Url }), // Url
+			new ConfigEntry(hw: false, right: API.Right.USER, key: "userinfo_tel", icon: "\uF095", kind: new StringConfig{ Keyboard = Keyboard.Telephone }), // Tel
+			new ConfigEntry(hw: false, right: API.Right.USER, key: "userinfo_mail", icon: "\uF0E0", kind: new StringConfig{ Keyboard = Keyboard.Email }), // Mail
+			new ConfigEntry(hw: false, right: API.Right.USER, key: "userinfo_free", icon: "\uF141", kind: new StringConfig{ Keyboard = Keyboard.Default }), // Free text
+			new ConfigEntry(hw: false, right: API.Right.USER, key: "userinfo_url", icon: "\uF0C1", kind: new StringConfig{ Keyboard = Keyboard.Url }), // Url
 		};
 	}
 }

@@ -13,7 +13,7 @@ using QuadaRio.Utils.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
-using Action = QuadaRio.API.Action;
+using Action = QuadaRio.Model.Action;
 
 namespace QuadaRio.Model 
 {
@@ -302,7 +302,7 @@ namespace QuadaRio.Model
             var zone_list = Zones.ToList();
             // Each Area or ZigbeeArea address gets one Zone. Zones already in the list are kept
             // even if their address is gone.
-            foreach (var address in Addresses.Where(addr => addr.Type == DeviceType.Area || addr.Type == DeviceType.ZigbeeArea))
+            foreach (var address in Addresses.Where(addr => addr.Type == API.DeviceType.Area || addr.Type == API.DeviceType.ZigbeeArea))
             {
                 if (zone_list.All(zone => zone.Address != address))
                 {
@@ -458,7 +458,7 @@ namespace QuadaRio.Model
         {
             // Sent with one decimal in the invariant culture, for example 20 becomes "20.0"; null
             // is sent as an empty string.
-            await Cloud.ConfigSite(ID, temp_setpoint: value?.ToString("F1", CultureInfo.InvariantCulture) ?? "");
+            await Cloud.ConfigSite(ID, temp_set_point: value?.ToString("F1", CultureInfo.InvariantCulture) ?? "");
             TempSetPoint = value;
             OnPropertyChanged(nameof(TempSetPoint));
         }

@@ -67,7 +67,7 @@ namespace QuadaRio.Model
       UpdateCustomerSites = new AsyncCommand(DoUpdateCustomerSites, semaphore: UpdateSemaphore);
       // Not tied to UpdateSemaphore, so refreshing alarm centrals can run alongside the other
       // updates.
-      UpdateAlarmCentrals = new AsyncCommand(DoUpdateAlarmCentrals, update_on_initialize: true);
+      UpdateAlarmCentrals = new AsyncCommand(DoUpdateAlarmCentrals);
       UpdateCustomers = new AsyncCommand(DoUpdateCustomers, semaphore: UpdateSemaphore);
       UpdateOwnCustomers = new AsyncCommand(DoUpdateOwnCustomer, semaphore: UpdateSemaphore);
     }
@@ -78,7 +78,7 @@ namespace QuadaRio.Model
       Email = user_info.Info.Email;
       SMS = user_info.Info.SMS;
       Rights = user_info.Info.Rights.ToList();
-      OnPropertyChanged();
+      OnPropertyChanged(null);
     }
 
     public static async Task<User> Login(string username, string password)
@@ -247,7 +247,7 @@ namespace QuadaRio.Model
 
     public async Task<Customer> CreateCustomer(string name)
     {
-      var info = await Cloud.CreateCustomer(name);
+      var info = await Cloud.CreateCustomer(name, null);
       var customer = new Customer(this, info.ID);
       customer.AssignFrom(info);
       // Builds a new list instead of changing the old one, so bindings holding the previous

@@ -132,7 +132,7 @@ namespace QuadaRio.Model
       TwoAlarmVerification = Address.GetConfigOrDefault<bool>("zone_config_two_alarm_verification");
       DashboardVisible = Address.GetConfigOrDefault<bool>("zone_config_dashboard_visible", true);
       DisableOnAck = Address.GetConfigOrDefault<bool>("zone_config_disable_on_ack", true);
-      OnPropertyChanged();
+      OnPropertyChanged(null);
     }
 
     internal void UpdateAddresses()

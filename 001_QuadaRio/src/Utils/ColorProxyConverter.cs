@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using SkiaSharp;

@@ -5,7 +5,7 @@ namespace QuadaRio.Utils
     public static class Formatting
     {
         //Format "zero|one|many"
-        public static string FormatZeroOneMany(int value, string format, params object[] additionalArgs)
+        public static string FormatZeroOneMany(this int value, string format, params object[] additionalArgs)
         {
             string[] formats = format.Split('|').Select(str => str.Trim()).ToArray();
             string zero = formats[0];

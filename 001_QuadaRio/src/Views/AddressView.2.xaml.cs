@@ -1,6 +1,5 @@
 using Syncfusion.SfChart.XForms;
 using QuadaRio.Model;
-using QuadaRio.Model.Commands;
 using QuadaRio.Model.Stats;
 using QuadaRio.Utils;
 using QuadaRio.ViewModels;
@@ -12,17 +11,8 @@ using Xamarin.Forms.Xaml;
 
 namespace QuadaRio.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class AddressView : X2ContentPage
 	{
-		public AddressView ()
-		{
-			InitializeComponent ();
-			// Assigning Content after InitializeComponent replaces any content the XAML set, so
-			// this code-built tree is what the page shows.
-			Content = CreateAddressLayout ();
-		}
-
 		/// <summary>
 		/// Builds the whole page in code. Every binding path here is resolved against the page's
 		/// inherited BindingContext, unless a view's own BindingContext is rebound.

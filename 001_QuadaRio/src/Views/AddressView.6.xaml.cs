@@ -22,8 +22,8 @@ namespace QuadaRio.Views
                 // tap.
                 optionTapGesture.Tapped += HideAllMenus;
                 // The item's BindingContext is the menu entry, so the command is reached through
-                // the page element named "Self"; its BindingContext supplies ExecuteCommand.
-                optionTapGesture.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ExecuteCommand", source: this.FindByName("Self")));
+                // the page element named "root"; its BindingContext supplies ExecuteCommand.
+                optionTapGesture.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ExecuteCommand", source: this.FindByName("root")));
                 // The entry's Key becomes the command parameter, so one shared command serves
                 // every entry.
                 optionTapGesture.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("Key"));

@@ -8,6 +8,8 @@ namespace QuadaRio.Views {
     public partial class AddressView : X2ContentPage {
         public AddressView() {
             this.InitializeComponent();
+            DetailView.Content = CreateAddressLayout();
+            BindableLayout.SetItemTemplate(CommandList, CreateHeaderActionsTemplate());
         }
 
         /// <summary>

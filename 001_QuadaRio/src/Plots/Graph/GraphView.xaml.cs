@@ -9,7 +9,6 @@ using Xamarin.Essentials;
 using Syncfusion.SfChart.XForms;
 
 using QuadaRio.Utils.Extensions;
-using QuadaRio.Utils.Conversions;
 using QuadaRio.Utils.Navigation;
 using QuadaRio.Views;
 

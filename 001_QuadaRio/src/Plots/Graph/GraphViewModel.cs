@@ -16,7 +16,6 @@ using QuadaRio.API;
 using QuadaRio.Controls;
 using QuadaRio.Model;
 using QuadaRio.Model.Stats;
-using QuadaRio.Plots.Graph.Settings;
 using QuadaRio.Resources;
 using QuadaRio.Utils;
 using QuadaRio.Utils.Extensions;

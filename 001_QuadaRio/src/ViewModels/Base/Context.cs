@@ -48,7 +48,7 @@ namespace QuadaRio.ViewModels.Base
             await vm.TryStoredLoginAsync();
         }
 
-        public bool HasException => false;
+        public bool HasException => Exception != null;
 
         public ExceptionViewModel Exception
         {
@@ -531,7 +531,7 @@ namespace QuadaRio.ViewModels.Base
         {
             if (Xamarin.Forms.Application.Current.MainPage?.BindingContext is MainViewModel)
             {
-                if (ActiveSite.ID == siteId)
+                if (ActiveSite?.ID == siteId)
                 {
                     // Is looking at Address page for the site. Refresh it.
                     if (GetCurrentPage().BindingContext is AddressViewModel avm && avm.Address.ID == addressId)
@@ -565,7 +565,7 @@ namespace QuadaRio.ViewModels.Base
                 // Change to the site we want now.
                 await ChangeSite((User?.UserSites.FirstOrDefault(s => s.ID == siteId)));
             }
-            else if (Xamarin.Forms.Application.Current.MainPage?.BindingContext is LoginViewModel)
+            else if (Root is LoginViewModel)
             {
                 // While the login screen is shown, both ids are held until sign-in. PickSite then
                 // uses GoToSite.

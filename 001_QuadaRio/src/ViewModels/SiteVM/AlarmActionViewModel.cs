@@ -259,7 +259,7 @@ namespace QuadaRio.ViewModels.SiteVM
         public void OnNavigatedFrom(NavigationParameters parameters)
         {
             // Going back saves automatically, except while a CustomPicker popup is open.
-            if (parameters.GetNavigationMode() == NavigatingMode.Back && !Views.Parts.CustomPicker.IsShowingPopup)
+            if (parameters.GetNavigationMode() == NavigationMode.Back && !Views.Parts.CustomPicker.IsShowingPopup)
                 DoSave().FireAndForget();
         }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using QuadaRio.Model;
 using QuadaRio.Plots;
-using QuadaRio.Plots.CalendarChart;
-using QuadaRio.Plots.HistogramChart;
 using QuadaRio.Services;
 using QuadaRio.Utils;
 using QuadaRio.Utils.Extensions;

@@ -5,7 +5,10 @@ namespace QuadaRio.Views.Main {
     
     public partial class SiteItemView : Xamarin.Forms.ContentView {
 
-        private sealed partial class rg {
+        private sealed partial class DrawingTemplateLoader {
+
+            internal object[] parentValues;
+            internal SiteItemView root;
 
             internal object LoadDataTemplate() {
                 Xamarin.Forms.Grid childRow = new Xamarin.Forms.Grid();
@@ -13,7 +16,7 @@ namespace QuadaRio.Views.Main {
                 // Each row gets its own name scope so every instance can register "SubStack"
                 // without clashing with other rows; names not found here fall back to the
                 // enclosing scopes.
-                Xamarin.Forms.Internals.NameScope nameScope = new Xamarin.Forms.Internals.NameScope();
+                Xamarin.Forms.Internals.INameScope nameScope = new Xamarin.Forms.Internals.NameScope();
                 Xamarin.Forms.Internals.NameScope.SetNameScope(childRow, nameScope);
                 nameScope.RegisterName("SubStack", subStack);
                 if (subStack.StyleId == null) {

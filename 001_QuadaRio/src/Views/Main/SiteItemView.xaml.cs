@@ -2,13 +2,17 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using QuadaRio.ViewModels;
-using QuadaRio.Models;
 
 namespace QuadaRio.Views.Main
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SiteItemView : ContentView
     {
+        public static readonly BindableProperty ChildStackProperty = BindableProperty.CreateAttached(nameof(ChildStack), typeof(StackLayout), typeof(SiteItemView), null, BindingMode.OneWay);
+
+        private SiteItemView Self;
+        private StackLayout ChildStack;
+
         public static StackLayout GetChildStack(BindableObject obj)
         {
             return (StackLayout)obj.GetValue(ChildStackProperty);

@@ -35,7 +35,7 @@ namespace QuadaRio.Views.Main
 			return (int)target.GetValue (DurationProperty);
 		}
 
-		public static void SetDuration (BindableObject target, Location value)
+		public static void SetDuration (BindableObject target, int value)
 		{
 			target.SetValue (DurationProperty, value);
 		}

@@ -39,7 +39,8 @@ namespace QuadaRio.Views.Parts
             typeof(IEnumerable),
             typeof(AddressEntryList),
             null,
-            BindingMode.OneWay
+            BindingMode.OneWay,
+            propertyChanged: HandleItemsSourceChanged
         );
         
         public IEnumerable ItemsSource

@@ -78,7 +78,7 @@ namespace QuadaRio.Views.Parts
             await App.Current.Context.PopModalAsync(false);
         }
 
-        public static async Task<IndicatorPage> Show(string text)
+        public static async Task<IndicatorPage> Show(string text = null)
         {
             var page = new IndicatorPage
             {

@@ -6,12 +6,12 @@ using QuadaRio.Resources;
 using QuadaRio.Utils;
 using QuadaRio.Utils.Extensions;
 using QuadaRio.Utils.Navigation;
-using QuadaRio.Utils.Permission;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
 using Location = Xamarin.Essentials.Location;
+using Map = Xamarin.Forms.Maps.Map;
 
 namespace QuadaRio.Views.Settings
 {

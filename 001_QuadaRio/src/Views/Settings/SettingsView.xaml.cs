@@ -14,7 +14,7 @@ namespace QuadaRio.Views.Settings {
         public bool CanNavigate(NavigationParameters parameters) {
             // Only opening this page anew is refused when the user has no sites; any other
             // navigation mode passes.
-            if (parameters.GetNavigationMode() == AppNavigationMode.New) {
+            if (parameters.GetNavigationMode() == NavigationMode.New) {
                 if (App.Current.Context.User.UserSites.Count == 0) {
                     return false;
                 }

@@ -6,6 +6,27 @@ namespace QuadaRio.Views.Site
 
     public partial class Climate : ContentView
     {
+        Climate Self;
+
+        public Climate()
+        {
+            InitializeComponent();
+        }
+
+        private void ExpandClimateChart(object sender, System.EventArgs e) => ToggleExpanded(sender, 200d);
+
+        private void ExpandClimateChildChart(object sender, System.EventArgs e) => ToggleExpanded(sender, 250d);
+
+        /// <summary>
+        /// The tapped title sits above its chart in the frame's stack; the chart toggles between
+        /// its normal height and twice that.
+        /// </summary>
+        private static void ToggleExpanded(object title, double normalHeight)
+        {
+            var chart = ((StackLayout)((View)title).Parent).Children[1];
+            chart.HeightRequest = chart.HeightRequest > normalHeight ? normalHeight : normalHeight * 2;
+        }
+
         /// <summary>
         /// Builds the panel in code; tapping either seven-day title expands its chart.
         /// </summary>
@@ -32,7 +53,7 @@ namespace QuadaRio.Views.Site
             {
                 MinColumnWidth = Device.Idiom == TargetIdiom.Tablet || Device.Idiom == TargetIdiom.Desktop ? 400d : 300d,
             };
-            panel.SetValue(Layout.PaddingProperty, new Thickness(10d));
+            panel.SetValue(global::Xamarin.Forms.Layout.PaddingProperty, new Thickness(10d));
             panel.SetValue(global::QuadaRio.Controls.PanelLayout.RowSpacingProperty, 20d);
             panel.SetValue(global::QuadaRio.Controls.PanelLayout.ColumnSpacingProperty, 20d);
 
@@ -82,7 +103,27 @@ namespace QuadaRio.Views.Site
             sevenDayTap.Tapped += ExpandClimateChart;
             sevenDayTitle.GestureRecognizers.Add(sevenDayTap);
 
-            var climateChart = new ClimateChart { HeightRequest = 200d };
+            var climateChart = new global::QuadaRio.Plots.ClimateChart { HeightRequest = 200d };
+            global::QuadaRio.Plots.ClimateChartSeries Series(string path, params string[] labelKeys)
+            {
+                var series = new global::QuadaRio.Plots.ClimateChartSeries();
+                series.SetBinding(global::QuadaRio.Plots.ClimateChartSeries.DataSourceProperty, path);
+                var label = new MultiBinding { StringFormat = "{0} ({1})" };
+                foreach (var key in labelKeys)
+                    label.Bindings.Add(Translate(key));
+                series.SetBinding(global::QuadaRio.Plots.ClimateChartSeries.LabelProperty, label);
+                return series;
+            }
+            climateChart.TempSeries = new System.Collections.ObjectModel.ObservableCollection<global::QuadaRio.Plots.ClimateChartSeries>
+            {
+                Series("SevenDaysMeanTemperature", "extra_raw_temp", "config_outdoor_no"),
+                Series("SevenDaysMeanOutdoorTemperature", "extra_raw_temp", "config_outdoor_yes"),
+            };
+            climateChart.RhSeries = new System.Collections.ObjectModel.ObservableCollection<global::QuadaRio.Plots.ClimateChartSeries>
+            {
+                Series("SevenDaysMeanHumidity", "extra_raw_humid", "config_outdoor_no"),
+                Series("SevenDaysMeanOutdoorHumidity", "extra_raw_humid", "config_outdoor_yes"),
+            };
 
             var sevenDayFrame = new Frame
             {

@@ -9,6 +9,10 @@ namespace QuadaRio.Views.Site
         /// <summary>
         /// Bindings resolve against a BindingContext assigned by the hosting page.
         /// </summary>
+        public Overview() : this(0)
+        {
+        }
+
         public Overview(int projectId)
         {
             // Builds the XAML tree that the Self reference bindings depend on.

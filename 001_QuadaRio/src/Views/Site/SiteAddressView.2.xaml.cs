@@ -1,14 +1,12 @@
 using QuadaRio.Model;
 using QuadaRio.Utils;
 using QuadaRio.Utils.Navigation;
-using QuadaRio.ViewModels.CommonVM;
 using QuadaRio.ViewModels.SiteVM;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace QuadaRio.Views.Site
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SiteAddressView : X2ContentPage, IDestructible
     {
 
@@ -17,7 +15,9 @@ namespace QuadaRio.Views.Site
             InitializeComponent();
             // Runs after InitializeComponent, which builds the XAML-declared elements, so any work
             // on those elements must come after it.
-            OnTypography();
+            BindableLayout.SetItemTemplate(DrawingChildren, CreateDrawingItemTemplate());
+            AddressList.HeaderTemplate = CreateAddressGroupHeaderTemplate();
+            AddressList.ItemTemplate = CreateAddressItemTemplate();
         }
     }
 }

@@ -2,10 +2,7 @@ using System.Timers;
 using QuadaRio.Controls;
 using QuadaRio.Model;
 using QuadaRio.Resources;
-using QuadaRio.Utils.Commands;
-using QuadaRio.Utils.Interfaces;
 using QuadaRio.Utils.Navigation;
-using QuadaRio.ViewModels.MainVM;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -14,7 +11,6 @@ using Xamarin.Forms.Xaml.Diagnostics;
 
 namespace QuadaRio.Views.Site
 {
-  [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class SiteAddressView : X2ContentPage, IDestructible
   {
     private DataTemplate CreateDrawingItemTemplate()

@@ -1,18 +1,12 @@
-using QuadaRio.Utils.Crash;
-using QuadaRio.Utils.Extension;
 using QuadaRio.Utils.Navigation;
-using QuadaRio.Utils.Translations;
 using QuadaRio.ViewModels;
 using QuadaRio.ViewModels.SiteVM;
-using QuadaRio.Views.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing;
 
 namespace QuadaRio.Views.Site
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Views\\Site\\SiteAddressView.xaml")]
     public partial class SiteAddressView : X2ContentPage, IDestructible
     {
         /// <summary>
@@ -129,9 +123,9 @@ namespace QuadaRio.Views.Site
                 accelerationLabel.SetBinding(Label.TextProperty, "Address.Values.MLTZRMSAcceleration.StringValue");
                 accelerationRow.Children.Add(accelerationLabel);
 
-                // A list built from this template expects cells, so the layout is wrapped in a
-                // ViewCell rather than returned directly.
-                return new ViewCell { View = root };
+                // StackGroupedListView places the template's content as a view, so the layout is
+                // returned directly.
+                return root;
             });
         }
     }

@@ -1,10 +1,8 @@
 using QuadaRio.Controls;
 using QuadaRio.Model;
-using QuadaRio.Model.AppState;
 using QuadaRio.Utils.Navigation;
 using QuadaRio.ViewModels;
 using QuadaRio.ViewModels.SiteVM;
-using QuadaRio.Views.Scanning;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -14,5 +12,9 @@ namespace QuadaRio.Views.Site
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SiteAddressView : X2ContentPage, IDestructible
     {
+        public void Destroy()
+        {
+            MapDisplay?.Dispose();
+        }
     }
 }

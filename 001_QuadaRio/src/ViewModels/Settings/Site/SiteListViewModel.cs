@@ -16,9 +16,9 @@ namespace QuadaRio.ViewModels.Settings.Site
     /// groups and filters them by the search text.
     /// </summary>
     [AssociatedView(typeof(Views.Settings.Site.SiteList))]
-    public class SiteListViewModel : BaseViewModel<User>
+    public class SiteListViewModel : BaseViewModel<Model.User>
     {
-        public User User => Model;
+        public Model.User User => Model;
 
         /// <summary>
         /// Starts empty so the counts and Has* flags work before the first change signal fills the
@@ -57,7 +57,7 @@ namespace QuadaRio.ViewModels.Settings.Site
         public AsyncCommand GoToSite { get; }
         public AsyncCommand NewSite { get; }
 
-        public SiteListViewModel(Context ctx, User user)
+        public SiteListViewModel(Context ctx, Model.User user)
             : base(ctx, user)
         {
             // Kept alive across navigation so the list and its search text survive pushing a site

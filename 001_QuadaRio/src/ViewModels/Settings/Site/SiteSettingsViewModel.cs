@@ -331,7 +331,7 @@ namespace QuadaRio.ViewModels.Settings.Site
 
         public async Task SetAllowGuestSMS(object sender, bool value)
         {
-            Site.ChangeAllowGuestSMS(value);
+            await Site.ChangeAllowGuestSMS(value);
         }
 
         public void DoNotDisposeOnNavigation()

@@ -108,7 +108,7 @@ namespace QuadaRio.ViewModels.Settings.User
             OnPropertyChanged(nameof(ThemeOptions));
 
             await User.Cloud.ChangeUserInfo(
-                newLanguage: LocalizationResourceManager.Current.CurrentCulture.Name
+                locale: LocalizationResourceManager.Current.CurrentCulture.Name
             );
         }
         

@@ -70,7 +70,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
 
         #region Constructor
 
-        public ZoneDetectorSelectionViewModel(Context ctx, Model.Zone model, Site site)
+        public ZoneDetectorSelectionViewModel(Context ctx, Model.Zone model, Model.Site site)
             : base(ctx, model)
         {
             Site = site;

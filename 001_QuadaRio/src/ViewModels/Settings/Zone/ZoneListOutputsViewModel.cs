@@ -142,7 +142,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
                         return;
                     }
 
-                    new_output = new ZoneOutputViewModel(Ctx, new ZoneOutput(select_address), this);
+                    new_output = new ZoneOutputViewModel(Ctx, new ZoneOutput(select_address, 10), this);
                 }
                     break;
 

@@ -108,7 +108,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
             {
                 Options =
                     from address in OutputsVm.Site.Addresses
-                    where address.Type > AddressType.Site
+                    where (int)address.Type > 0
                     select new Controls.PickerOption {Key = address, Display = address.Name},
                 Title = I18n.AlarmOutputs,
                 SelectedItem = CurrentAddress,
@@ -123,9 +123,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
             }
 
             PendingAddress = selectedAddress;
-            // Raised with no explicit name, so bound views reading CurrentAddress or PageTitle may
-            // need their own notification.
-            OnPropertyChanged();
+            OnPropertyChanged(null);
         }
 
         private async Task DoSelectGroup()
@@ -168,7 +166,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
             }
 
             PendingGroup = selectedGroup;
-            OnPropertyChanged();
+            OnPropertyChanged(null);
         }
 
         private async Task DoDeleteOutput()

@@ -6,7 +6,6 @@ using QuadaRio.Model;
 using QuadaRio.Resources;
 using QuadaRio.Settings;
 using QuadaRio.Utils;
-using QuadaRio.Utils.Managers;
 using QuadaRio.ViewModels.Base;
 using QuadaRio.Views;
 using QuadaRio.Views.Parts;
@@ -23,7 +22,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
     public class ZoneSettingsViewModel : BaseViewModel<Model.Zone>
     {
         public Model.Zone Zone => Model;
-        public Site Site { get; }
+        public Model.Site Site { get; }
 
         /// <summary>
         /// Shows a fetching message while the site's address update is running, since the count is
@@ -84,22 +83,22 @@ namespace QuadaRio.ViewModels.Settings.Zone
         }
 
         public System.Threading.Tasks.Task SetName(object sender, string value)
-            => Zone.Address.ChangeConfig("name", value);
+            => Zone.Address.ChangeConfig("name", value, false);
 
         public System.Threading.Tasks.Task SetArmDelay(object sender, string value)
-            => Zone.Address.ChangeConfig("zone_config_arm_delay_time", value);
+            => Zone.Address.ChangeConfig("zone_config_arm_delay_time", value, false);
 
         public System.Threading.Tasks.Task SetAlarmDelay(object sender, string value)
-            => Zone.Address.ChangeConfig("zone_config_alarm_delay_time", value);
+            => Zone.Address.ChangeConfig("zone_config_alarm_delay_time", value, false);
 
         public System.Threading.Tasks.Task SetEnableDelay(object sender, bool value)
-            => Zone.Address.ChangeConfig("zone_config_alarm_output_delayed", value);
+            => Zone.Address.ChangeConfig("zone_config_alarm_output_delayed", value, false);
 
         public System.Threading.Tasks.Task SetEnableRdAck(object sender, bool value)
-            => Zone.Address.ChangeConfig("zone_config_rd_ack", value);
+            => Zone.Address.ChangeConfig("zone_config_rd_ack", value, false);
 
         public System.Threading.Tasks.Task SetEnableAutoRestore(object sender, bool value)
-            => Zone.Address.ChangeConfig("zone_config_auto_restore", value);
+            => Zone.Address.ChangeConfig("zone_config_auto_restore", value, false);
 
         private System.Threading.Tasks.Task DoSetArcReceiver(object option_text)
         {
@@ -113,7 +112,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
                     {"zone_config_arc_name", "0"},
                     {"zone_config_arc_username", ""},
                     {"zone_config_arc_password", ""},
-                });
+                }, false);
             }
 
             // A central that needs fire verification is refused unless temperature or two-alarm
@@ -131,30 +130,30 @@ namespace QuadaRio.ViewModels.Settings.Zone
                 {"zone_config_arc_name", $"{selected.ID}"},
                 {"zone_config_arc_username", ""},
                 {"zone_config_arc_password", ""},
-            });
+            }, false);
         }
 
         private System.Threading.Tasks.Task DoSetArcUsername(object value)
-            => Zone.Address.ChangeConfig("zone_config_arc_username", value);
+            => Zone.Address.ChangeConfig("zone_config_arc_username", value, false);
 
         private System.Threading.Tasks.Task DoSetArcPassword(object value)
-            => Zone.Address.ChangeConfig("zone_config_arc_password", value);
+            => Zone.Address.ChangeConfig("zone_config_arc_password", value, false);
 
         public System.Threading.Tasks.Task SetArcAreaID(object sender, string value)
-            => Zone.Address.ChangeConfig("zone_config_arc_area", value);
+            => Zone.Address.ChangeConfig("zone_config_arc_area", value, false);
 
         public System.Threading.Tasks.Task SetTempVerification(object sender, bool value)
         {
             // Verify2FVChange returns null when the change is allowed, and the ?? then sends the
             // config.
             return Verify2FVChange(sender, Zone.TempVerification, Zone.TwoAlarmVerification, value)
-                   ?? Zone.Address.ChangeConfig("zone_config_fire_temp_verification", value);
+                   ?? Zone.Address.ChangeConfig("zone_config_fire_temp_verification", value, false);
         }
 
         public System.Threading.Tasks.Task SetTwoAlarmVerification(object sender, bool value)
         {
             return Verify2FVChange(sender, Zone.TwoAlarmVerification, Zone.TempVerification, value)
-                   ?? Zone.Address.ChangeConfig("zone_config_two_alarm_verification", value);
+                   ?? Zone.Address.ChangeConfig("zone_config_two_alarm_verification", value, false);
         }
 
         private System.Threading.Tasks.Task Verify2FVChange(object sender, bool currentVal, bool otherVal, bool newVal)
@@ -181,10 +180,10 @@ namespace QuadaRio.ViewModels.Settings.Zone
         }
 
         public System.Threading.Tasks.Task SetDashboardVisible(object sender, bool value)
-            => Zone.Address.ChangeConfig("zone_config_dashboard_visible", value);
+            => Zone.Address.ChangeConfig("zone_config_dashboard_visible", value, false);
 
         public System.Threading.Tasks.Task SetDisableOnAck(object sender, bool value)
-            => Zone.Address.ChangeConfig("zone_config_disable_on_ack", value);
+            => Zone.Address.ChangeConfig("zone_config_disable_on_ack", value, false);
 
         private async System.Threading.Tasks.Task DoDeleteZone()
         {

@@ -1,4 +1,3 @@
-using Plugin.SimpleAudioPlayer;
 using System.Collections.Generic;
 using QuadaRio.Utils;
 using Xamarin.Forms;

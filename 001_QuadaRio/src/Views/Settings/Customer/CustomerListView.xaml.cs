@@ -1,4 +1,3 @@
-using QuadaRio.Extensions;
 using QuadaRio.ViewModels.Settings.Customer;
 using Xamarin.Forms.Xaml;
 

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using QuadaRio.Model;
-using QuadaRio.Resources.Strings;
 using QuadaRio.ViewModels.Settings.Site;
 using QuadaRio.Resources;
 using QuadaRio.Controls;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.AppCenter.Crashes;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -9,7 +8,6 @@ using QuadaRio.Views.Parts;
 
 namespace QuadaRio.Views.Settings.Site
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SiteSettingsView : X2ContentPage
     {
         /// <summary>
@@ -19,7 +17,7 @@ namespace QuadaRio.Views.Settings.Site
         /// </summary>
         private void InitializeComponent()
         {
-            SetBinding(TitleProperty, "Site.Name");
+            this.SetBinding(TitleProperty, "Site.Name");
             SetDynamicResource(BackgroundColorProperty, "PrimaryBackground");
 
             var refreshItem = new ToolbarItem();

@@ -1,0 +1,49 @@
+#nullable enable
+
+using System;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using QuadaRio.Droid.Services;
+using QuadaRio.Services;
+using Xamarin.Essentials;
+
+[assembly: Xamarin.Forms.Dependency(typeof(NotificationAuthorizationService))]
+
+namespace QuadaRio.Droid.Services
+{
+	/// <summary>
+	/// Critical alarms need do-not-disturb (notification policy) access, which the user grants in
+	/// the system settings; DndChangeReceiver reports each change through ChangeCallback.
+	/// </summary>
+	public class NotificationAuthorizationService : INotificationAuthorizationService
+	{
+		// The request code MainActivity.OnActivityResult checks.
+		private const int DND_REQUEST_CODE = 10;
+
+		public static Action? ChangeCallback { get; private set; }
+
+		public Task<bool> IsCriticalAuthorizedAsync()
+		{
+			// There is no do-not-disturb access to grant before API 23.
+			if ((int)Build.VERSION.SdkInt < 23)
+				return Task.FromResult(true);
+
+			var notificationManager = Application.Context.GetSystemService(Context.NotificationService) as NotificationManager;
+			return Task.FromResult(notificationManager?.IsNotificationPolicyAccessGranted == true);
+		}
+
+		public void RequestCriticalAuthorization(Action callback)
+		{
+			ChangeCallback = callback;
+			var intent = new Intent(Android.Provider.Settings.ActionNotificationPolicyAccessSettings);
+			Platform.CurrentActivity?.StartActivityForResult(intent, DND_REQUEST_CODE);
+		}
+
+		public void ClearCallback()
+		{
+			ChangeCallback = null;
+		}
+	}
+}
