@@ -130,10 +130,10 @@ public partial class Store
             }
             if (pattern.Length == 0 && a.ActivityMask != 0 && day.AddHours(6) <= now)
                 a.Samples.Add((day.AddHours(6), 0));
-            foreach (var (on, off) in pattern)
+            foreach (var (on, off) in pattern.Select(p => (day.AddMinutes(Math.Round(p.On * 60)), day.AddMinutes(Math.Round(p.Off * 60)))))
             {
-                if (day.AddHours(on) <= now) AddSample(a, a.ActivityMask, day.AddHours(on));
-                if (day.AddHours(off) <= now) AddSample(a, 0, day.AddHours(off));
+                if (on <= now) AddSample(a, a.ActivityMask, on);
+                if (off <= now) AddSample(a, 0, off);
             }
         }
         if (a.IsArea && a.Status.FirstOrDefault(k => k.StartsWith("area:")) is string state)

@@ -163,7 +163,7 @@ public partial class Store
         {
             Time = x.Time, SiteId = a.SiteId, AddressId = a.Id, AddressName = a.Name, Status = x.Status.ToString(CultureInfo.InvariantCulture),
         })).ToList();
-        var logs = site?.Logs.Where(l => l.AddressId == a.Id).OrderByDescending(l => l.Time).Take(20).Select(LogJson).ToList() ?? new();
+        var logs = site?.Logs.AsEnumerable().Reverse().Where(l => l.AddressId == a.Id).OrderByDescending(l => l.Time).Take(20).Select(LogJson).ToList() ?? new();
         var statuses = a.Status.Count == 0 ? new List<string> { "normal" } : a.Status;
         return new JObject
         {

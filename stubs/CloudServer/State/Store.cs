@@ -288,7 +288,7 @@ public partial class Store
         var s = SiteFor(u, siteId, Access.View);
         foreach (var a in SiteAddresses(s).ToList())
             Refresh(a);
-        var logs = s.Logs.OrderByDescending(l => l.Time).Skip(Math.Max(0, offset)).Take(Math.Max(0, n)).ToList();
+        var logs = Enumerable.Reverse(s.Logs).OrderByDescending(l => l.Time).Skip(Math.Max(0, offset)).Take(Math.Max(0, n)).ToList();
         return new JObject
         {
             ["TotalLogCount"] = s.Logs.Count, ["ReturnedLogCount"] = logs.Count,
@@ -304,17 +304,21 @@ public partial class Store
     public void Refresh(Address a)
     {
         var now = Now;
+        // Changes are stamped when seen here, so a from_last_change query made before this sees them.
         if (a.OutputUntil is DateTime until && until <= now)
         {
             a.OutputUntil = null;
             a.Status.Remove("output:high");
-            a.Changed = until;
+            a.Changed = now;
             if (FindSite(a.SiteId) is Site s)
                 Log(s, a, LogType.OutputLow, at: until, status: "0");
         }
         foreach (var series in a.Stats)
             if (series.FillTo(now) > 0)
-                a.Changed = a.LastSeen = StatSeries.FromMs(series.Points[^1].Ms);
+            {
+                a.Changed = now;
+                a.LastSeen = StatSeries.FromMs(series.Points[^1].Ms);
+            }
     }
 
     /// <summary>Sets an address's status keys as the device would report them, logging what began and ended.</summary>
@@ -324,7 +328,7 @@ public partial class Store
         foreach (var k in keys)
             if (!StatusTypes.Contains(k.Split(':')[0])) throw new ArgumentException("unknown status type in " + k);
         var kept = a.Status.Where(k => k.StartsWith("area:") || k.StartsWith("output:")).ToList();
-        var next = kept.Concat(keys.Where(k => !kept.Contains(k))).Distinct().ToList();
+        var next = kept.Concat(keys.Where(k => k != "normal" && !kept.Contains(k))).Distinct().ToList();
         foreach (var k in next.Except(a.Status))
         {
             var t = StatusLogType(k, true);

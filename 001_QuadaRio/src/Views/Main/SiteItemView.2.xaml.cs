@@ -11,6 +11,10 @@ namespace QuadaRio.Views.Main {
         /// Builds the row; child drawings stay hidden until the chevron handler shows ChildStack.
         /// </summary>
         private void InitializeComponent() {
+            // The indexer sees only keys of the application dictionary itself or of one it merged
+            // directly; TryGetValue also searches dictionaries merged through Source.
+            object AppResource(string key) => global::Xamarin.Forms.Application.Current.Resources.TryGetValue(key, out object value) ? value : throw new System.Collections.Generic.KeyNotFoundException(key);
+
             global::Xamarin.Forms.Grid grid = new global::Xamarin.Forms.Grid();
             global::Xamarin.Forms.StackLayout stackLayout = new global::Xamarin.Forms.StackLayout();
 
@@ -44,7 +48,7 @@ namespace QuadaRio.Views.Main {
 
             global::Xamarin.Forms.Style style1 = new global::Xamarin.Forms.Style(typeof(global::Xamarin.Forms.Label));
             style1.BasedOn = style;
-            style1.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = global::Xamarin.Forms.Application.Current.Resources["FARegular"] });
+            style1.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = AppResource("FARegular") });
             style1.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextProperty, Value = " " });
             style1.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextColorProperty, Value = new DynamicResource("WarningColor") });
             grid.Resources.Add("QuestionIcon", style1);
@@ -52,7 +56,7 @@ namespace QuadaRio.Views.Main {
             string iconStr = "\uF00C";
             global::Xamarin.Forms.Style style2 = new global::Xamarin.Forms.Style(typeof(global::Xamarin.Forms.Label));
             style2.BasedOn = style;
-            style2.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = global::Xamarin.Forms.Application.Current.Resources["FASolid"] });
+            style2.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = AppResource("FASolid") });
             style2.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextProperty, Value = iconStr });
             style2.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextColorProperty, Value = new DynamicResource("OkColor") });
             grid.Resources.Add("CheckIcon", style2);
@@ -60,7 +64,7 @@ namespace QuadaRio.Views.Main {
             string alertStr = "\uF06A";
             global::Xamarin.Forms.Style style3 = new global::Xamarin.Forms.Style(typeof(global::Xamarin.Forms.Label));
             style3.BasedOn = style;
-            style3.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = global::Xamarin.Forms.Application.Current.Resources["FASolid"] });
+            style3.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = AppResource("FASolid") });
             style3.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextProperty, Value = alertStr });
             style3.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextColorProperty, Value = new DynamicResource("SitelistAlarm") });
             grid.Resources.Add("AlertIcon", style3);
@@ -68,7 +72,7 @@ namespace QuadaRio.Views.Main {
             string offlineStr = "\uF06A";
             global::Xamarin.Forms.Style style4 = new global::Xamarin.Forms.Style(typeof(global::Xamarin.Forms.Label));
             style4.BasedOn = style;
-            style4.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = global::Xamarin.Forms.Application.Current.Resources["FASolid"] });
+            style4.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = AppResource("FASolid") });
             style4.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextProperty, Value = offlineStr });
             style4.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextColorProperty, Value = new DynamicResource("SitelistFault") });
             grid.Resources.Add("ErrorIcon", style4);
@@ -76,7 +80,7 @@ namespace QuadaRio.Views.Main {
             string pauseStr = "\uF28B";
             global::Xamarin.Forms.Style style5 = new global::Xamarin.Forms.Style(typeof(global::Xamarin.Forms.Label));
             style5.BasedOn = style;
-            style5.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = global::Xamarin.Forms.Application.Current.Resources["FARegular"] });
+            style5.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.FontFamilyProperty, Value = AppResource("FARegular") });
             style5.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextProperty, Value = pauseStr });
             style5.Setters.Add(new global::Xamarin.Forms.Setter { Property = global::Xamarin.Forms.Label.TextColorProperty, Value = new DynamicResource("WarningColor") });
             grid.Resources.Add("PauseIcon", style5);
@@ -129,7 +133,7 @@ namespace QuadaRio.Views.Main {
             global::Xamarin.Forms.Grid.SetRow(label1, 0);
             global::Xamarin.Forms.Grid.SetColumn(label1, 1);
             label1.SetBinding(global::Xamarin.Forms.Label.TextProperty, new global::Xamarin.Forms.Binding("Site.Name"));
-            label1.FontSize = ((double)(global::Xamarin.Forms.Application.Current.Resources["MediumFontSize"]));
+            label1.FontSize = ((double)(AppResource("MediumFontSize")));
             label1.InputTransparent = true;
             label1.SetDynamicResource(global::Xamarin.Forms.Label.TextColorProperty, "SitelistPrimaryText");
             grid.Children.Add(label1);
@@ -138,7 +142,7 @@ namespace QuadaRio.Views.Main {
             global::Xamarin.Forms.Grid.SetRow(label2, 1);
             global::Xamarin.Forms.Grid.SetColumn(label2, 1);
             label2.SetBinding(global::Xamarin.Forms.Label.TextProperty, ((IMarkupExtension<global::Xamarin.Forms.BindingBase>)(new TranslateExtension { Text = "OK" })).ProvideValue(null));
-            label2.FontSize = ((double)(global::Xamarin.Forms.Application.Current.Resources["SmallFontSize"]));
+            label2.FontSize = ((double)(AppResource("SmallFontSize")));
             label2.Margin = new global::Xamarin.Forms.Thickness(0D, 0D, 0D, 2D);
             label2.InputTransparent = true;
             label2.SetDynamicResource(global::Xamarin.Forms.Label.TextColorProperty, "SitelistPrimaryText");
@@ -179,7 +183,7 @@ namespace QuadaRio.Views.Main {
             label3.SetValue(SiteItemView.ChildStackProperty, stackLayout);
             label3.Text = doneStr;
             label3.SetDynamicResource(global::Xamarin.Forms.Label.TextColorProperty, "SitelistPrimaryText");
-            label3.FontFamily = ((string)(global::Xamarin.Forms.Application.Current.Resources["FASolid"]));
+            label3.FontFamily = ((string)(AppResource("FASolid")));
             label3.FontSize = 20D;
             label3.Padding = new global::Xamarin.Forms.Thickness(0D);
             label3.Margin = new global::Xamarin.Forms.Thickness(0D);

@@ -1,0 +1,138 @@
+// Drives the app as a user would: the cloud stand-in on a free port, the phone booted once with the
+// Android head, then pages, entries, buttons and dialogs found and used on the main thread.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using Android.Host;
+using CloudServer.State;
+using Microsoft.AspNetCore.Builder;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuadaRio.Tests
+{
+    public static class App
+    {
+        static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+        static WebApplication cloud;
+
+        public static Store Store => CloudServer.Program.StoreOf(cloud);
+
+        // Starts the cloud and the phone once for the whole run; the app's data folder is a new one.
+        public static void Boot()
+        {
+            if (cloud != null)
+                return;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            cloud = CloudServer.Program.Build(new[] { "--urls", $"http://127.0.0.1:{port}" });
+            cloud.StartAsync().GetAwaiter().GetResult();
+            Environment.SetEnvironmentVariable("QUADARIO_CLOUD_URL", $"http://127.0.0.1:{port}{CloudServer.Program.ApiPath}");
+            Environment.SetEnvironmentVariable("QUADARIO_DATA_DIR", Directory.CreateTempSubdirectory("quadario-test").FullName);
+            Phone.Boot(typeof(QuadaRio.Droid.MainActivity).Assembly);
+        }
+
+        public static QuadaRio.App Quadario => Phone.Invoke(() => QuadaRio.App.Current);
+
+        // The app started from the launcher and shown at its login screen; a signed-in user is signed out
+        // the way the app signs out (the stored password is forgotten).
+        public static Views.BeforeLogin.LoginView SignedOut()
+        {
+            Boot();
+            if (Phone.TopActivity == null)
+                Phone.Launch();
+            WaitFor(() => QuadaRio.App.Current?.Context != null, "the app");
+            if (Phone.Invoke(() => QuadaRio.App.Current.Context.User) != null)
+                Run(() => QuadaRio.App.Current.Context.ExplicitLogout());
+            return WaitForPage<Views.BeforeLogin.LoginView>();
+        }
+
+        public static Views.Main.MainView SignIn(string user, string password)
+        {
+            SignedOut();
+            Type("UserName", user);
+            Type("Password", password);
+            Tap("Login");
+            return WaitForPage<Views.Main.MainView>();
+        }
+
+        // Runs an async call of the app's own code on its main thread and waits for it.
+        public static T Run<T>(Func<Task<T>> call)
+        {
+            Boot();
+            return Phone.Invoke(call).GetAwaiter().GetResult();
+        }
+
+        public static void Run(Func<Task> call) => Run(async () => { await call(); return 0; });
+
+        public static Page Page => Screen.CurrentPage;
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            if (!Phone.WaitUntil(condition, Timeout))
+                throw new TimeoutException($"Waited for {what}; screen: {Phone.Invoke(() => Page?.GetType().Name)}, last lines: {string.Join(" | ", Phone.Lines.TakeLast(5))}");
+        }
+
+        // The page of that type on the way from the main page to the page the user sees.
+        public static T Shown<T>() where T : Page => Phone.Invoke(() =>
+        {
+            Page page = Screen.Application?.MainPage.Navigation.ModalStack.LastOrDefault() ?? Screen.Application?.MainPage;
+            while (page != null && !(page is T))
+                page = page is NavigationPage n ? n.CurrentPage : page is FlyoutPage f ? f.Detail : null;
+            return (T)page;
+        });
+
+        public static T WaitForPage<T>() where T : Page
+        {
+            WaitFor(() => Shown<T>() != null, typeof(T).Name);
+            return Shown<T>();
+        }
+
+        // The views of the current page whose property is bound to the path (e.g. Entry.Text to "UserName").
+        static IEnumerable<T> Bound<T>(BindableProperty property, string path) where T : Element =>
+            Page.Descendants().OfType<T>().Where(v => BindingPath(v, property) == path);
+
+        static readonly MethodInfo getContext = typeof(BindableObject).GetMethod("GetContext", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        static string BindingPath(BindableObject o, BindableProperty property)
+        {
+            var context = getContext.Invoke(o, new object[] { property });
+            var binding = context?.GetType().GetField("Binding")?.GetValue(context);
+            if (binding is Binding plain)
+                return plain.Path;
+            // XamlC compiles bindings into TypedBinding, which keeps the path as its handlers' names.
+            var handlers = binding?.GetType().GetField("_handlers", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(binding) as Array;
+            return handlers == null ? null : string.Join(".", handlers.Cast<object>().Where(h => h != null)
+                .Select(h => h.GetType().GetProperty("PropertyName", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(h)
+                    ?? h.GetType().GetField("PropertyName", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(h)));
+        }
+
+        public static void Type(string path, string text) => Phone.Invoke(() =>
+        {
+            var entry = Bound<InputView>(InputView.TextProperty, path).First();
+            entry.Text = text;
+        });
+
+        // Taps the button whose Command is bound to the path, as a user would (Clicked, then the command).
+        public static void Tap(string commandPath)
+        {
+            WaitFor(() => Bound<Button>(Button.CommandProperty, commandPath).Any(b => b.IsEnabled), $"button {commandPath}");
+            Phone.Invoke(() => ((IButtonController)Bound<Button>(Button.CommandProperty, commandPath).First(b => b.IsEnabled)).SendClicked());
+        }
+
+        public static Dialog WaitForDialog(string title = null)
+        {
+            WaitFor(() => Phone.OpenDialogs.Any(d => title == null || d.Title == title), $"dialog {title}");
+            return Phone.OpenDialogs.Last(d => title == null || d.Title == title);
+        }
+    }
+}
