@@ -92,9 +92,11 @@ namespace QuadaRio
             };
             LocalizationResourceManager.Current.Init(QuadaRio.Resources.I18n.ResourceManager);
 
-            Languages.LoadLanguage();
-
             InitializeComponent();
+
+            // After the resources: the language change also reaches the view models of an earlier
+            // App in this process, whose templates look up this App's resources.
+            Languages.LoadLanguage();
 
             // WPF skips Preferences both here and in the AppTheme setter, so WPF always starts
             // from the system theme instead of a saved choice.

@@ -89,7 +89,8 @@ namespace QuadaRio.Droid
 		public override void OnNewToken(string token)
 		{
 			base.OnNewToken(token);
-			Cloud.TryUpdatePushToken().FireAndForget();
+			// FCM calls in on a worker thread; the cloud takes requests only from the main thread.
+			new Handler(Looper.MainLooper!).Post(() => Cloud.TryUpdatePushToken().FireAndForget());
 			X2Log.WriteLine($"X2FirebaseService.OnNewToken : {token}");
 		}
 
@@ -197,7 +198,7 @@ namespace QuadaRio.Droid
 			base.OnDeletedMessages();
 			// Some messages were dropped, so the push token is re-registered to keep delivery
 			// going.
-			Cloud.TryUpdatePushToken().FireAndForget();
+			new Handler(Looper.MainLooper!).Post(() => Cloud.TryUpdatePushToken().FireAndForget());
 		}
 	}
 }

@@ -1,6 +1,6 @@
 // Stand-in for SkiaSharp.Views.Forms.SKCanvasView: the view is its own renderer. It paints through the real SkiaSharp
 // into a raster surface of its laid-out size (one pixel per layout unit), whenever its size changes or
-// InvalidateSurface is called, and keeps a snapshot of the last picture.
+// InvalidateSurface is called while it is on the running app's pages, and keeps a snapshot of the last picture.
 using System;
 using System.Collections.Generic;
 using SkiaSharp;
@@ -42,6 +42,12 @@ namespace SkiaSharp.Views.Forms
             int width = (int)Math.Round(Width), height = (int)Math.Round(Height);
             // Nothing to paint before layout; a repaint asked for while painting is the paint in progress.
             if (width <= 0 || height <= 0 || painting)
+                return;
+            // Off screen (its page was closed, or its app is gone): no renderer draws it.
+            Element root = this;
+            while (root.Parent != null)
+                root = root.Parent;
+            if (root != Application.Current)
                 return;
             var info = new SKImageInfo(width, height);
             painting = true;

@@ -3,7 +3,7 @@
 // (':' on Linux, ';' on Windows), one per Scan() in that order across all instances of the process. Each image
 // is read through SkiaSharp and decoded with the real ZXing.Net; an image without a readable code is passed
 // over, as a camera keeps looking. Once the images are used up (or none are set) Scan() gives null, as when
-// the user leaves the camera.
+// the user leaves the camera. A later Scan() after the variable changed sees its new images.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,9 +14,8 @@ namespace ZXing.Mobile
 {
     public class MobileBarcodeScanner
     {
-        static readonly Queue<string> images = new Queue<string>(
-            (Environment.GetEnvironmentVariable("QUADARIO_SCAN_IMAGES") ?? "")
-                .Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries));
+        static readonly Queue<string> images = new Queue<string>();
+        static string seen = "";
 
         public Task<Result> Scan() => Task.Run(() =>
         {
@@ -25,6 +24,13 @@ namespace ZXing.Mobile
                 string path;
                 lock (images)
                 {
+                    var value = Environment.GetEnvironmentVariable("QUADARIO_SCAN_IMAGES") ?? "";
+                    if (images.Count == 0 && value != seen)
+                    {
+                        seen = value;
+                        foreach (var file in value.Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries))
+                            images.Enqueue(file);
+                    }
                     if (images.Count == 0)
                         return null;
                     path = images.Dequeue();

@@ -53,6 +53,9 @@ namespace QuadaRio.Tests
             WaitFor(() => QuadaRio.App.Current?.Context != null, "the app");
             if (Phone.Invoke(() => QuadaRio.App.Current.Context.User) != null)
                 Run(() => QuadaRio.App.Current.Context.ExplicitLogout());
+            // A page or dialog that an earlier test left open: the app is started anew, as after a swipe away.
+            if (Phone.OpenDialogs.Count > 0 || !Phone.WaitUntil(() => Shown<Views.BeforeLogin.LoginView>() != null, TimeSpan.FromSeconds(5)))
+                Phone.Restart();
             return WaitForPage<Views.BeforeLogin.LoginView>();
         }
 
@@ -85,7 +88,7 @@ namespace QuadaRio.Tests
         // The page of that type on the way from the main page to the page the user sees.
         public static T Shown<T>() where T : Page => Phone.Invoke(() =>
         {
-            Page page = Screen.Application?.MainPage.Navigation.ModalStack.LastOrDefault() ?? Screen.Application?.MainPage;
+            Page page = Screen.Application?.MainPage?.Navigation.ModalStack.LastOrDefault() ?? Screen.Application?.MainPage;
             while (page != null && !(page is T))
                 page = page is NavigationPage n ? n.CurrentPage : page is FlyoutPage f ? f.Detail : null;
             return (T)page;
@@ -134,5 +137,45 @@ namespace QuadaRio.Tests
             WaitFor(() => Phone.OpenDialogs.Any(d => title == null || d.Title == title), $"dialog {title}");
             return Phone.OpenDialogs.Last(d => title == null || d.Title == title);
         }
+
+        // The pages the user sees: the current one and the flyout menu while it is open.
+        static IEnumerable<Element> ShownViews() =>
+            (Screen.Application?.MainPage is FlyoutPage f && f.IsPresented ? new Element[] { Page, f.Flyout } : new Element[] { Page })
+                .SelectMany(p => p.Descendants().Prepend(p));
+
+        // The settings row (SettingBlock) with that title on the shown pages.
+        public static Controls.SettingBlock Row(string title) =>
+            Phone.Invoke(() => ShownViews().OfType<Controls.SettingBlock>().FirstOrDefault(b => b.Title == title));
+
+        // Taps the text a user sees (a label, a row's title): the nearest view around it that takes taps.
+        public static void TapText(string text)
+        {
+            View Target() => ShownViews().OfType<Label>().Where(l => l.Text == text)
+                .Select(l => { Element e = l; while (e != null && !(e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())) e = e.Parent; return e as View; })
+                .FirstOrDefault(v => v != null);
+            WaitFor(() => Target() != null, $"\"{text}\" to tap");
+            Phone.Invoke(() => { var v = Target(); v.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(v); });
+        }
+
+        // Taps the toolbar item of the current page whose Command is bound to the path.
+        public static void TapToolbar(string commandPath)
+        {
+            ToolbarItem Item() => Page.ToolbarItems.FirstOrDefault(t => BindingPath(t, MenuItem.CommandProperty) == commandPath);
+            WaitFor(() => Item() != null, $"toolbar {commandPath}");
+            Phone.Invoke(() => ((IMenuItemController)Item()).Activate());
+        }
+
+        // Taps the shown button with that text (e.g. a dialog page's OK).
+        public static void TapButton(string text)
+        {
+            WaitFor(() => ShownViews().OfType<Button>().Any(b => b.Text == text && b.IsEnabled), $"button \"{text}\"");
+            Phone.Invoke(() => ((IButtonController)ShownViews().OfType<Button>().First(b => b.Text == text && b.IsEnabled)).SendClicked());
+        }
+
+        // Flips the switch whose IsToggled is bound to the path, as a user would.
+        public static void Toggle(string path, bool on) =>
+            Phone.Invoke(() => Bound<Switch>(Switch.IsToggledProperty, path).First().IsToggled = on);
+
+        // (more driving helpers go above this line)
     }
 }

@@ -332,7 +332,7 @@ namespace QuadaRio.API
 				);
 				this.LastRequest = DateTime.Now;
 				
-				return await Task.Run(async () =>
+				var result = await Task.Run(async () =>
 				{
 					var responseString = (await response.Content.ReadAsStringAsync()).Trim();
 					X2Log.WriteDebugLine($"{message.Method} {message.RequestUri} => {responseString}");
@@ -407,6 +407,11 @@ namespace QuadaRio.API
 					}
 					return jtoken.ToObject<T>();
 				});
+				// Logged out while the reply came in: the request counts as cancelled, like the
+				// pending ones that Dispose cancels.
+				if ( isDisposed )
+					throw new OperationCanceledException();
+				return result;
 			}
 			catch (LoginAndRetryException)
 			{

@@ -11,7 +11,8 @@ namespace QuadaRio.Controls
         public FilterOption(string filter, string name)
         {
             Filter = filter;
-            Name = name;
+            // The name comes as a translation code, e.g. "status_alarm_fire".
+            Name = App.TranslateCode(name, name);
         }
 
         public string Filter { get; }

@@ -96,6 +96,14 @@ namespace QuadaRio.Controls
 
         public async Task RecreateChildren()
         {
+            // Asked for while the page is built off the main thread (Context.Push), the rebuild
+            // moves to the main thread, which shows and lays out the views it makes.
+            if (Device.IsInvokeRequired)
+            {
+                await Device.InvokeOnMainThreadAsync(RecreateChildren);
+                return;
+            }
+
             var totalSw = Stopwatch.StartNew();
             var headerSw = new Stopwatch();
             var childSw = new Stopwatch();
@@ -119,6 +127,7 @@ namespace QuadaRio.Controls
             // Work on a copy, so the shared cache changes only when the new layout is published.
             var cache = childCache.ToList();
             var cacheIndex = 0;
+            var source = ItemSource;
 
             await RecreateChildrenHelper();
 
@@ -195,6 +204,10 @@ namespace QuadaRio.Controls
                 // The content and the cache are swapped together on the main thread.
                 await Device.InvokeOnMainThreadAsync(() =>
                 {
+                    // A rebuild overtaken by a newer source (one started later may finish first)
+                    // publishes nothing.
+                    if (ItemSource != source)
+                        return;
                     batchSw.Start();
                     Content = newLayout;
                     childCache = cache;

@@ -58,11 +58,15 @@ namespace QuadaRio.Controls
 
         readonly Slider slider = new Slider(0, 1, 0);
         readonly Label label = new Label { HorizontalTextAlignment = TextAlignment.Center };
+        bool updating;
 
         public StepSlider()
         {
             slider.ValueChanged += (sender, e) =>
             {
+                // Only the user's moves set Value, not the slider following Value in Update.
+                if (updating)
+                    return;
                 var snapped = Snap(e.NewValue);
                 Value = snapped;
                 if (slider.Value != snapped)
@@ -78,6 +82,7 @@ namespace QuadaRio.Controls
 
         void Update()
         {
+            updating = true;
             // A Slider refuses Minimum above Maximum, so the bound that keeps them ordered goes first.
             if (Max > Min)
             {
@@ -93,6 +98,7 @@ namespace QuadaRio.Controls
                 }
             }
             slider.Value = Value;
+            updating = false;
 
             int index = Step > 0 ? (int)Math.Round((Value - Min) / Step) : 0;
             label.Text = Labels?.ElementAtOrDefault(index);

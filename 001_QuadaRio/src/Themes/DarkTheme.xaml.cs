@@ -1,7 +1,9 @@
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace QuadaRio.Themes
 {
+	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class DarkTheme : global::Xamarin.Forms.ResourceDictionary
 	{
 		public DarkTheme()

@@ -67,7 +67,7 @@ namespace QuadaRio.ViewModels
         {
             // Closed lock while the area is armed (fully or home), open lock otherwise.
             Glyph = Address.HasStatus("area:enabled") || Address.HasStatus("area:enabled_home") ? "\uF023" : "\uF09C",
-            FontFamily = (string)Application.Current.Resources["FASolid"],
+            FontFamily = Application.Current.Resources.TryGetValue("FASolid", out var font) ? (string)font : null,
             Color = Address.StatusTextColor,
         };
 

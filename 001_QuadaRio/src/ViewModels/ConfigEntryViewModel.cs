@@ -194,11 +194,12 @@ namespace QuadaRio.ViewModels
         #endregion
 
         /// <summary>
-        /// Sends the edited value to the address in the server's form; typed threshold overrides
-        /// are applied to the thresholds first.
+        /// Sends the edited value to the address in the server's form; a typed number (the entry
+        /// may still have focus) and typed threshold overrides are applied first.
         /// </summary>
         private async Task Save()
         {
+            ParseNumericEntry();
             if (Entry?.Address == null || _value == null)
                 return;
             if (_value is MLTThresholds thresholds)

@@ -24,8 +24,15 @@ namespace QuadaRio.ViewModels
         public IReadOnlyCollection<SiteItem> OwnedSites { get; private set; } = new SiteItem[0];
         public IReadOnlyCollection<SiteItem> GuestSites { get; private set; } = new SiteItem[0];
 
+        public AsyncCommand ShowSettings { get; }
+
         public MainViewModel(Context ctx, User user) : base(ctx, user)
         {
+            ShowSettings = new AsyncCommand(() =>
+            {
+                HideMainDrawer();
+                return Push<Settings.SettingsViewModel>();
+            });
         }
 
         public override async Task AfterNavigationAsync()

@@ -1,6 +1,7 @@
 using Syncfusion.SfChart.XForms;
 using QuadaRio.Model;
 using QuadaRio.Model.Stats;
+using QuadaRio.Resources;
 using QuadaRio.Utils;
 using QuadaRio.ViewModels;
 using QuadaRio.Views.Parts;
@@ -34,7 +35,7 @@ namespace QuadaRio.Views
 			smokeSilencedLabel.SetBinding (Label.TextProperty, "Address.SmokeSilencedText.Localized");
 			smokeSilencedLabel.SetBinding (IsVisibleProperty, "Address.IsSmokeSilenced");
 
-			var mainValue = new ContentView ();
+			var mainValue = new ContentView { Content = new ValueEntryView () };
 			// Rebinding BindingContext makes MainValueEntry the context for anything placed inside
 			// this view, not the page's context.
 			mainValue.SetBinding (BindingContextProperty, "MainValueEntry");
@@ -43,10 +44,10 @@ namespace QuadaRio.Views
 			temperatureChangeLabel.SetBinding (Label.TextProperty, "Address.Values.TemperatureChange.StringValue");
 			temperatureChangeLabel.SetBinding (IsVisibleProperty, "ShowTempChange");
 
-			var extraValue = new ContentView ();
+			var extraValue = new ContentView { Content = new ValueEntryView () };
 			extraValue.SetBinding (BindingContextProperty, "ExtraValueEntry");
 
-			var mltPeakValue = new ContentView ();
+			var mltPeakValue = new ContentView { Content = new ValueEntryView () };
 			mltPeakValue.SetBinding (BindingContextProperty, "MLTPeakValueEntry");
 
 			var mainStat = new StackLayout ();
@@ -77,13 +78,13 @@ namespace QuadaRio.Views
 			// The spinner runs only while Address.Update reports IsExecuting.
 			updateIndicator.SetBinding (ActivityIndicator.IsRunningProperty, "Address.Update.IsExecuting");
 
-			var waterUsage = new ContentView ();
+			var waterUsage = new ContentView { Content = new WeekUsageDisplay { Title = I18n.Water, DeltaStringFormat = "{0:F0} L", RateStringFormat = "{0:F1} L/h" } };
 			waterUsage.SetBinding (IsVisibleProperty, "ShowWaterUsage");
-			waterUsage.SetBinding (BindingContextProperty, "WaterTotalSeries");
+			waterUsage.Content.SetBinding (WeekUsageDisplay.SeriesProperty, "WaterTotalSeries");
 
-			var energyUsage = new ContentView ();
+			var energyUsage = new ContentView { Content = new WeekUsageDisplay { Title = I18n.Energy, DeltaStringFormat = "{0:F1} kWh", RateStringFormat = "{0:F1} kWh/h" } };
 			energyUsage.SetBinding (IsVisibleProperty, "ShowEnergyUsage");
-			energyUsage.SetBinding (BindingContextProperty, "EnergyTotalSeries");
+			energyUsage.Content.SetBinding (WeekUsageDisplay.SeriesProperty, "EnergyTotalSeries");
 
 			var activityHeader = new BoxView ();
 			// The header and the timeline container share one flag, so they always show and hide

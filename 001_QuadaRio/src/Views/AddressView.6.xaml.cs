@@ -30,21 +30,19 @@ namespace QuadaRio.Views
 
                 Label iconLabel = new Label
                 {
-                    FontFamily = (string)Application.Current.Resources["FASolid"],
                     FontSize = 20,
                     WidthRequest = 25,
                     Margin = new Thickness(5, 0, 0, 0),
                     HorizontalTextAlignment = Xamarin.Forms.TextAlignment.Center,
                 };
                 iconLabel.SetBinding(Label.TextProperty, new Binding("Icon"));
+                iconLabel.SetDynamicResource(Label.FontFamilyProperty, "FASolid");
                 // A dynamic resource lets the icon colour follow later changes to
                 // "PrimaryTextAccent".
                 iconLabel.SetDynamicResource(Label.TextColorProperty, "PrimaryTextAccent");
 
-                Label nameLabel = new Label
-                {
-                    FontSize = (double)Application.Current.Resources["LargeFontSize"],
-                };
+                Label nameLabel = new Label();
+                nameLabel.SetDynamicResource(Label.FontSizeProperty, "LargeFontSize");
                 nameLabel.SetBinding(Label.TextProperty, new Binding("DisplayName"));
 
                 StackLayout OptionStackLayout = new StackLayout

@@ -138,6 +138,13 @@ namespace Android.OS
             }
         }
 
+        // No queued work falls due within the next ms milliseconds.
+        internal bool Quiet(long ms)
+        {
+            lock (gate)
+                return queue.Count == 0 || queue[0].Due > clock.ElapsedMilliseconds + ms;
+        }
+
         public void Quit()
         {
             lock (gate)

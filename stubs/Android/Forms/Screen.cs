@@ -21,6 +21,7 @@ namespace Android.Host
         static FormsAppCompatActivity activity;
         static List<Page> shown = new List<Page>();
         static bool listening;
+        static Looper idleOn;
 
         public static Xamarin.Forms.Application Application => app;
 
@@ -45,10 +46,24 @@ namespace Android.Host
             {
                 listening = true;
                 Listen();
-                Looper.MainLooper.Idle += Refresh;
+            }
+            if (idleOn != Looper.MainLooper)
+            {
+                idleOn = Looper.MainLooper;
+                idleOn.Idle += Refresh;
             }
             Enable(app);
             Refresh();
+        }
+
+        // The app's process has ended: nothing of it is shown.
+        internal static void Reset()
+        {
+            if (app != null)
+                app.DescendantAdded -= OnDescendantAdded;
+            app = null;
+            activity = null;
+            shown = new List<Page>();
         }
 
         internal static void Hide(FormsAppCompatActivity owner)

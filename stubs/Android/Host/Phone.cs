@@ -189,11 +189,44 @@ namespace Android.Host
                     ? ctor.Invoke(new object[] { IntPtr.Zero, JniHandleOwnership.DoNotTransfer })
                     : Activator.CreateInstance(type, true));
                 Android.App.Application.Context = application;
-                FirebaseMessaging.Instance.Token = Guid.NewGuid().ToString("N") + ":APA91b" + Guid.NewGuid().ToString("N");
                 application.OnCreate();
             });
-            var token = FirebaseMessaging.Instance.Token;
-            _ = Messaging(s => s.OnNewToken(token));
+            if (FirebaseMessaging.Instance.Token == null)
+                _ = RenewPushToken(); // the first start; the token outlives the process
+        }
+
+        // The user goes to the home screen: the app's activities stop, its process runs on.
+        public static void Home() => Invoke(() =>
+        {
+            foreach (var r in Enumerable.Reverse(stack.ToList()))
+                StopActivity(r);
+            ShowScreen("Screen: (home)");
+        });
+
+        // The user leaves the app (home), the system ends its process once its main thread has no
+        // work due, and the user starts it again (launcher icon, else the intent): activities,
+        // services, dialogs and the screen are gone, a new main thread runs Application.OnCreate
+        // again; the data folder, notifications, push token and system settings stay.
+        public static void Restart(Intent intent = null)
+        {
+            var app = Package.Assembly;
+            Home();
+            WaitUntil(() => Looper.MainLooper.Quiet(100), TimeSpan.FromSeconds(5));
+            Stop();
+            lock (gate)
+            {
+                stack.Clear();
+                services.Clear();
+            }
+            lock (dialogs)
+                dialogs.Clear();
+            mainThread = null;
+            Package = null;
+            Screen.Reset();
+            Xamarin.Forms.Forms.IsInitialized = false;
+            Print("Process: ended");
+            Boot(app);
+            Launch(intent);
         }
 
         // The intent the home screen's icon sends: the MAIN action to the MainLauncher activity.
@@ -263,6 +296,16 @@ namespace Android.Host
         // A push message arrives: FCM hands it to the app's messaging service on a worker thread.
         public static Task ReceivePush(IDictionary<string, string> data) =>
             Messaging(s => s.OnMessageReceived(new RemoteMessage(data)));
+
+        // FCM replaces the device's push token (e.g. after the app's data was cleared) and tells the app.
+        public static Task RenewPushToken()
+        {
+            var token = FirebaseMessaging.Instance.Token = Guid.NewGuid().ToString("N") + ":APA91b" + Guid.NewGuid().ToString("N");
+            return Messaging(s => s.OnNewToken(token));
+        }
+
+        // FCM dropped messages it kept too long for an offline device and tells the app.
+        public static Task DropPushMessages() => Messaging(s => s.OnDeletedMessages());
 
         // The user switches the app's do-not-disturb access in the system settings.
         public static void SetNotificationPolicyAccess(bool granted) => Invoke(() =>

@@ -117,7 +117,7 @@ public partial class Store
     public JObject DeleteSelf(User u, string password)
     {
         if (u.Password != password)
-            return Failed("wrong_password");
+            return Failed("no_match");
         Users.Remove(u);
         foreach (var s in Sites)
             s.Users.Remove(u.Name);

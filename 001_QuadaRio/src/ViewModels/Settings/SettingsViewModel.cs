@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using QuadaRio.API;
 using QuadaRio.Resources;
 using QuadaRio.Utils;
+using QuadaRio.Utils.Extensions;
 using QuadaRio.ViewModels.Base;
 using QuadaRio.ViewModels.Settings.Customer;
 using QuadaRio.ViewModels.Settings.Site;
@@ -55,12 +56,18 @@ namespace QuadaRio.ViewModels.Settings
         public override Task AfterNavigationAsync()
         {
             // The alarm count, the site list and the own customer are loaded without holding up
-            // navigation.
+            // navigation; the own customer after the sites, since the user's updates share a
+            // semaphore that turns away one started while another runs.
             ActionListVm?.Site.UpdateActionsAndReceivers.Execute();
-            SiteListViewModel.LoadSites.Execute();
-            if (ShowCustomerArea)
-                User.UpdateOwnCustomers.Execute();
+            LoadAsync().FireAndForget();
             return base.AfterNavigationAsync();
+        }
+
+        private async Task LoadAsync()
+        {
+            await SiteListViewModel.LoadSites.ExecuteAsync();
+            if (ShowCustomerArea)
+                await User.UpdateOwnCustomers.ExecuteAsync();
         }
 
         /// <summary>

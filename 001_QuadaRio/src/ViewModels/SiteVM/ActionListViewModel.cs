@@ -68,7 +68,7 @@ namespace QuadaRio.ViewModels.SiteVM
             // rebuilt or in Dispose.
             DisposeOnNavigation = false;
             FireAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel("fire_alarm_level", AlarmLevel.FullAlarm);
-            BurglaryAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel("burglary_alarm_level", AlarmLevel.FullAlarm);
+            BurglaryAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel("burglary_alarm_level", AlarmLevel.PartialAlarm);
 
             // If no authorization service is registered, RequireCriticalAuthorization stays false.
             // The continuation can run off the UI thread, so the property update is marshalled

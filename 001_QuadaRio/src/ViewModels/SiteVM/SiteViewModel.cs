@@ -26,6 +26,7 @@ namespace QuadaRio.ViewModels.SiteVM
         public AsyncCommand ShowActions { get; }
 
         private Drawing _currentDrawing;
+        private bool disposed;
 
         /// <summary>
         /// The drawing the site tabs summarise. Null, the default, means the root drawing.
@@ -66,27 +67,32 @@ namespace QuadaRio.ViewModels.SiteVM
         }
 
         /// <summary>
-        /// Loads what the tabs show: addresses first, since stats are matched to them, then stats
-        /// and history. An address asked for before the site was picked (App.GoToAddress) opens
-        /// once the addresses are in.
+        /// Loads what the tabs show: addresses first, since stats are matched to them, then stats,
+        /// history and the alarm actions the overview asks for. An address asked for before the
+        /// site was picked (App.GoToAddress) opens once the addresses are in.
         /// </summary>
         public override async Task AfterNavigationAsync()
         {
             await Site.UpdateAddresses.ExecuteAsync();
-            await Task.WhenAll(Site.UpdateStats.ExecuteAsync(), Site.UpdateHistory.ExecuteAsync());
+            // Disposed meanwhile (signed out, another site picked): the site's loading stops here.
+            if (disposed)
+                return;
+            await Task.WhenAll(Site.UpdateStats.ExecuteAsync(), Site.UpdateHistory.ExecuteAsync(), Site.UpdateActionsAndReceivers.ExecuteAsync());
 
             var addressId = App.GoToAddress;
-            if (addressId != null)
+            // Only an address of this site is taken: one asked for while another site is being
+            // picked (this one still loading) is left for that site.
+            var address = addressId == null ? null : Site.FindAddress(addressId);
+            if (address != null)
             {
                 App.GoToAddress = null;
-                var address = Site.FindAddress(addressId);
-                if (address != null)
-                    await PushAddress(address);
+                await PushAddress(address);
             }
         }
 
         public override void Dispose()
         {
+            disposed = true;
             Overview.Dispose();
             Climate.Dispose();
             Addresses.Dispose();

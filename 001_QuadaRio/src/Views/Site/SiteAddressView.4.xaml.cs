@@ -52,7 +52,7 @@ namespace QuadaRio.Views.Site
     /// </summary>
     private object LookupResource(string key)
     {
-      if (Resources != null && Resources.TryGetValue(key, out var value))
+      if (Resources != null && Resources.TryGetValue(key, out var value) || Application.Current.Resources.TryGetValue(key, out value))
         return value;
       return Application.Current.Resources[key];
     }

@@ -69,9 +69,9 @@ namespace QuadaRio.ViewModels.Settings.Site
             CurrentSiteSettings = new SiteSettingsViewModel(ctx, Ctx.ActiveSite);
             CurrentSiteSettings.DoNotDisposeOnNavigation();
 
-            // Sharing the user's update semaphore lets the count text report fetching while either
-            // site list is loading.
-            LoadSites = new AsyncCommand(DoLoadSites, null, User.UpdateSemaphore);
+            // Not on the user's update semaphore: holding it would keep both site list updates,
+            // which take it themselves, from running.
+            LoadSites = new AsyncCommand(DoLoadSites);
             GoToSite = new AsyncCommand(DoGoToSite);
             NewSite = new AsyncCommand(Push<NewSiteViewModel>);
 
@@ -79,19 +79,19 @@ namespace QuadaRio.ViewModels.Settings.Site
                 User.UpdateSemaphore.IsBusy
                     ? I18n.SitesFetching
                     : $"{I18n.Count}: {TotalSiteCount}");
-            // The busy state of the semaphore shows up through CanExecuteChanged, so the count
-            // text is re-read whenever it flips.
-            LoadSites.CanExecuteChanged += (_, __) =>
-                OnPropertyChanged(nameof(TotalSiteCountText));
+            // The count text is re-read whenever the user's update semaphore flips busy or free.
+            User.UpdateSemaphore.PropertyChanged += UpdateSemaphoreChanged;
         }
 
-        private Task DoLoadSites()
+        private void UpdateSemaphoreChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) =>
+            OnPropertyChanged(nameof(TotalSiteCountText));
+
+        private async Task DoLoadSites()
         {
-            // Both lists load at once; the groups are rebuilt through the change signal, not here.
-            return Task.WhenAll(
-                User.UpdateUserSites.ExecuteAsync(),
-                User.UpdateCustomerSites.ExecuteAsync()
-            );
+            // One after the other, as the user's updates share a semaphore that turns away a second
+            // one while the first runs; the groups are rebuilt through the change signal, not here.
+            await User.UpdateUserSites.ExecuteAsync();
+            await User.UpdateCustomerSites.ExecuteAsync();
         }
 
         private async Task DoGoToSite(object param)
@@ -175,6 +175,7 @@ namespace QuadaRio.ViewModels.Settings.Site
         public override void Dispose()
         {
             CurrentSiteSettings.Dispose();
+            User.UpdateSemaphore.PropertyChanged -= UpdateSemaphoreChanged;
             base.Dispose();
         }
     }

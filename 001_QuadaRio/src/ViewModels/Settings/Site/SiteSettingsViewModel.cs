@@ -213,10 +213,11 @@ namespace QuadaRio.ViewModels.Settings.Site
                 return;
 
             // Both lists are refreshed so the deleted site drops out of the site list before this
-            // page is popped.
+            // page is popped; one after the other, as the user's updates turn away one started
+            // while another runs.
             await Site.Delete();
-            Ctx.User.UpdateUserSites.Execute();
-            Ctx.User.UpdateCustomerSites.Execute();
+            await Ctx.User.UpdateUserSites.ExecuteAsync();
+            await Ctx.User.UpdateCustomerSites.ExecuteAsync();
 
             await Ctx.Pop(true);
         }

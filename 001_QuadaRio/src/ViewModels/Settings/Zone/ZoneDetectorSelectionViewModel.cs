@@ -73,6 +73,8 @@ namespace QuadaRio.ViewModels.Settings.Zone
         public ZoneDetectorSelectionViewModel(Context ctx, Model.Zone model, Model.Site site)
             : base(ctx, model)
         {
+            // Owned and disposed by ZoneSettingsViewModel, so leaving the page keeps it for the next visit.
+            DisposeOnNavigation = false;
             Site = site;
             ChangeSignalService.Subscribe(Site, this);
 
