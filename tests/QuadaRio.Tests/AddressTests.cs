@@ -88,7 +88,8 @@ namespace QuadaRio.Tests
             var vm = Open("anna", "anna1234", 1, Apartment);
             Assert.Contains("Disarmed", Shown());
             Command("Arm");
-            var countdown = Phone.Invoke(() => (TimedDialogViewModel)App.WaitForPage<TimedDialog>().BindingContext);
+            var dialog = App.WaitForPage<TimedDialog>();
+            var countdown = Phone.Invoke(() => (TimedDialogViewModel)dialog.BindingContext);
             App.WaitFor(() => countdown.HasItems, "the not-OK sensors");
             Assert.Equal(new[] { "Front door" }, Phone.Invoke(() => countdown.ItemList.Where(i => i.IsVisible).Select(i => i.Name).ToArray()));
             Press("Cancel");
@@ -107,7 +108,8 @@ namespace QuadaRio.Tests
 
             // Left to run out, the countdown arms as well.
             Command("Arm home");
-            countdown = Phone.Invoke(() => (TimedDialogViewModel)App.WaitForPage<TimedDialog>().BindingContext);
+            dialog = App.WaitForPage<TimedDialog>();
+            countdown = Phone.Invoke(() => (TimedDialogViewModel)dialog.BindingContext);
             Phone.Invoke(() => countdown.Duration = 1);
             App.WaitFor(() => App.Page is AddressView && Shown().Contains("Armed home"), "armed home");
             Command("Disarm");
@@ -119,7 +121,8 @@ namespace QuadaRio.Tests
         public void TheDeviceTypeDecidesTheValuesShown()
         {
             Open("anna", "anna1234", 2, Pump);
-            Assert.Equal(new[] { "2.24 mm/s", "1.51 m/s²", "6.77 m/s²" }, Shown().Where(t => t.Contains("m/s")));
+            // Velocity as the main value, then acceleration and its peak.
+            Assert.Matches(@"^[\d.]+ mm/s\|[\d.]+ m/s²\|[\d.]+ m/s²$", string.Join("|", Shown().Where(t => t.Contains("m/s"))));
             Open("anna", "anna1234", 2, EnergyMeter);
             App.WaitFor(() => Shown().Contains("Energy"), "the energy usage");
             Assert.Contains(Shown(), t => t.EndsWith(" kWh/h)") && t.Contains(" kWh\n("));

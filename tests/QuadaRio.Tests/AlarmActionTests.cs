@@ -15,8 +15,11 @@ namespace QuadaRio.Tests
     public class AlarmActionTests
     {
         // The signed-in user's current site, then its alarm actions from the site page's toolbar.
+        // The user's last site is Storgatan 12, where they have one.
         static ActionListViewModel OpenActions(string user, string password)
         {
+            App.Boot();
+            Preferences.Set("last_site_id", 1);
             App.SignIn(user, password);
             return ShowActions();
         }
@@ -127,7 +130,7 @@ namespace QuadaRio.Tests
                 putBack();
             }
         }
-    
+
         [Fact]
         public void TheAlarmLevelsSetOnTheSlidersAreKeptAndReadBackAtTheNextStart()
         {
@@ -164,7 +167,7 @@ namespace QuadaRio.Tests
                 Preferences.Remove(AlarmLevelHelper.BurglaryAlarmLevel, "group.com.bravalor.quadario");
             }
         }
-    
+
         [Fact]
         public void CriticalNotificationAccessIsAskedForUntilThePhoneGrantsIt()
         {
@@ -196,7 +199,7 @@ namespace QuadaRio.Tests
                 Phone.SetNotificationPolicyAccess(false);
             }
         }
-    
+
         [Fact]
         public void TheOverviewOfASiteWithoutActionsOpensTheEditorForANewOne()
         {
@@ -206,8 +209,8 @@ namespace QuadaRio.Tests
             {
                 App.SignIn("admin", "admin1234");
                 var view = App.WaitForPage<SiteView>();
+                App.WaitFor(() => view.BindingContext is SiteViewModel s && s.Site.ID == 3 && s.Overview.ShowAlarmNotificationError, "the missing notification shown");
                 var overview = Phone.Invoke(() => ((SiteViewModel)view.BindingContext).Overview);
-                App.WaitFor(() => overview.Site.ID == 3 && overview.ShowAlarmNotificationError, "the missing notification shown");
                 App.Tap("SetAlarmNotification");
                 App.WaitForPage<AlarmActionView>();
                 Choose(I18n.Add, I18n.status_alarm_burglary);

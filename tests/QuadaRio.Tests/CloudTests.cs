@@ -14,9 +14,11 @@ namespace QuadaRio.Tests
             var user = Android.Host.Phone.Invoke(() => QuadaRio.App.Current.Context.User);
             Assert.Contains("Storgatan 12", Android.Host.Phone.Invoke(() => user.UserSites.Select(s => s.Name).ToList()));
             var site = Android.Host.Phone.Invoke(() => user.UserSites.Single(s => s.Name == "Storgatan 12"));
-            App.WaitFor(() => site.Addresses.Count > 0 && !site.UpdateAddresses.IsExecuting, "the site's addresses");
             var status = App.Run(async () =>
             {
+                while (site.UpdateAddresses.IsExecuting)
+                    await System.Threading.Tasks.Task.Delay(20);
+                await site.UpdateAddresses.ExecuteAsync();
                 var area = site.Addresses.Single(a => a.ID == "X2.VIRTUAL.AREA.1.1");
                 string before = area.AreaStatus;
                 await user.Cloud.ControlAddress(site.ID, area.ID, before == "area:disabled" ? "enable_area" : "disable_area");

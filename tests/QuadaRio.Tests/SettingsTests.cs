@@ -21,10 +21,7 @@ namespace QuadaRio.Tests
             System.ComponentModel.PropertyChangedEventHandler count = (_, e) => loaded += e.PropertyName == "IsFree" && me.UpdateSemaphore.IsFree ? 1 : 0;
             Phone.Invoke(() => me.UpdateSemaphore.PropertyChanged += count);
             Phone.Invoke(() => ((FlyoutPage)Screen.Application.MainPage).IsPresented = true);
-            System.Console.SetOut(new System.IO.StreamWriter("/tmp/qr-settingsjobs-console.txt", true) { AutoFlush = true });
-            System.Console.WriteLine("=== OpenSettings " + user);
             App.TapText(I18n.Settings);
-            try { App.WaitForPage<SettingsView>(); } catch { System.Console.WriteLine("EXC " + Phone.Invoke(() => QuadaRio.App.Current.Context.Exception?.Exception?.ToString())); throw; }
             var page = App.WaitForPage<SettingsView>();
             App.WaitFor(() => loaded == (me.HasRight(API.Right.CUSTOMER_ADMIN) ? 3 : 2), "the settings loaded");
             Phone.Invoke(() => me.UpdateSemaphore.PropertyChanged -= count);
@@ -84,11 +81,14 @@ namespace QuadaRio.Tests
         [Fact]
         public void TheSettingsPageShowsTheRowsOfTheUsersRightsAndAboutOpensItsLinks()
         {
-            OpenSettings("anna", "anna1234");
+            var page = OpenSettings("anna", "anna1234");
+            var settings = (ViewModels.Settings.SettingsViewModel)Phone.Invoke(() => page.BindingContext);
             Assert.All(new[] { I18n.UserSettings, I18n.ActionAlarmSettings, I18n.SiteCurrent, I18n.Sites, I18n.SiteJoin, I18n.About }, t => Assert.True(Shows(t), t));
             Assert.False(Shows(I18n.CustomerOwn));
             Assert.False(Shows(I18n.Customers));
 
+            // Opened once their list has loaded, as a user would see it.
+            App.WaitFor(() => !settings.ActionListVm.Site.UpdateActionsAndReceivers.IsExecuting, "the alarm settings loaded");
             App.TapText(I18n.ActionAlarmSettings);
             App.WaitForPage<Views.Site.ActionListView>();
             Phone.Back();
@@ -247,9 +247,17 @@ namespace QuadaRio.Tests
         // The settings of the user's current site.
         static Views.Settings.Site.SiteSettingsView OpenSiteSettings(string user, string password)
         {
-            OpenSettings(user, password);
+            var settings = OpenSettings(user, password);
+            // The page loads the site first; a change made meanwhile would be undone by that load's answer.
+            var load = Phone.Invoke(() => ((ViewModels.Settings.SettingsViewModel)settings.BindingContext).SiteListViewModel.CurrentSiteSettings.LoadInfo);
+            bool loaded = false;
+            System.ComponentModel.PropertyChangedEventHandler done = (_, e) => loaded |= e.PropertyName == "IsExecuting" && !load.IsExecuting;
+            Phone.Invoke(() => load.PropertyChanged += done);
             App.TapText(I18n.SiteCurrent);
-            return App.WaitForPage<Views.Settings.Site.SiteSettingsView>();
+            var page = App.WaitForPage<Views.Settings.Site.SiteSettingsView>();
+            App.WaitFor(() => loaded, "the site loaded");
+            Phone.Invoke(() => load.PropertyChanged -= done);
+            return page;
         }
 
         [Fact]

@@ -63,10 +63,18 @@ namespace QuadaRio.Tests
             return (View)e;
         });
 
+        // Signs in with the app in English (a test before may have left another language).
+        static MainView SignIn(string user, string password)
+        {
+            App.SignedOut();
+            Phone.Invoke(() => Utils.Languages.SetLanguage("en"));
+            return App.SignIn(user, password);
+        }
+
         // Signs in and shows the site with that id, its addresses, history and stats loaded.
         static SiteViewModel OpenSite(string user, string password, int siteId)
         {
-            var menu = Vm<MainViewModel>(App.SignIn(user, password));
+            var menu = Vm<MainViewModel>(SignIn(user, password));
             App.WaitFor(() => menu.CurrentSiteViewModel != null, "a site");
             if (Phone.Invoke(() => menu.CurrentSiteViewModel.Site.ID) != siteId)
                 TapSite(Phone.Invoke(() => menu.User.UserSites.Single(s => s.ID == siteId).Name));
@@ -98,6 +106,14 @@ namespace QuadaRio.Tests
             }
         }
 
+        // Does what the action does and waits for the toast it shows.
+        static void Toast(Action action, string text)
+        {
+            int from = Phone.Lines.Count;
+            action();
+            App.WaitFor(() => Phone.Lines.Skip(from).Contains("Toast: " + text), text);
+        }
+
         // True when the view's last picture has a painted pixel.
         static bool Painted(SKCanvasView view) => Phone.Invoke(() =>
         {
@@ -125,13 +141,8 @@ namespace QuadaRio.Tests
                 TapSite("Summer house");
                 App.WaitFor(() => menu.CurrentSiteViewModel.Site.ID == 2 && App.Shown<SiteView>()?.Title == "Summer house", "the summer house");
                 App.WaitFor(() => menu.CurrentSiteViewModel.Site.History.Any() && !menu.CurrentSiteViewModel.Site.UpdateSemaphore.IsBusy, "its data");
-                // Back twice quits; started again, the app signs anna in and shows the site she had last.
-                Phone.Back();
-                App.WaitFor(() => Phone.Lines.Last() == "Toast: Press back again to quit", "the hint");
-                System.Threading.Thread.Sleep(600);
-                Phone.Back();
-                App.WaitFor(() => Phone.TopActivity == null, "the app to quit");
-                Phone.Launch();
+                // Started again, the app signs anna in and shows the site she had last.
+                Phone.Restart();
                 App.WaitFor(() => App.Shown<MainView>() is MainView again && Vm<MainViewModel>(again).CurrentSiteViewModel?.Site.History.Any() == true, "the last site");
                 Assert.Equal("Summer house", Phone.Invoke(() => Vm<MainViewModel>(Main).CurrentSiteViewModel.Site.Name));
             }
@@ -144,7 +155,7 @@ namespace QuadaRio.Tests
         [Fact]
         public void AGuestSiteIsListedUnderGuestSites()
         {
-            var menu = Vm<MainViewModel>(App.SignIn("gustav", "gustav1234"));
+            var menu = Vm<MainViewModel>(SignIn("gustav", "gustav1234"));
             App.WaitFor(() => menu.CurrentSiteViewModel != null, "a site");
             Assert.Empty(Phone.Invoke(() => menu.OwnedSites));
             Assert.Equal("Storgatan 12", Phone.Invoke(() => menu.GuestSites.Single().Site.Name));
@@ -159,17 +170,16 @@ namespace QuadaRio.Tests
             App.Boot();
             lock (App.Store.Sync)
                 App.Store.CreateAccount("newcomer", "newcomer@example.com", "", "newcomer1", "en");
-            App.SignIn("newcomer", "newcomer1");
+            SignIn("newcomer", "newcomer1");
             App.WaitForPage<WelcomePage>();
             Assert.All(new[] { "Create site", "Join site", "User settings" }, title => Assert.NotNull(App.Row(title)));
-            Phone.Back();
-            App.WaitFor(() => Phone.Lines.Last() == "Toast: Press back again to quit", "the hint");
+            Toast(Phone.Back, "Press back again to quit");
             Assert.NotNull(Phone.TopActivity);
             System.Threading.Thread.Sleep(600);
             Phone.Back();
             App.WaitFor(() => Phone.TopActivity == null, "the app to quit");
             // Started again, the app signs the stored user in; the next test starts from the login screen.
-            Phone.Launch();
+            Phone.Restart();
             App.WaitForPage<WelcomePage>();
             App.SignedOut();
         }
@@ -220,8 +230,17 @@ namespace QuadaRio.Tests
             Assert.Equal((59.3326, 18.0649), Phone.Invoke(() => (map.VisibleRegion.Center.Latitude, map.VisibleRegion.Center.Longitude)));
 
             TapView(() => App.Page.Descendants().OfType<Label>().First(l => l.Text == "Apartment").Parent.Parent as View);
-            var address = App.WaitForPage<AddressView>();
-            Assert.Equal("X2.VIRTUAL.AREA.1.1", Vm<AddressViewModel>(address).Address.ID);
+            Assert.Equal("X2.VIRTUAL.AREA.1.1", Vm<AddressViewModel>(App.WaitForPage<AddressView>()).Address.ID);
+            Phone.Back();
+
+            // A touch on the 30 days' alarm chart picks the address, and its button opens it.
+            var site = App.WaitForPage<SiteView>();
+            var chart = Phone.Invoke(() => site.FindByName<Overview>("overviewPage").FindByName<Plots.DonutChart>("alarmChart"));
+            for (int x = 1, id = 1; !Phone.Invoke(() => chart.HasSelection) && x < chart.Snapshot.Width; x += 2, id++)
+                foreach (var action in new[] { SKTouchAction.Pressed, SKTouchAction.Released })
+                    Phone.Invoke(() => ((ISKCanvasViewController)chart).OnTouch(new SKTouchEventArgs(id, action, new SKPoint(x, chart.Snapshot.Height / 2))));
+            Phone.Invoke(() => ((IButtonController)((StackLayout)chart.Parent).Children.SkipWhile(v => v != chart).OfType<Button>().First()).SendClicked());
+            Assert.Equal("Kitchen smoke", Vm<AddressViewModel>(App.WaitForPage<AddressView>()).Address.Name);
         }
 
         [Fact]
@@ -233,6 +252,7 @@ namespace QuadaRio.Tests
 
             App.Tap("SetSitePosition");
             var pick = App.WaitForPage<Views.Settings.SelectCoordinatesView>();
+            App.WaitFor(() => pick.Descendants().OfType<Xamarin.Forms.Maps.Map>().Any(), "the map");
             Phone.Invoke(() => pick.FindByName<Entry>("SearchText").Text = "Uppsala");
             App.Tap("AddressSearch");
             App.WaitFor(() => Vm<ViewModels.Settings.SelectCoordinatesViewModel>(pick).LatLngValue.Latitude > 59.8, "the map at Uppsala");
@@ -294,8 +314,7 @@ namespace QuadaRio.Tests
             App.WaitForPage<SiteAddressView>();
             Assert.Equal(new[] { "Apartment", "Gateway", "Storage" }, Listed());
             App.WaitFor(() => Showing("Areas (2/2)"), "the grouped rows");
-            App.TapToolbar("SyncSensors");
-            App.WaitFor(() => Phone.Lines.Last() == "Toast: Select a drawing to synchronize.", "the refusal");
+            Toast(() => App.TapToolbar("SyncSensors"), "Select a drawing to synchronize.");
 
             App.TapText("Basement");
             App.WaitFor(() => Listed().SequenceEqual(new[] { "Basement water", "Storage door" }), "the basement's addresses");
@@ -308,8 +327,7 @@ namespace QuadaRio.Tests
             Phone.Invoke(() => Main.IsPresented = true);
             TapChevron("Storgatan 12");
             TapInMenu("Basement");
-            App.TapToolbar("SyncSensors");
-            App.WaitFor(() => Phone.Lines.Last() == "Toast: 2 detectors synchronized.", "the sync");
+            Toast(() => App.TapToolbar("SyncSensors"), "2 detectors synchronized.");
 
             App.TapToolbar("ToggleSensorView");
             Assert.Equal(11, Listed().Length);

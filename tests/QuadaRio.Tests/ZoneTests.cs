@@ -16,15 +16,21 @@ namespace QuadaRio.Tests
         // anna's current site (Storgatan 12): menu, settings, the site's settings, its zones.
         static ZoneListView OpenZones()
         {
+            App.Boot();
+            Xamarin.Essentials.Preferences.Set("last_site_id", 1);
             App.SignIn("anna", "anna1234");
             App.WaitForPage<Views.Site.SiteView>();
             Phone.Invoke(() => ((FlyoutPage)Screen.Application.MainPage).IsPresented = true);
             App.TapText(I18n.Settings);
             App.WaitForPage<SettingsView>();
             App.TapText(I18n.SiteCurrent);
-            App.WaitForPage<Views.Settings.Site.SiteSettingsView>();
+            var site = App.WaitForPage<Views.Settings.Site.SiteSettingsView>();
             App.TapText(I18n.Zones);
-            return App.WaitForPage<ZoneListView>();
+            var zones = App.WaitForPage<ZoneListView>();
+            // As a user would, once the site and the alarm centres have loaded.
+            App.WaitFor(() => !((ViewModels.Settings.Site.SiteSettingsViewModel)site.BindingContext).LoadInfo.IsExecuting
+                && !QuadaRio.App.Current.Context.User.UpdateAlarmCentrals.IsExecuting, "the site loaded");
+            return zones;
         }
 
         static Area Cloud(string id)
@@ -196,8 +202,13 @@ namespace QuadaRio.Tests
                 Phone.Back();
                 App.WaitFor(() => App.Row(I18n.Detectors)?.Text == $"{I18n.Count}: 2", "the detector count");
                 detectors = Open();
-                Phone.Invoke(() => ((IButtonController)App.Page.Descendants().OfType<Button>()
-                    .Single(b => (b.CommandParameter as DetectorItem)?.Address.Name == "Storage door")).SendClicked());
+                // The door's remove button, once its row is shown.
+                App.WaitFor(() =>
+                {
+                    var remove = App.Page.Descendants().OfType<Button>().SingleOrDefault(b => (b.CommandParameter as DetectorItem)?.Address.Name == "Storage door");
+                    (remove as IButtonController)?.SendClicked();
+                    return remove != null;
+                }, "the door's row");
                 App.TapToolbar("SaveCommand");
                 App.WaitForDialog(I18n.Detectors).Answer(I18n.OK);
                 App.WaitFor(() => Groups(detectors) == "Selected: Yard climate", "the door gone from the zone");

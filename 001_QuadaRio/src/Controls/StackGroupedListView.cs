@@ -96,14 +96,6 @@ namespace QuadaRio.Controls
 
         public async Task RecreateChildren()
         {
-            // Asked for while the page is built off the main thread (Context.Push), the rebuild
-            // moves to the main thread, which shows and lays out the views it makes.
-            if (Device.IsInvokeRequired)
-            {
-                await Device.InvokeOnMainThreadAsync(RecreateChildren);
-                return;
-            }
-
             var totalSw = Stopwatch.StartNew();
             var headerSw = new Stopwatch();
             var childSw = new Stopwatch();

@@ -39,6 +39,8 @@ namespace Xamarin.Forms
             if (IsInitialized)
                 return;
             Device.PlatformServices = new AndroidPlatformServices();
+            // A new process: Forms' animation ticker is made again on this main thread.
+            Ticker.SetDefault(null);
             Device.Info = new AndroidDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();

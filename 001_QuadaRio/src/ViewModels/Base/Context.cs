@@ -171,14 +171,11 @@ namespace QuadaRio.ViewModels.Base
                 await Navigation.PushAsync(waitPage, false);
             }
 
-            Page page = null;
             Stopwatch swCreate = Stopwatch.StartNew();
-            // The page is built off the UI thread. Its cost is timed separately from the push and
-            // from the callbacks.
-            await Task.Run(() =>
-            {
-                page = CreatePage(vm);
-            });
+            // The page is built on the UI thread: its two-way bindings write back into the view
+            // model, whose changes must not cross threads. Its cost is timed separately from the
+            // push and from the callbacks.
+            Page page = CreatePage(vm);
             swCreate.Stop();
 
             currentPage.OnNavigatedFrom(parameters);

@@ -81,10 +81,13 @@ namespace QuadaRio.ViewModels.Settings.Zone
 
         void InitializeValues()
         {
-            Outputs.DisposeAndClearItems();
+            // A new output not saved yet is kept: its page may still be open and saves the list.
+            var unsaved = Outputs.Where(o => o.ForceSave).ToList();
+            Outputs.Except(unsaved).DisposeItems();
+            Outputs.Clear();
             // The collection is replaced, not refilled, with no property-change raised here; the
             // base OnChangeSignaled call follows a signal.
-            Outputs = new ObservableCollection<ZoneOutputViewModel>(Zone.Outputs.Select(o => new ZoneOutputViewModel(Ctx, o, this)));
+            Outputs = new ObservableCollection<ZoneOutputViewModel>(Zone.Outputs.Select(o => new ZoneOutputViewModel(Ctx, o, this)).Concat(unsaved));
         }
 
         #endregion
