@@ -53,6 +53,9 @@ namespace QuadaRio.Tests
             WaitFor(() => QuadaRio.App.Current?.Context != null, "the app");
             if (Phone.Invoke(() => QuadaRio.App.Current.Context.User) != null)
                 Run(() => QuadaRio.App.Current.Context.ExplicitLogout());
+            // Every test begins in the phone's own language, whatever an earlier one chose.
+            if (Phone.Invoke(() => Utils.Languages.GetLanguageName()) != "System")
+                Phone.Invoke(() => Utils.Languages.SetLanguage("System"));
             // A page or dialog that an earlier test left open: the app is started anew, as after a swipe away.
             if (Phone.OpenDialogs.Count > 0 || !Phone.WaitUntil(() => Shown<Views.BeforeLogin.LoginView>() != null, TimeSpan.FromSeconds(5)))
                 Phone.Restart();

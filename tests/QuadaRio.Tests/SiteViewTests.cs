@@ -218,7 +218,7 @@ namespace QuadaRio.Tests
         {
             var svm = OpenSite("tech", "tech1234", 1);
             var overview = svm.Overview;
-            Assert.Equal("Alarm", overview.SiteStatus);
+            App.WaitFor(() => overview.SiteStatus == "Alarm", "the site's alarm status");
             Assert.True(Showing("1 alarm") && Showing("1 fault"));
             Assert.Equal(new[] { 1, 1 }, Phone.Invoke(() => overview.AlarmSummaryItems.Select(i => i.Count)));
             Assert.All(Phone.Invoke(() => overview.AlarmSummaryItems.Select(i => i.Name).ToList()), name => Assert.True(Showing(name)));
