@@ -224,13 +224,13 @@ namespace QuadaRio.Tests
             App.WaitFor(() => gvm.Items.Count == 1 && gvm.Items[0].StatSeries.AllPoints.Any(), "the temperature series");
             // The menu's switches: markers, alarm levels, moving average.
             Phone.Invoke(() => graph.Descendants().OfType<Switch>().ToList().ForEach(s => s.IsToggled = true));
+            App.WaitFor(() => gvm.AverageItems.Count() == 1 && gvm.AverageItems.Single().IsVisible, "the moving average");
             Phone.Invoke(() =>
             {
                 var item = gvm.Items.Single();
                 Assert.True(item.MarkerSeries.IsVisible);
                 Assert.Equal(new[] { 16.0, 28.0 }, item.HorizontalAnnotations.Where(h => h.IsVisible).Select(h => h.Y1));
                 Assert.Equal((14.4, 30.8), (Math.Round(gvm.MinAlarmValue.Value, 1), Math.Round(gvm.MaxAlarmValue.Value, 1)));
-                Assert.True(gvm.AverageItems.Single().IsVisible);
                 graph.FindByName<Syncfusion.SfChart.XForms.DateTimeAxis>("primaryAxis").ZoomFactor = 0.25;
             });
             App.Tap("ResetZoom");
