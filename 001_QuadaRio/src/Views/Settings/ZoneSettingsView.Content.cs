@@ -1,15 +1,14 @@
 using System.Collections.Generic;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using QuadaRio.Controls;
-using QuadaRio.Views.Parts;
+using static QuadaRio.Views.Settings.Site.SiteSettingsView;
 
 namespace QuadaRio.Views.Settings
 {
     public partial class ZoneSettingsView : X2ContentPage
     {
         /// <summary>
-        /// Builds the page in code, like SiteSettingsView: one block per setting that
+        /// Builds the page in code with SiteSettingsView's helpers: one block per setting that
         /// ZoneSettingsViewModel offers, bound to the page's BindingContext.
         /// </summary>
         private void InitializeComponent()
@@ -19,7 +18,7 @@ namespace QuadaRio.Views.Settings
 
             var refreshItem = new ToolbarItem();
             refreshItem.SetBinding(MenuItem.TextProperty, Translate("Refresh"));
-            refreshItem.IconImageSource = (ImageSource)StaticResource("RefreshIcon");
+            refreshItem.IconImageSource = (ImageSource)Application.Current.Resources["RefreshIcon"];
             refreshItem.SetBinding(MenuItem.CommandProperty, "Site.UpdateAddresses");
             ToolbarItems.Add(refreshItem);
 
@@ -110,34 +109,6 @@ namespace QuadaRio.Views.Settings
             block.SetBinding(SettingBlock.IsCheckedProperty, path);
             block.SetValue(SettingBlock.SetterProperty, setter);
             return block;
-        }
-
-        private static SettingBlock CreateBlock(SettingType type, string titleKey, string icon)
-        {
-            var block = new SettingBlock();
-            block.SetValue(SettingBlock.TypeProperty, type);
-            block.SetBinding(SettingBlock.TitleProperty, Translate(titleKey));
-            block.SetValue(SettingBlock.IconProperty, icon);
-            return block;
-        }
-
-        private static TitleLabel CreateTitle(string textKey)
-        {
-            var title = new TitleLabel();
-            title.SetBinding(TitleLabel.TextProperty, Translate(textKey));
-            return title;
-        }
-
-        private static BindingBase Translate(string key)
-        {
-            return new TranslateExtension { Text = key }.ProvideValue(null);
-        }
-
-        private object StaticResource(string key)
-        {
-            if (Resources.TryGetValue(key, out object value))
-                return value;
-            return Application.Current.Resources[key];
         }
     }
 }

@@ -161,7 +161,7 @@ namespace QuadaRio.Views.Settings.Site
             Content = scroll;
         }
 
-        private static SettingBlock CreateBlock(SettingType type, string titleKey, string icon)
+        internal static SettingBlock CreateBlock(SettingType type, string titleKey, string icon)
         {
             var block = new SettingBlock();
             block.SetValue(SettingBlock.TypeProperty, type);
@@ -170,7 +170,7 @@ namespace QuadaRio.Views.Settings.Site
             return block;
         }
 
-        private static TitleLabel CreateTitle(string textKey)
+        internal static TitleLabel CreateTitle(string textKey)
         {
             var title = new TitleLabel();
             title.SetBinding(TitleLabel.TextProperty, Translate(textKey));
@@ -180,7 +180,7 @@ namespace QuadaRio.Views.Settings.Site
         /// <summary>
         /// The binding has no target object, so the same call works inside static helpers.
         /// </summary>
-        private static BindingBase Translate(string key)
+        internal static BindingBase Translate(string key)
         {
             return new TranslateExtension { Text = key }.ProvideValue(null);
         }
