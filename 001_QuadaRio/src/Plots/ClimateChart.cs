@@ -513,6 +513,8 @@ namespace QuadaRio.Plots {
 			var tmpData = VisibleSeries.SelectMany(s => s.DataPoints).Select(p => p.DT.ToUnixMs()).ToList();
 			var tmpMin = tmpData.Min();
 			var tmpMax = tmpData.Max();
+			xMin = (float)tmpMin;
+			xMax = (float)tmpMax;
 			xHeight = TickSize + TickLabelSize + 2;
 
 			// The plot sits between the two Y gutters and above the X strip, with a 1 px border to
@@ -627,6 +629,27 @@ namespace QuadaRio.Plots {
 		}
 
 		void PaintSeries(SKCanvas canvas, ClimateChartSeries series, float axis_min, float axis_max) {
+			var dashes = series.LinePattern.GetStrokeDashArray();
+			var paint = new SKPaint() {
+				Style = SKPaintStyle.Stroke,
+				Color = series.Color.ToSKColor(),
+				StrokeWidth = 1,
+				IsAntialias = true,
+				PathEffect = dashes?.Length > 0 ? SKPathEffect.CreateDash(dashes.Select(d => (float)d).ToArray(), 0) : null,
+			};
+			var path = new SKPath();
+			foreach (var point in series.DataPoints) {
+				// Time runs from xMin at plotRect.Left to xMax at plotRect.Right; the value is
+				// mapped onto the axis as PaintYAxis maps its ticks.
+				float x = plotRect.Left + (float)((point.DT.ToUnixMs() - xMin) / (xMax - xMin)) * plotRect.Width;
+				float y = plotRect.Bottom - ((float)point.Value - axis_min) / (axis_max - axis_min) * plotRect.Height;
+				if (path.IsEmpty) {
+					path.MoveTo(x, y);
+				} else {
+					path.LineTo(x, y);
+				}
+			}
+			canvas.DrawPath(path, paint);
 		}
 
 		/// <summary>

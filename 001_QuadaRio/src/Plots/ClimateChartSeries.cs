@@ -9,7 +9,7 @@ namespace QuadaRio.Plots
 {
     /// <summary>
     /// One line of a ClimateChart. The chart sets Owner and passes its BindingContext on, so
-    /// DataSource and Label can be bound; any change redraws the owning chart.
+    /// DataSource, Label and Color can be bound; any change redraws the owning chart.
     /// </summary>
     public class ClimateChartSeries : BindableObject
     {
@@ -21,6 +21,12 @@ namespace QuadaRio.Plots
 
         public static readonly BindableProperty LabelProperty =
             BindableProperty.Create(nameof(Label), typeof(string), typeof(ClimateChartSeries), "", propertyChanged: Redraw);
+
+        public static readonly BindableProperty ColorProperty =
+            BindableProperty.Create(nameof(Color), typeof(Color), typeof(ClimateChartSeries), Color.Black, propertyChanged: Redraw);
+
+        public static readonly BindableProperty LinePatternProperty =
+            BindableProperty.Create(nameof(LinePattern), typeof(LinePattern), typeof(ClimateChartSeries), LinePattern.Solid, propertyChanged: Redraw);
 
         public WeakReference<ClimateChart> Owner { get; set; }
 
@@ -43,6 +49,18 @@ namespace QuadaRio.Plots
         {
             get => (string)GetValue(LabelProperty);
             set => SetValue(LabelProperty, value);
+        }
+
+        public Color Color
+        {
+            get => (Color)GetValue(ColorProperty);
+            set => SetValue(ColorProperty, value);
+        }
+
+        public LinePattern LinePattern
+        {
+            get => (LinePattern)GetValue(LinePatternProperty);
+            set => SetValue(LinePatternProperty, value);
         }
 
         public IEnumerable<DataPoint> DataPoints => DataSource?.OfType<DataPoint>() ?? Enumerable.Empty<DataPoint>();

@@ -104,10 +104,16 @@ namespace QuadaRio.Views.Site
             sevenDayTitle.GestureRecognizers.Add(sevenDayTap);
 
             var climateChart = new global::QuadaRio.Plots.ClimateChart { HeightRequest = 200d };
-            global::QuadaRio.Plots.ClimateChartSeries Series(string path, params string[] labelKeys)
+            climateChart.SetDynamicResource(global::QuadaRio.Plots.ClimateChart.TempAxisColorProperty, "TemperatureColor");
+            climateChart.SetDynamicResource(global::QuadaRio.Plots.ClimateChart.RhAxisColorProperty, "HumidityColor");
+            // Each line takes its axis' colour; outdoor lines are dashed.
+            global::QuadaRio.Plots.ClimateChartSeries Series(string path, string colorPath, params string[] labelKeys)
             {
                 var series = new global::QuadaRio.Plots.ClimateChartSeries();
                 series.SetBinding(global::QuadaRio.Plots.ClimateChartSeries.DataSourceProperty, path);
+                series.SetBinding(global::QuadaRio.Plots.ClimateChartSeries.ColorProperty, new Binding(colorPath, source: climateChart));
+                if (path.Contains("Outdoor"))
+                    series.LinePattern = global::QuadaRio.Plots.LinePattern.LongDash;
                 var label = new MultiBinding { StringFormat = "{0} ({1})" };
                 foreach (var key in labelKeys)
                     label.Bindings.Add(Translate(key));
@@ -116,13 +122,13 @@ namespace QuadaRio.Views.Site
             }
             climateChart.TempSeries = new System.Collections.ObjectModel.ObservableCollection<global::QuadaRio.Plots.ClimateChartSeries>
             {
-                Series("SevenDaysMeanTemperature", "extra_raw_temp", "config_outdoor_no"),
-                Series("SevenDaysMeanOutdoorTemperature", "extra_raw_temp", "config_outdoor_yes"),
+                Series("SevenDaysMeanTemperature", "TempAxisColor", "extra_raw_temp", "config_outdoor_no"),
+                Series("SevenDaysMeanOutdoorTemperature", "TempAxisColor", "extra_raw_temp", "config_outdoor_yes"),
             };
             climateChart.RhSeries = new System.Collections.ObjectModel.ObservableCollection<global::QuadaRio.Plots.ClimateChartSeries>
             {
-                Series("SevenDaysMeanHumidity", "extra_raw_humid", "config_outdoor_no"),
-                Series("SevenDaysMeanOutdoorHumidity", "extra_raw_humid", "config_outdoor_yes"),
+                Series("SevenDaysMeanHumidity", "RhAxisColor", "extra_raw_humid", "config_outdoor_no"),
+                Series("SevenDaysMeanOutdoorHumidity", "RhAxisColor", "extra_raw_humid", "config_outdoor_yes"),
             };
 
             var sevenDayFrame = new Frame
