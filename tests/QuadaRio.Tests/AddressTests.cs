@@ -126,6 +126,13 @@ namespace QuadaRio.Tests
             Open("anna", "anna1234", 2, EnergyMeter);
             App.WaitFor(() => Shown().Contains("Energy"), "the energy usage");
             Assert.Contains(Shown(), t => t.EndsWith(" kWh/h)") && t.Contains(" kWh\n("));
+            // A motion sensor's and a door's intervals of today are drawn as bars on their timelines.
+            foreach (var id in new[] { Motion, "X2.LORA.70B3D5E75E00A103" })
+            {
+                Open("anna", "anna1234", 1, id);
+                App.WaitFor(() => Phone.Invoke(() => App.Shown<AddressView>().Descendants().OfType<Plots.ActivityChart>().Any(c => c.IsVisible && c.ItemsSource?.Cast<object>().Any() == true
+                    && c.Snapshot != null && SkiaSharp.SKBitmap.FromImage(c.Snapshot).Pixels.Any(p => p.Alpha != 0))), "the activity timeline");
+            }
         }
 
         [Fact]

@@ -100,10 +100,10 @@ namespace QuadaRio.Views
 			activityTimeline.SetBinding (IsVisibleProperty, "ShowActivityTimeline");
 			var activityNameLabel = new Label ();
 			activityNameLabel.SetBinding (Label.TextProperty, "Address.ActivitySeries.Name");
-			var activityEntries = new CollectionView ();
-			// Rows come straight from the series' Entries. An empty collection shows no rows, but
+			var activityEntries = new Plots.ActivityChart ();
+			// Bars come straight from the series' Entries. An empty collection draws nothing, but
 			// the name label still appears.
-			activityEntries.SetBinding (ItemsView.ItemsSourceProperty, "Address.ActivitySeries.Entries");
+			activityEntries.SetBinding (Plots.ActivityChart.ItemsSourceProperty, "Address.ActivitySeries.Entries");
 			activityTimeline.Children.Add (activityNameLabel);
 			activityTimeline.Children.Add (activityEntries);
 
@@ -111,8 +111,8 @@ namespace QuadaRio.Views
 			secondaryActivityTimeline.SetBinding (IsVisibleProperty, "ShowSecondaryActivityTimeline");
 			var secondaryActivityNameLabel = new Label ();
 			secondaryActivityNameLabel.SetBinding (Label.TextProperty, "Address.SecondaryActivitySeries.Name");
-			var secondaryActivityEntries = new CollectionView ();
-			secondaryActivityEntries.SetBinding (ItemsView.ItemsSourceProperty, "Address.SecondaryActivitySeries.Entries");
+			var secondaryActivityEntries = new Plots.ActivityChart ();
+			secondaryActivityEntries.SetBinding (Plots.ActivityChart.ItemsSourceProperty, "Address.SecondaryActivitySeries.Entries");
 			secondaryActivityTimeline.Children.Add (secondaryActivityNameLabel);
 			secondaryActivityTimeline.Children.Add (secondaryActivityEntries);
 
