@@ -242,6 +242,13 @@ namespace QuadaRio.Tests
             });
             App.Tap("ResetZoom");
             Assert.Equal(1, Phone.Invoke(() => graph.FindByName<Syncfusion.SfChart.XForms.DateTimeAxis>("primaryAxis").ZoomFactor));
+            // A from-date after the to-date is refused; a later one within the range is taken.
+            var from = Phone.Invoke(() => graph.Descendants().OfType<DatePicker>().First());
+            foreach (var (day, taken) in new[] { (1, -6), (-3, -3) })
+            {
+                Phone.Invoke(() => from.Date = DateTime.Today.AddDays(day));
+                Assert.Equal(DateTime.Today.AddDays(taken), Phone.Invoke(() => gvm.FromDate));
+            }
 
             App.Tap("PickNewSeries");
             App.TapText("Yard > Yard climate");

@@ -105,11 +105,10 @@ namespace QuadaRio.Plots.Graph
 		public DateTime FromDate
 		{
 			get => _fromDate;
-			// The guard compares the current dates, not the incoming value, so it only refuses
-			// changes while the stored range is already inverted.
+			// A date that would invert the range is refused.
 			set
 			{
-				if (_fromDate > _toDate)
+				if (value > _toDate)
 					return;
 
 				if (_fromDate == value)
@@ -129,7 +128,7 @@ namespace QuadaRio.Plots.Graph
 			get => _toDate;
 			set
 			{
-				if (_toDate < _fromDate)
+				if (value < _fromDate)
 					return;
 
 				if (_toDate == value)
@@ -779,8 +778,8 @@ namespace QuadaRio.Plots.Graph
 			AverageItems.Clear();
 			Items.Clear();
 			suppressFetch = true;
-			FromDate = DateTime.Today.AddDays (-6);
 			ToDate = DateTime.Today;
+			FromDate = DateTime.Today.AddDays (-6);
 			GraphView.ClearSeries();
 			GraphView.ClearAnnotations();
 			suppressFetch = false;
