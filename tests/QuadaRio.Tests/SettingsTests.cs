@@ -154,6 +154,7 @@ namespace QuadaRio.Tests
             App.WaitFor(() => QuadaRio.App.Current.AppTheme == QuadaRio.App.Theme.Dark, "the dark theme");
             Assert.NotEqual(light, Phone.Invoke(() => page.BackgroundColor));
             Assert.Equal("dark", Xamarin.Essentials.Preferences.Get("theme", null));
+            Assert.Equal(I18n.Theme_Dark, Phone.Invoke(() => App.Row(I18n.Theme).Text));
             Pick(I18n.Theme, I18n.Theme_Light);
             App.WaitFor(() => page.BackgroundColor == light, "the light theme again");
 

@@ -96,7 +96,7 @@ namespace QuadaRio.ViewModels.Settings.User
             var newTheme = Enum.GetValues(typeof(App.Theme)).Cast<App.Theme>().FirstOrDefault(value =>
                 App.TranslateCode($"Theme_{value}", value.ToString()) == optionText);
             App.Current.AppTheme = newTheme;
-            OnPropertyChanged(nameof(Theme));
+            OnPropertyChanged(nameof(ThemeText));
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
