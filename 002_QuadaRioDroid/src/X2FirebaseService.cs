@@ -179,7 +179,8 @@ namespace QuadaRio.Droid
 				intent.SetFlags(ActivityFlags.ClearTop);
 				intent.PutExtras(bundle);
 
-				var pendingIntent = PendingIntent.GetActivity(ctx, 0, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
+				// Each notification's own request code keeps its extras apart from the other waiting ones.
+				var pendingIntent = PendingIntent.GetActivity(ctx, tick, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
 
 				builder = new NotificationCompat.Builder(ctx, DefaultChannelID)
 					.SetContentTitle(title)

@@ -75,6 +75,8 @@ namespace QuadaRio.Tests
             var (site, address) = Phone.Invoke(() => QuadaRio.App.Current.Context.ActiveSite.ID) == 1 ? ("2", WellLevel) : ("1", KitchenSmoke);
             var (id, n) = Push(("site_id", site), ("address", address), ("subject", "Well level"), ("title", " "), ("message", "Level low"), ("status", "fault"));
             Assert.Equal(("default_x2_channel", "Well level", "Level low"), (n.ChannelId, n.Title, n.Text));
+            // A newer push of the current site waits beside it; the older one still opens its own address.
+            Push(("site_id", site == "1" ? "2" : "1"), ("address", site == "1" ? WellLevel : KitchenSmoke), ("title", "Fault"));
             Notifications.Tap(id);
             WaitForAddress(address);
             Assert.Same(main, Phone.TopActivity);
