@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Android.Host;
 using Xunit;
@@ -9,8 +11,14 @@ namespace QuadaRio.Tests
         [Fact]
         public void TheLauncherOpensTheLoginScreenFirst()
         {
-            App.SignedOut();
-            Assert.StartsWith("Screen: LoginView", Phone.Lines.First(l => l.StartsWith("Screen:")));
+            App.Boot();
+            // A start of its own, as after the app's data was cleared: a new, empty data folder.
+            Environment.SetEnvironmentVariable("QUADARIO_DATA_DIR", Directory.CreateTempSubdirectory("quadario-test").FullName);
+            int from = Phone.Lines.Count;
+            Phone.Restart();
+            App.WaitForPage<Views.BeforeLogin.LoginView>();
+            var start = Phone.Lines.Skip(from).SkipWhile(l => l != "Process: ended");
+            Assert.StartsWith("Screen: LoginView", start.First(l => l.StartsWith("Screen:")));
         }
     }
 }
