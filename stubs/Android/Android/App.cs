@@ -165,8 +165,6 @@ namespace Android.App
         public void StopForeground(bool removeNotification) => Phone.StopForeground(this, removeNotification);
 
         public bool StopSelfResult(int startId) => Phone.StopService(this, startId);
-
-        public void StopSelf() => Phone.StopService(this, -1);
     }
 
     [AttributeUsage(AttributeTargets.Class)]

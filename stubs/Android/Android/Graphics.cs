@@ -27,8 +27,6 @@ namespace Android.Graphics
 
         public static Color Transparent => new Color(0);
 
-        public int ToArgb() => argb;
-
         // "#RGB", "#ARGB", "#RRGGBB" or "#AARRGGBB", as in resource files.
         public static Color ParseColor(string text)
         {
@@ -59,8 +57,6 @@ namespace Android.Graphics
             Mode(string name) => this.name = name;
 
             public static Mode SrcAtop { get; } = new Mode("SRC_ATOP");
-
-            public static Mode SrcIn { get; } = new Mode("SRC_IN");
 
             public override string ToString() => name;
         }
@@ -98,8 +94,6 @@ namespace Android.Graphics.Drawables
         public bool OneShot { get; set; }
 
         public bool IsRunning { get; private set; }
-
-        public int NumberOfFrames => frames.Count;
 
         public Drawable Current => frames.Count > 0 ? frames[index].Frame : null;
 

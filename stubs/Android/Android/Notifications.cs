@@ -167,11 +167,6 @@ namespace Android.App
             get { lock (gate) return new Dictionary<int, Notification>(posted); }
         }
 
-        public IReadOnlyList<NotificationChannel> NotificationChannels
-        {
-            get { lock (gate) return channels.Values.ToList(); }
-        }
-
         public NotificationChannel GetNotificationChannel(string channelId)
         {
             lock (gate)

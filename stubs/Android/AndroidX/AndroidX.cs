@@ -24,8 +24,6 @@ namespace AndroidX.Core.App
 {
     public static class NotificationCompat
     {
-        public const int PriorityDefault = 0;
-        public const int PriorityHigh = 1;
         public const int PriorityMax = 2;
 
         public class Style : Java.Lang.Object
