@@ -1,6 +1,10 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+using Microsoft.AppCenter.Crashes;
+
+using FA = FontAwesome.FontAwesomeIcons;
+
 namespace QuadaRio.Views.Settings.Customer
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.AppCenter.Crashes;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
