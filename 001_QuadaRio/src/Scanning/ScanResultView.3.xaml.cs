@@ -8,7 +8,8 @@ namespace QuadaRio.Scanning
     {
         #region Bindables
         /// <summary>
-        /// Attached properties with a null default; nothing on this page sets or reads them.
+        /// Attached properties with a null default; ScanResultTemplate sets them on each row and
+        /// Item_Tapped reads them.
         /// </summary>
         public static readonly BindableProperty ChevronLabelProperty =
             BindableProperty.CreateAttached(

@@ -56,18 +56,7 @@ namespace QuadaRio.ViewModels.Settings.Site
             SelectButtonAction = new Command(DoSelectButtonAction);
             StartImportAction = new AsyncCommand(DoStartImportAction, _ => Addresses.Any(a => a.IsSelected));
             PageTitle = new LocalizedString(() => Resources.I18n.CSVImport + ": " + Site.Name);
-            _file = fileResult;
-        }
 
-        private readonly FileBase _file;
-
-        /// <summary>
-        /// The file is read once the page is shown: the page is built off the UI thread, and rows
-        /// added while it reads Addresses would break that.
-        /// </summary>
-        public override Task AfterNavigationAsync()
-        {
-            var fileResult = _file;
             // The file is read off the UI thread; results are handed back through MainThread
             // because Addresses is bound to the view.
             Task.Run(async () =>
@@ -114,7 +103,6 @@ namespace QuadaRio.ViewModels.Settings.Site
                 // finishes.
                 file.Close();
             });
-            return base.AfterNavigationAsync();
         }
 
         private void DoSelectButtonAction()
