@@ -43,11 +43,20 @@ namespace QuadaRio.ViewModels.BeforeLogin
 
         public AsyncCommand Confirm { get; }
 
+        // What the form lacks, as the message shown, else null; ChangePasswordViewModel asks for
+        // the current password instead of the token, sends it otherwise and signs out when done.
+        protected virtual string Missing() =>
+            string.IsNullOrWhiteSpace(Token) || string.IsNullOrEmpty(NewPassword) ? I18n.PasswordResetMissing : null;
+
+        protected virtual Task Send() => Cloud.AnonymousInstance.ChangeForgottonPassword(Token.Trim(), NewPassword);
+
+        protected virtual Task Done() => Ctx.PopToRoot();
+
         private async Task DoConfirm()
         {
-            if (string.IsNullOrWhiteSpace(Token) || string.IsNullOrEmpty(NewPassword))
+            if (Missing() != null)
             {
-                ErrorMessage = I18n.PasswordResetMissing;
+                ErrorMessage = Missing();
                 return;
             }
             if (NewPassword != NewPassword2)
@@ -59,7 +68,7 @@ namespace QuadaRio.ViewModels.BeforeLogin
             ErrorMessage = null;
             try
             {
-                await Cloud.AnonymousInstance.ChangeForgottonPassword(Token.Trim(), NewPassword);
+                await Send();
             }
             catch (CloudException ex)
             {
@@ -68,7 +77,7 @@ namespace QuadaRio.ViewModels.BeforeLogin
             }
 
             await Application.Current.MainPage.DisplayAlert(I18n.PasswordChange, I18n.PasswordChanged, I18n.OK);
-            await Ctx.PopToRoot();
+            await Done();
         }
     }
 }
