@@ -14,7 +14,7 @@ namespace QuadaRio.Droid
     [IntentFilter(new[] { Intent.ActionView }, Categories = new[] { Intent.CategoryDefault, Intent.CategoryBrowsable }, DataScheme = "x2wireless", DataHost = "password", AutoVerify = true)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
-        const int DND_REQUEST_CODE = 10;
+        internal const int DND_REQUEST_CODE = 10;
         protected override void OnCreate(Bundle savedInstanceState)
         {
             // Swap the splash theme for the main theme before base.OnCreate, so the activity's

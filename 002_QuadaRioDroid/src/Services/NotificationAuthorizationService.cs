@@ -19,9 +19,6 @@ namespace QuadaRio.Droid.Services
 	/// </summary>
 	public class NotificationAuthorizationService : INotificationAuthorizationService
 	{
-		// The request code MainActivity.OnActivityResult checks.
-		private const int DND_REQUEST_CODE = 10;
-
 		public static Action? ChangeCallback { get; private set; }
 
 		public Task<bool> IsCriticalAuthorizedAsync()
@@ -38,7 +35,7 @@ namespace QuadaRio.Droid.Services
 		{
 			ChangeCallback = callback;
 			var intent = new Intent(Android.Provider.Settings.ActionNotificationPolicyAccessSettings);
-			Platform.CurrentActivity?.StartActivityForResult(intent, DND_REQUEST_CODE);
+			Platform.CurrentActivity?.StartActivityForResult(intent, MainActivity.DND_REQUEST_CODE);
 		}
 
 		public void ClearCallback()
