@@ -387,6 +387,9 @@ namespace QuadaRio.Tests
                 App.WaitFor(() => Row("Trigger mode")[1].StartsWith("Velocity: Off; acceleration: Warning and alarm;"), "the pending triggers");
 
                 page = Edit("Threshold values");
+                // The X axis: velocity, acceleration and peak, each pre-warning, warning and alarm.
+                Assert.Equal("2.8 4.5 7.1 3 5 8 12 18 25", Phone.Invoke(() => string.Join(" ", page.Descendants().OfType<Entry>()
+                    .Where(e => e.BindingContext is Views.Address.Config.ThresholdLevels).Take(9).Select(e => e.Text))));
                 Phone.Invoke(() => page.Descendants().OfType<Entry>().First(e => e.Keyboard == Keyboard.Numeric && e.BindingContext is Views.Address.Config.ThresholdLevels).Text = "3.5");
                 Press("Save");
                 App.WaitFor(() => { lock (App.Store.Sync) return Cloud(Pump).Sent.ContainsKey("config_mlt_thresholds"); }, "the thresholds sent");
