@@ -246,6 +246,16 @@ namespace QuadaRio.Tests
 
             App.Tap("ShowHelp");
             App.WaitForDialog("Help").Answer("OK");
+
+            // A vibration stat: a series per axis, each with its alarm lines at the pump's thresholds.
+            vm = Open("anna", "anna1234", 2, Pump);
+            Phone.Invoke(() => vm.ShowStatGraph.Execute("extra_raw_mlt_rms_acc"));
+            App.WaitFor(() => gvm.Items.Count == 3 && gvm.Items.All(i => i.Address.ID == Pump), "the pump's three axes");
+            Phone.Invoke(() =>
+            {
+                Assert.Equal(new[] { "X m/s²", "Y m/s²", "Z m/s²" }, gvm.Items.Select(i => i.StatSeries.Description));
+                Assert.All(gvm.Items, i => Assert.Equal(new[] { 3.0, 5.0, 8.0 }, i.HorizontalAnnotations.Select(h => h.Y1)));
+            });
         }
 
         // Opens the side menu and taps the setting's row.

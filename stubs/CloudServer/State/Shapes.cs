@@ -33,6 +33,9 @@ public partial class Store
         ["extra_raw_mlt_peak_acc"] = ("Peak acceleration", "m/s^2"),
     };
 
+    /// <summary>The axes a vibration (MLT) stat is measured on, with the share of the stat's reading each axis has.</summary>
+    static readonly (string Axis, double Share)[] MltAxes = { ("X", 0.8), ("Y", 0.9), ("Z", 1.0) };
+
     static string UtcText(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
     static string N(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
@@ -132,8 +135,8 @@ public partial class Store
                 case "extra_raw_mlt_peak_acc":
                     var name = series.Key.Replace("extra_raw_mlt_", "").Split('_');
                     var unit = series.Key.EndsWith("vel") ? "mm/s" : "m/s^2";
-                    foreach (var (axis, f) in new[] { ("x", 0.8), ("y", 0.9), ("z", 1.0) })
-                        extra[$"extra_mlt_{axis}_{name[0]}_{name[1]}"] = $"{N(Math.Round(v * f, 2))} {unit}";
+                    foreach (var (axis, f) in MltAxes)
+                        extra[$"extra_mlt_{axis.ToLowerInvariant()}_{name[0]}_{name[1]}"] = $"{N(Math.Round(v * f, 2))} {unit}";
                     extra["extra_last_upload"] = UtcText(time);
                     break;
             }
@@ -187,17 +190,21 @@ public partial class Store
         };
     }
 
-    /// <summary>A series' readings within the range, as [unix ms, value] rows; null when there are none.</summary>
-    JObject StatJson(StatSeries s, DateTime from, DateTime to)
+    /// <summary>
+    /// A series' readings within the range, as [unix ms, value] rows; a vibration stat as one series per axis,
+    /// described "X mm/s" and so on. None when there are no readings.
+    /// </summary>
+    IEnumerable<JObject> StatJson(StatSeries s, DateTime from, DateTime to)
     {
         var points = s.Between(from, to).ToList();
         if (points.Count == 0)
-            return null;
-        return new JObject
+            return [];
+        var axes = s.Key.StartsWith("extra_raw_mlt_") ? MltAxes : [("", 1.0)];
+        return axes.Select(x => new JObject
         {
-            ["Name"] = s.Name, ["Type"] = s.Cumulative ? "counter" : "level", ["Description"] = s.Unit, ["ExtraKey"] = s.Key,
-            ["Data"] = new JArray(points.Select(p => new JArray(p.Ms, p.Value))),
-        };
+            ["Name"] = s.Name, ["Type"] = s.Cumulative ? "counter" : "level", ["Description"] = $"{x.Axis} {s.Unit}".Trim(), ["ExtraKey"] = s.Key,
+            ["Data"] = new JArray(points.Select(p => new JArray(p.Ms, Math.Round(p.Value * x.Share, 2)))),
+        });
     }
 
     JObject ActionJson(int siteId, ActionRecord x) => new()

@@ -654,8 +654,8 @@ public partial class Store
     public JObject AddressStats(User u, int siteId, string id, string type, string from, string to)
     {
         var a = AddressOn(SiteFor(u, siteId, Access.View), id);
-        var series = a.Stats.Where(x => x.Key == type).Select(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now));
-        return new JObject { ["Address"] = a.Id, ["Series"] = new JArray(series.Where(x => x != null)) };
+        var series = a.Stats.Where(x => x.Key == type).SelectMany(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now));
+        return new JObject { ["Address"] = a.Id, ["Series"] = new JArray(series) };
     }
 
     public JArray SiteStats(User u, int siteId, string from, string to)
@@ -665,7 +665,7 @@ public partial class Store
         foreach (var a in SiteAddresses(s).Where(a => a.Stats.Count > 0).ToList())
         {
             Refresh(a);
-            var series = a.Stats.Select(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now)).Where(x => x != null).ToList();
+            var series = a.Stats.SelectMany(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now)).ToList();
             if (series.Count > 0)
                 reply.Add(new JObject { ["Address"] = a.Id, ["Series"] = new JArray(series) });
         }
