@@ -518,7 +518,8 @@ public partial class Store
     /// <summary>
     /// Runs a command on a device: arming an area sets its area status, acknowledge marks the alarm seen,
     /// output_high[_1|_2] turns the output on for var seconds (0 turns it off). "6" (installation or
-    /// calibration mode, for staff) is passed on. Each command is logged with the user who sent it.
+    /// calibration mode, for staff) is passed on; installation mode is logged as test mode on. Each command
+    /// is logged with the user who sent it.
     /// </summary>
     public JObject Control(User u, int siteId, string id, string command, string var)
     {
@@ -530,7 +531,7 @@ public partial class Store
             if (!u.Has("TECH_STAFF")) throw Forbidden("Staff only");
             if (!a.IsNano2 && a.Type is not (26 or 29)) throw Bad($"{a.Name} has no such mode");
             var mode = var switch { "261" => "Installation mode", "512" => "Calibration mode", _ => $"Mode {var}" };
-            Log(s, a, LogType.Unknown, u, mode, raw: $"6:{var}");
+            Log(s, a, var == "261" ? LogType.ControlTestOn : LogType.Unknown, u, mode, raw: $"6:{var}");
             a.Changed = now;
             return Ok();
         }
