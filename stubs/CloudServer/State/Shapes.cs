@@ -110,8 +110,6 @@ public partial class Store
     {
         var now = Now;
         var extra = new Dictionary<string, string>();
-        if (a.Type > 0)
-            extra["extra_device_type"] = $"{a.Type};2;1;24;3;15";
         foreach (var series in a.Stats)
         {
             if (series.Points.Count == 0) continue;
@@ -146,6 +144,9 @@ public partial class Store
             extra["extra_full_status"] = "alarm:burglary";
         foreach (var kv in a.Extra)
             extra[kv.Key] = kv.Value;
+        // The type, then what the device reported after it (version and date).
+        if (a.Type > 0)
+            extra["extra_device_type"] = $"{a.Type};{a.Extra.GetValueOrDefault("extra_device_type")}".TrimEnd(';');
         return extra;
     }
 
