@@ -369,6 +369,15 @@ namespace QuadaRio.Tests
 
             TapView(() => Rows().First());
             Assert.Equal("Cellar door", Vm<AddressViewModel>(App.WaitForPage<AddressView>()).Address.Name);
+
+            // Site 1's alarm and fault made the e-mail and SMS of its alarm actions: hidden until the filter is off.
+            history = OpenSite("anna", "anna1234", 1).History;
+            App.TapToolbar("ShowHistory");
+            App.WaitFor(() => App.Page is SiteHistoryView && Items().Count(i => i.IsServiceEntry) == 2, "site 1's service entries");
+            string[] Service() => Phone.Invoke(() => Items().Where(i => i.IsServiceEntry && i.IsVisible).Select(i => i.Entry.Info).Order().ToArray());
+            Assert.Empty(Service());
+            App.TapToolbar("ToggleFilter");
+            Assert.Equal(new[] { "+46701234567", "anna@example.com" }, Service());
         }
     }
 }

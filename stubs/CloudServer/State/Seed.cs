@@ -1,5 +1,6 @@
 // Stand-in for the cloud API: fills a Store from the seed file (customers, users, sites, devices) and makes
 // the history a running cloud would have: a week of readings, door and motion activity, arming and alarms.
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace CloudServer.State;
@@ -52,12 +53,6 @@ public partial class Store
         }
         Sites.Add(s);
         var member = s.Users.FirstOrDefault(p => p.Value == null).Key is string name ? FindUser(name) : null;
-        foreach (var ja in j["addresses"] ?? new JArray())
-        {
-            var a = SeedAddress((JObject)ja, s.Id, now);
-            Addresses.Add(a);
-            SeedHistory(s, a, member, now, (bool?)ja["open"] ?? false);
-        }
         foreach (var r in j["receivers"] ?? new JArray())
             s.Receivers.Add(new ReceiverRecord
             {
@@ -71,6 +66,12 @@ public partial class Store
                 Id = s.Actions.Count + 1, Owner = member?.Name ?? "", Address = (string)x["address"] ?? "*",
                 Triggers = x["triggers"].Select(t => (string)t).ToList(), Receivers = x["receivers"].Select(t => (int)t).ToList(),
             });
+        foreach (var ja in j["addresses"] ?? new JArray())
+        {
+            var a = SeedAddress((JObject)ja, s.Id, now);
+            Addresses.Add(a);
+            SeedHistory(s, a, member, now, (bool?)ja["open"] ?? false);
+        }
     }
 
     Address SeedAddress(JObject j, int siteId, DateTime now)
@@ -109,7 +110,7 @@ public partial class Store
     /// <summary>
     /// A week of what the device did: motion and doors on a daily pattern (a door seeded "open" stays
     /// open), daily disarming and arming of areas, a daily status report from other devices, and the
-    /// start of the alarms and faults it has now.
+    /// start of the alarms and faults it has now, with the e-mails and SMS the site's actions sent for them.
     /// </summary>
     void SeedHistory(Site s, Address a, User member, DateTime now, bool open)
     {
@@ -143,7 +144,23 @@ public partial class Store
             AddSample(a, a.ActivityMask, now.AddMinutes(-10));
         int i = 0;
         foreach (var k in a.Status.Where(k => StatusLogType(k, true) != LogType.Unknown))
-            Log(s, a, StatusLogType(k, true), info: StatusText(k), raw: k, at: now.AddHours(-2).AddMinutes(-7 * i++));
+        {
+            var at = now.AddHours(-2).AddMinutes(-7 * i++);
+            Log(s, a, StatusLogType(k, true), info: StatusText(k), raw: k, at: at);
+            LogServiceRequests(s, a, k, at);
+        }
         a.Changed = now;
+    }
+
+    /// <summary>The e-mails and SMS that the site's actions for the status (e.g. "alarm:fire", "fault:*") send their receivers.</summary>
+    void LogServiceRequests(Site s, Address a, string status, DateTime at)
+    {
+        var ids = s.Actions.Where(x => (x.Address == "*" || x.Address == a.Id)
+            && x.Triggers.Any(t => Regex.IsMatch(status, "^" + Regex.Escape(t).Replace(@"\*", "[^:]*") + "$"))).SelectMany(x => x.Receivers).ToHashSet();
+        foreach (var r in s.Receivers.Where(r => ids.Contains(r.Id)))
+        {
+            r.Email.ForEach(to => Log(s, a, LogType.MailServiceRequest, info: to, at: at));
+            r.Sms.ForEach(to => Log(s, a, LogType.SmsServiceRequest, info: to, at: at));
+        }
     }
 }
