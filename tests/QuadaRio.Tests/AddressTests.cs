@@ -260,6 +260,16 @@ namespace QuadaRio.Tests
 
             App.Tap("ShowHelp");
             App.WaitForDialog("Help").Answer("OK");
+
+            // A vibration stat: a series per axis, each with its alarm lines at the pump's thresholds.
+            vm = Open("anna", "anna1234", 2, Pump);
+            Phone.Invoke(() => vm.ShowStatGraph.Execute("extra_raw_mlt_rms_acc"));
+            App.WaitFor(() => gvm.Items.Count == 3 && gvm.Items.All(i => i.Address.ID == Pump), "the pump's three axes");
+            Phone.Invoke(() =>
+            {
+                Assert.Equal(new[] { "X m/s²", "Y m/s²", "Z m/s²" }, gvm.Items.Select(i => i.StatSeries.Description));
+                Assert.All(gvm.Items, i => Assert.Equal(new[] { 3.0, 5.0, 8.0 }, i.HorizontalAnnotations.Select(h => h.Y1)));
+            });
         }
 
         // Opens the side menu and taps the setting's row.
@@ -401,6 +411,9 @@ namespace QuadaRio.Tests
                 App.WaitFor(() => Row("Trigger mode")[1].StartsWith("Velocity: Off; acceleration: Warning and alarm;"), "the pending triggers");
 
                 page = Edit("Threshold values");
+                // The X axis: velocity, acceleration and peak, each pre-warning, warning and alarm.
+                Assert.Equal("2.8 4.5 7.1 3 5 8 12 18 25", Phone.Invoke(() => string.Join(" ", page.Descendants().OfType<Entry>()
+                    .Where(e => e.BindingContext is Views.Address.Config.ThresholdLevels).Take(9).Select(e => e.Text))));
                 Phone.Invoke(() => page.Descendants().OfType<Entry>().First(e => e.Keyboard == Keyboard.Numeric && e.BindingContext is Views.Address.Config.ThresholdLevels).Text = "3.5");
                 Press("Save");
                 App.WaitFor(() => { lock (App.Store.Sync) return Cloud(Pump).Sent.ContainsKey("config_mlt_thresholds"); }, "the thresholds sent");

@@ -518,7 +518,8 @@ public partial class Store
     /// <summary>
     /// Runs a command on a device: arming an area sets its area status, acknowledge marks the alarm seen,
     /// output_high[_1|_2] turns the output on for var seconds (0 turns it off). "6" (installation or
-    /// calibration mode, for staff) is passed on. Each command is logged with the user who sent it.
+    /// calibration mode, for staff) is passed on; installation mode is logged as test mode on. Each command
+    /// is logged with the user who sent it.
     /// </summary>
     public JObject Control(User u, int siteId, string id, string command, string var)
     {
@@ -530,7 +531,7 @@ public partial class Store
             if (!u.Has("TECH_STAFF")) throw Forbidden("Staff only");
             if (!a.IsNano2 && a.Type is not (26 or 29)) throw Bad($"{a.Name} has no such mode");
             var mode = var switch { "261" => "Installation mode", "512" => "Calibration mode", _ => $"Mode {var}" };
-            Log(s, a, LogType.Unknown, u, mode, raw: $"6:{var}");
+            Log(s, a, var == "261" ? LogType.ControlTestOn : LogType.Unknown, u, mode, raw: $"6:{var}");
             a.Changed = now;
             return Ok();
         }
@@ -654,8 +655,8 @@ public partial class Store
     public JObject AddressStats(User u, int siteId, string id, string type, string from, string to)
     {
         var a = AddressOn(SiteFor(u, siteId, Access.View), id);
-        var series = a.Stats.Where(x => x.Key == type).Select(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now));
-        return new JObject { ["Address"] = a.Id, ["Series"] = new JArray(series.Where(x => x != null)) };
+        var series = a.Stats.Where(x => x.Key == type).SelectMany(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now));
+        return new JObject { ["Address"] = a.Id, ["Series"] = new JArray(series) };
     }
 
     public JArray SiteStats(User u, int siteId, string from, string to)
@@ -665,7 +666,7 @@ public partial class Store
         foreach (var a in SiteAddresses(s).Where(a => a.Stats.Count > 0).ToList())
         {
             Refresh(a);
-            var series = a.Stats.Select(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now)).Where(x => x != null).ToList();
+            var series = a.Stats.SelectMany(x => StatJson(x, OrNull(from) ?? Now.AddDays(-7), OrNull(to) ?? Now)).ToList();
             if (series.Count > 0)
                 reply.Add(new JObject { ["Address"] = a.Id, ["Series"] = new JArray(series) });
         }
