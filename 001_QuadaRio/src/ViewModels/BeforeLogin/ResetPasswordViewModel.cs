@@ -54,9 +54,10 @@ namespace QuadaRio.ViewModels.BeforeLogin
 
         private async Task DoConfirm()
         {
-            if (Missing() != null)
+            var missing = Missing();
+            if (missing != null)
             {
-                ErrorMessage = Missing();
+                ErrorMessage = missing;
                 return;
             }
             if (NewPassword != NewPassword2)
