@@ -51,8 +51,14 @@ namespace QuadaRio.Tests
             if (Phone.TopActivity == null)
                 Phone.Launch();
             WaitFor(() => QuadaRio.App.Current?.Context != null, "the app");
-            if (Phone.Invoke(() => QuadaRio.App.Current.Context.User) != null)
+            var user = Phone.Invoke(() => QuadaRio.App.Current.Context.User);
+            if (user != null)
+            {
+                var sites = Phone.Invoke(() => user.UserSites.ToList());
                 Run(() => QuadaRio.App.Current.Context.ExplicitLogout());
+                // The signed-out user's loads end (cancelled) before the test's first tap, as they would before a person's.
+                WaitFor(() => user.UpdateSemaphore.IsFree && sites.All(s => s.UpdateSemaphore.IsFree), "the signed-out user's loads to end");
+            }
             // Every test begins in the phone's own language, whatever an earlier one chose.
             if (Phone.Invoke(() => Utils.Languages.GetLanguageName()) != "System")
                 Phone.Invoke(() => Utils.Languages.SetLanguage("System"));
