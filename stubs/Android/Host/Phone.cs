@@ -211,7 +211,15 @@ namespace Android.Host
         {
             var app = Package.Assembly;
             Home();
-            WaitUntil(() => Looper.MainLooper.Quiet(100), TimeSpan.FromSeconds(5));
+            // The process ends in a turn of its main thread with no work due, so no work that turn
+            // queued (a timer the app's statics wait on) is cut off.
+            WaitUntil(() =>
+            {
+                var quiet = Looper.MainLooper.Quiet(100);
+                if (quiet)
+                    Looper.MainLooper.Quit();
+                return quiet;
+            }, TimeSpan.FromSeconds(5));
             Stop();
             lock (gate)
             {
