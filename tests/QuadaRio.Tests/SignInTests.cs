@@ -103,10 +103,20 @@ namespace QuadaRio.Tests
                 if (site.UpdateAddresses.IsExecuting && Ctx.User != null)
                     Device.BeginInvokeOnMainThread(() => Ctx.ExplicitLogout().FireAndForget());
             });
+            // Every error the app shows from here on, however briefly.
+            var shown = new System.Collections.Generic.List<string>();
+            var ctx = Ctx;
+            void Shown(object _, System.ComponentModel.PropertyChangedEventArgs e)
+            {
+                if (e.PropertyName == nameof(ctx.Exception) && ctx.Exception != null)
+                    shown.Add(ctx.Exception.Message);
+            }
+            Phone.Invoke(() => ctx.PropertyChanged += Shown);
             App.Run(() => Ctx.ChangeSite(site));
             App.WaitForPage<LoginView>();
             App.WaitFor(() => site.UpdateSemaphore.IsFree, "the site's loading to end");
-            Assert.Null(Phone.Invoke(() => Ctx.Exception));
+            Phone.Invoke(() => ctx.PropertyChanged -= Shown);
+            Assert.Empty(shown);
         }
 
         [Fact]

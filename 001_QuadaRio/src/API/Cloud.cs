@@ -431,7 +431,9 @@ namespace QuadaRio.API
 				};
 				return await this.SendAsync<T>(retryMessage, attempts + 1, retryCallback);
 			}
-			catch ( Exception err ) when ( err is TaskCanceledException || err is OperationCanceledException )
+			// A request that failed after logout, such as one sent on the released client, counts
+			// as cancelled too.
+			catch ( Exception err ) when ( err is TaskCanceledException || err is OperationCanceledException || isDisposed )
 			{
 				X2Log.WriteLine($"Task cancel...");
 				X2Log.WriteError(err);
