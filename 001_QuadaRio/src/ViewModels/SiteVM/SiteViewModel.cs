@@ -80,9 +80,10 @@ namespace QuadaRio.ViewModels.SiteVM
             await Task.WhenAll(Site.UpdateStats.ExecuteAsync(), Site.UpdateHistory.ExecuteAsync(), Site.UpdateActionsAndReceivers.ExecuteAsync());
 
             var addressId = App.GoToAddress;
-            // Only an address of this site is taken: one asked for while another site is being
-            // picked (this one still loading) is left for that site.
-            var address = addressId == null ? null : Site.FindAddress(addressId);
+            // Only an address of this site is taken, and only by the running app: one asked for
+            // while another site is being picked (this one still loading), or by an alarm that
+            // started the app anew, is left for that site's page.
+            var address = addressId == null || Ctx != App.Current.Context ? null : Site.FindAddress(addressId);
             if (address != null)
             {
                 App.GoToAddress = null;
