@@ -211,8 +211,8 @@ namespace Android.Host
         {
             var app = Package.Assembly;
             Home();
-            // The process ends in a turn of its main thread with no work due, so no work that turn
-            // queued (a timer the app's statics wait on) is cut off.
+            // The main thread ends in the same turn that finds no work due, so nothing is queued in
+            // between and lost (such as a timer that a static flag of the app waits for).
             WaitUntil(() =>
             {
                 var quiet = Looper.MainLooper.Quiet(100);
