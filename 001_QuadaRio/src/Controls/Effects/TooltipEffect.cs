@@ -45,8 +45,9 @@ namespace QuadaRio.Controls.Effects
 
             if (!string.IsNullOrEmpty((string)newValue))
             {
-                // Every change to another non-empty text adds one more effect instance.
-                view.Effects.Add(new TooltipEffect());
+                // The effect is added only when the view does not already have one.
+                if (!view.Effects.Any(e => e is TooltipEffect))
+                    view.Effects.Add(new TooltipEffect());
             }
             else
             {
