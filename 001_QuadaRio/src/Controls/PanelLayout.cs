@@ -176,8 +176,8 @@ namespace QuadaRio.Controls
             var row_y = y;
             for (int row = 0; row < layout.nRows; ++row)
             {
-                // Each row advances by its minimum height, not its requested height.
-                var row_height = layout.rowMinimums[row];
+                // Each row advances by its requested height, not its minimum height.
+                var row_height = layout.rowRequests[row];
 
                 var column_x = x;
                 for (int column = 0; column < layout.nColumns; ++column)
