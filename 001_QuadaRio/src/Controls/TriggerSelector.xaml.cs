@@ -135,14 +135,15 @@ namespace QuadaRio.Controls {
 				return;
 
 			FilterOptions = Options.Select(tuple => new FilterOption(tuple.filter, tuple.name)).ToArray();
-			CurrentTriggers = Current.Select(LookupFilter).ToArray();
+			CurrentTriggers = Current.Select(LookupFilter).Where(trigger => trigger != null).ToArray();
 
 			// Pending is cleared and refilled rather than replaced, so the collection the caller
-			// bound keeps receiving the edits.
+			// bound keeps receiving the edits. It keeps codes that no option shows, so a save
+			// does not drop them.
 			Pending.Clear();
 			PendingTriggers = new ObservableCollection<FilterOption>(CurrentTriggers);
-			foreach (var trigger in PendingTriggers)
-				Pending.Add(trigger.Filter);
+			foreach (var filter in Current)
+				Pending.Add(filter);
 			foreach (var option in FilterOptions)
 				option.ShowInPicker = !PendingTriggers.Contains(option);
 
