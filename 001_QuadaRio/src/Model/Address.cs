@@ -59,8 +59,8 @@ namespace QuadaRio.Model
         public bool IsNormal => StatusItems.All(item => item.Type == API.StatusType.normal);
 
 
-        public bool HasNotNormalStatus => ExtraInfo.Any(item => item.RawKey.Equals("extra_full_status") && item.Value != "") && Type != API.DeviceType.X2_NanoMotion;
-        public bool HasFullStatus => ExtraInfo.Any(item => item.RawKey.Equals("extra_full_status") && item.Value != "") && Type != API.DeviceType.X2_NanoMotion && Zone != null;
+        public bool HasNotNormalStatus => (ExtraInfo?.Any(item => item.RawKey.Equals("extra_full_status") && item.Value != "") ?? false) && Type != API.DeviceType.X2_NanoMotion;
+        public bool HasFullStatus => (ExtraInfo?.Any(item => item.RawKey.Equals("extra_full_status") && item.Value != "") ?? false) && Type != API.DeviceType.X2_NanoMotion && Zone != null;
 
         public string[] GetFullStatus()
         {
