@@ -390,7 +390,7 @@ namespace QuadaRio.Model
             // Windows are laid end to end from midnight numExpectedDays ago up to midnight today;
             // a trailing window that would pass midnight today is not counted, so points from
             // today never affect the ratio.
-            while (interval_stop <= today)
+            while (pollTime > 0 && interval_stop <= today)
             {
                 numExpected++;
                 // Both bounds are inclusive, so a point falling exactly on a window edge counts
@@ -626,9 +626,9 @@ namespace QuadaRio.Model
         {
             get
             {
-                // Returns null only when all three axes are missing. If just one or two are
-                // missing, the dereferences below throw.
-                if (MLTXRMSVelocity == null && MLTYRMSVelocity == null && MLTZRMSVelocity == null)
+                // Returns null when any of the three axes is missing, since each axis is needed
+                // below.
+                if (MLTXRMSVelocity == null || MLTYRMSVelocity == null || MLTZRMSVelocity == null)
                 {
                     return null;
                 }
@@ -653,7 +653,7 @@ namespace QuadaRio.Model
         {
             get
             {
-                if (MLTXRMSAcceleration == null && MLTYRMSAcceleration == null && MLTZRMSAcceleration == null)
+                if (MLTXRMSAcceleration == null || MLTYRMSAcceleration == null || MLTZRMSAcceleration == null)
                 {
                     return null;
                 }
@@ -677,7 +677,7 @@ namespace QuadaRio.Model
         {
             get
             {
-                if (MLTXZeroToPeak == null && MLTYZeroToPeak == null && MLTZZeroToPeak == null)
+                if (MLTXZeroToPeak == null || MLTYZeroToPeak == null || MLTZZeroToPeak == null)
                 {
                     return null;
                 }
@@ -767,13 +767,17 @@ namespace QuadaRio.Model
                     case API.DeviceType.LoraMini_RPT:
                         {
                             var value = GetExtraEntry("extra_co2", "\uF75F");
-                            // Shows "VOC / CO2" when a real CO2 value exists, and otherwise VOC
-                            // alone, matching the 0 ppm rule in CO2.
+                            // Shows "VOC / CO2" when a real CO2 value exists (CO2 alone if VOC is
+                            // missing), and otherwise VOC alone, matching the 0 ppm rule in CO2.
                             if (value == null || value.StringValue == "0 ppm")
                             {
                                 return VOC;
                             }
-                            value.StringValue = VOC.StringValue + " / " + value.StringValue;
+                            var voc = VOC;
+                            if (voc != null)
+                            {
+                                value.StringValue = voc.StringValue + " / " + value.StringValue;
+                            }
                             return value;
                         }
                     case API.DeviceType.X2_MLT:
