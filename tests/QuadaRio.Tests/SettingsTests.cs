@@ -487,9 +487,25 @@ namespace QuadaRio.Tests
             DrawingRow("sten home", I18n.DrawingAddNew);
             App.WaitForDialog(I18n.DrawingAddNew).Answer(I18n.OK, "Cellar");
             App.WaitFor(() => CloudDrawing("sten home", "Cellar") != null && vm.ActiveDrawing.Name == "Cellar", "the cellar drawing");
+            var image = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".png");
+            using (var bitmap = new SkiaSharp.SKBitmap(4, 4))
+                System.IO.File.WriteAllBytes(image, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+            System.Environment.SetEnvironmentVariable("QUADARIO_PICK_FILE", image);
+            try
+            {
+                DrawingRow("Cellar", I18n.DrawingDisplayType);
+                App.WaitForDialog(I18n.DrawingDisplayType).Answer(I18n.DisplayType_IMAGE);
+                App.WaitFor(() => !string.IsNullOrEmpty((string)CloudDrawing("sten home", "Cellar")["Image"]), "an image drawing");
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("QUADARIO_PICK_FILE", null);
+            }
+            // Renaming an image drawing keeps its image.
             DrawingRow("Cellar", I18n.Name);
             App.WaitForDialog(I18n.Name).Answer(I18n.OK, "Wine cellar");
             App.WaitFor(() => CloudDrawing("sten home", "Wine cellar") != null, "the renamed drawing");
+            Assert.False(string.IsNullOrEmpty((string)CloudDrawing("sten home", "Wine cellar")["Image"]));
             App.TapText(I18n.DrawingDisplayType);
             App.WaitForDialog(I18n.DrawingDisplayType).Answer(I18n.DisplayType_MAP);
             App.WaitFor(() => (int)CloudDrawing("sten home", "Wine cellar")["DisplayType"] == 2, "a map drawing");

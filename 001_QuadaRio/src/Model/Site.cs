@@ -610,8 +610,9 @@ namespace QuadaRio.Model
             var display_type_before = drawing.DisplayType;
             var image_id_before = drawing.Image;
 
-            // if the drawing showed an image, the old image is removed
-            if (display_type_before == DrawingDisplayType.IMAGE) 
+            // if the drawing showed an image that is replaced or no longer shown, the old image is removed
+            if (display_type_before == DrawingDisplayType.IMAGE && displayType != null
+                && (displayType != DrawingDisplayType.IMAGE || imageFile is object))
             {
                 await Cloud.DeleteDrawingImage(ID, drawing.ID); 
                 image_id_before = "";
