@@ -62,10 +62,9 @@ namespace QuadaRio.Model.Stats {
                 }
                 bw.Write("Series End");
             }
-            // GetBuffer returns the whole backing array, which can be longer than the bytes
-            // written.
-            gzip.Flush();
-            return stream.GetBuffer();
+            // ToArray returns only the bytes written, unlike GetBuffer's whole backing array.
+            bw.Dispose();
+            return stream.ToArray();
         }
 
         public void ReadCache() {
