@@ -83,6 +83,7 @@ namespace QuadaRio.Model.Stats {
             if (conflicting_segments.Length == 0) {
                 X2Log.WriteDebugLine($"StatSeries {Address.Name} / {Name} - Adding segment: {new_segment.From:yyyy-MM-dd HH:mm:ss} - {new_segment.To:yyyy-MM-dd HH:mm:ss} ({new_segment.Points.Length})");
                 this.segments.Add(new_segment);
+                DataChanged?.Invoke(this);
                 return;
             }
 
@@ -97,8 +98,7 @@ namespace QuadaRio.Model.Stats {
                 X2Log.WriteDebugLine($"   -  {segment.From:yyyy-MM-dd HH:mm:ss} - {segment.To:yyyy-MM-dd HH:mm:ss} -> {merged_segment.From:yyyy-MM-dd HH:mm:ss} - {merged_segment.To:yyyy-MM-dd HH:mm:ss} ({merged_segment.Points.Length})");
             }
             this.segments.Add(merged_segment);
-            // Raised only after a merge; adding a segment with no overlap returns before this and
-            // does not raise it.
+            // Raised after a merge; adding a segment with no overlap raises it before returning.
             DataChanged?.Invoke(this);
         }
 
