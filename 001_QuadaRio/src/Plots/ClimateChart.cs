@@ -17,6 +17,8 @@ namespace QuadaRio.Plots {
 	public class ClimateChart : PlotBase
 	{
 		public ClimateChart() {
+			SeriesCollectionChanged(this, null, TempSeries);
+			SeriesCollectionChanged(this, null, RhSeries);
 		}
 
 
@@ -127,7 +129,7 @@ namespace QuadaRio.Plots {
 				propertyName:nameof(TempSeries),
 				returnType:typeof(ObservableCollection<ClimateChartSeries>),
 				declaringType:typeof(ClimateChart),
-				defaultValue:new ObservableCollection<ClimateChartSeries>(),
+				defaultValueCreator:bindable => new ObservableCollection<ClimateChartSeries>(),
 				defaultBindingMode:BindingMode.OneWay,
 				propertyChanged:SeriesCollectionChanged
 			);
@@ -140,7 +142,7 @@ namespace QuadaRio.Plots {
 				propertyName:nameof(RhSeries),
 				returnType:typeof(ObservableCollection<ClimateChartSeries>),
 				declaringType:typeof(ClimateChart),
-				defaultValue:new ObservableCollection<ClimateChartSeries>(),
+				defaultValueCreator:bindable => new ObservableCollection<ClimateChartSeries>(),
 				defaultBindingMode:BindingMode.OneWay,
 				propertyChanged:SeriesCollectionChanged
 			);
@@ -176,6 +178,12 @@ namespace QuadaRio.Plots {
 		/// Any add, remove or reorder in a bound series collection triggers a redraw.
 		/// </summary>
 		void SeriesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
+			if (e.NewItems != null) {
+				foreach (ClimateChartSeries series in e.NewItems) {
+					series.Owner = new System.WeakReference<ClimateChart>(this);
+					series.BindingContext = this.BindingContext;
+				}
+			}
 			InvalidateSurface();
 		}
 
@@ -322,6 +330,7 @@ namespace QuadaRio.Plots {
 		/// is copied to them by hand.
 		/// </summary>
 		protected override void OnBindingContextChanged() {
+			base.OnBindingContextChanged();
 			if (TempSeries != null) {
 				foreach (ClimateChartSeries series in TempSeries) {
 					series.BindingContext = this.BindingContext;
@@ -496,6 +505,7 @@ namespace QuadaRio.Plots {
 				// axis ends. For example, data from 18.3 to 24.7 gives an axis from 18 to 25.
 				y1Min = (float)Math.Floor(min);
 				y1Max = (float)Math.Ceiling(max);
+				if (y1Max <= y1Min) y1Max = y1Min + 1;
 				y1TickCount = 2;
 				y1TickInterval = y1Max - y1Min;
 				y1Width = TickSize + 2;
