@@ -132,7 +132,7 @@ namespace QuadaRio.Plots
             };
 
 
-            var padding = new Thickness(5.0);
+            var padding = Padding;
 
             float spacing = 5;
 
