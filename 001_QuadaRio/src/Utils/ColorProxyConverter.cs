@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using SkiaSharp;
@@ -11,7 +12,7 @@ namespace QuadaRio.Utils {
     /// Accepts "r,g,b" decimals, "#RGB"/"#RRGGBB" hex, or a public static SKColors field name; e.g.
     /// "10,20,30" gives SKColor(10,20,30).
     /// </summary>
-    public class ColorProxyConverter : TypeConverter {
+    public class ColorProxyConverter : Xamarin.Forms.TypeConverter {
         private static readonly Regex TRIPPLE_REGEX = new Regex(@"^(\d+),(\d+),(\d+)$");
         /// <summary>
         /// There is no alpha form, so "#80FF0000" falls through to the name lookup.
@@ -55,7 +56,8 @@ namespace QuadaRio.Utils {
                 var field_info = typeof(SKColors).GetField(
                     value, BindingFlags.Public | BindingFlags.Static
                 );
-                return (ColorProxy)field_info?.GetValue(null);
+                var field_value = field_info?.GetValue(null);
+                return field_value is SKColor color ? (ColorProxy)color : (ColorProxy)field_value;
             }
         }
     }
