@@ -68,6 +68,11 @@ namespace QuadaRio.Utils.Navigation
 
             if (TryGetValue(key, out var value))
             {
+                if (value == null)
+                {
+                    return true;
+                }
+
                 // Checks run in this order: exact type, assignable type, enum from a name or an
                 // integer string, then IConvertible.
                 internalType = value.GetType();
