@@ -36,8 +36,9 @@ namespace Xamarin.Essentials
 
         public FilePickerFileType(IDictionary<DevicePlatform, IEnumerable<string>> fileTypes) => this.fileTypes = fileTypes;
 
+        // As on a phone, a file type with no entry for this platform can't be used.
         public IEnumerable<string> Value =>
-            fileTypes != null && fileTypes.TryGetValue(DeviceInfo.Platform, out var types) ? types : null;
+            fileTypes.TryGetValue(DeviceInfo.Platform, out var types) ? types : throw new PlatformNotSupportedException("This platform does not support this file type.");
     }
 
     public class FileBase

@@ -230,11 +230,13 @@ namespace QuadaRio.ViewModels.Settings.Site
                 var result = await FilePicker.PickAsync(new PickOptions()
                 {
                     PickerTitle = I18n.CSVImport,
-                    FileTypes = new FilePickerFileType(new Dictionary
+                    FileTypes = DeviceInfo.Platform == DevicePlatform.UWP
+                        ? new FilePickerFileType(new Dictionary
                         <DevicePlatform, IEnumerable<string>>()
                     {
                         {DevicePlatform.UWP, new[] {".csv"}}
                     })
+                        : null
                 });
                 if (result != null)
                 {
