@@ -147,8 +147,8 @@ namespace QuadaRio.ViewModels.SiteVM
                 PushID = Receiver?.PushUser;
 
             PendingAddress = CurrentAddress;
-            // Pending triggers start empty on every initialization.
-            PendingTriggers = new ObservableCollection<string>();
+            // Pending triggers start as a copy of the current ones on every initialization.
+            PendingTriggers = new ObservableCollection<string>(CurrentTriggers ?? Enumerable.Empty<string>());
             PendingSmsEnabled = CurrentSmsEnabled;
             PendingEmailEnabled = CurrentEmailEnabled;
             PendingPushEnabled = CurrentPushEnabled;
