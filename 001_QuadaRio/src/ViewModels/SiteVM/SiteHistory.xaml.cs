@@ -19,6 +19,8 @@ namespace QuadaRio.ViewModels.SiteVM
 	{
 		public const int ItemsPerPage = 100;
 
+		private int updateVersion;
+
 		public Model.Site Site { get { return Model; } }
 
 		public System.Collections.Generic.IReadOnlyList<StringLogEntryGrouping> GroupedHistory { get; private set; }
@@ -115,6 +117,7 @@ namespace QuadaRio.ViewModels.SiteVM
 
 		private async Task UpdateItems()
 		{
+			int version = System.Threading.Interlocked.Increment(ref updateVersion);
 			// Page is 1-based, so page 1 starts at offset 0 and page 3 at offset 200.
 			int start = ItemsPerPage * (Page - 1);
 
@@ -156,6 +159,8 @@ namespace QuadaRio.ViewModels.SiteVM
 					.ToArray();
 				Device.InvokeOnMainThreadAsync(() =>
 				{
+					if (version != System.Threading.Volatile.Read(ref updateVersion))
+						return;
 					GroupedHistory = new_history;
 					OnPropertyChanged(nameof(GroupedHistory));
 					// Visibility is recomputed after every rebuild because new HistoryItem objects
