@@ -37,7 +37,7 @@ namespace QuadaRio.Views.Parts
         {
             DynamicBackgroundFrame frame = (DynamicBackgroundFrame)obj;
             // An empty name, the default, keeps whichever resource is already applied.
-            if (((string)newValue).Length > 0)
+            if (!string.IsNullOrEmpty((string)newValue))
             {
                 frame.SetDynamicResource(VisualElement.BackgroundColorProperty, (string)newValue);
             }
