@@ -178,7 +178,7 @@ namespace QuadaRio.Views.Parts
             this.AbortAnimation("ContentHeight");
 
             // Measuring at the current Width gives the height the content needs at this width.
-            Size size = Content.Measure(Width, 200, MeasureFlags.IncludeMargins).Request;
+            Size size = Content.Measure(Width, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request;
             double full_height = size.Height;
 
             // diff between last animation height and new height: if they are very close, don't bother with animation
