@@ -29,10 +29,21 @@ namespace QuadaRio.Views.Site
 
             // Legend labels take their localized text when the series are built, so a language
             // change rebuilds every series.
-            LocalizationResourceManager.Current.PropertyChanged += (sender, args) =>
+            SubscribeToLanguageChanges(this);
+        }
+
+        static void SubscribeToLanguageChanges(ClimateDrawingChart chart)
+        {
+            var weakChart = new WeakReference<ClimateDrawingChart>(chart);
+            System.ComponentModel.PropertyChangedEventHandler handler = null;
+            handler = (sender, args) =>
             {
-                UpdateChildChartSeries();
+                if (weakChart.TryGetTarget(out var target))
+                    target.UpdateChildChartSeries();
+                else
+                    LocalizationResourceManager.Current.PropertyChanged -= handler;
             };
+            LocalizationResourceManager.Current.PropertyChanged += handler;
         }
 
         public IEnumerable Children7DData
