@@ -50,7 +50,7 @@ namespace QuadaRio.Droid
 			}
 			else
 			{
-				Window?.AddFlags(WindowManagerFlags.AllowLockWhileScreenOn | WindowManagerFlags.KeepScreenOn | WindowManagerFlags.Fullscreen);
+				Window?.AddFlags(WindowManagerFlags.ShowWhenLocked | WindowManagerFlags.TurnScreenOn | WindowManagerFlags.AllowLockWhileScreenOn | WindowManagerFlags.KeepScreenOn | WindowManagerFlags.Fullscreen);
 			}
 
 			SetContentView(Resource.Layout.AlarmActivity);
@@ -145,7 +145,7 @@ namespace QuadaRio.Droid
 			}
 			else
 			{
-				Window?.ClearFlags(WindowManagerFlags.AllowLockWhileScreenOn | WindowManagerFlags.KeepScreenOn | WindowManagerFlags.Fullscreen);
+				Window?.ClearFlags(WindowManagerFlags.ShowWhenLocked | WindowManagerFlags.TurnScreenOn | WindowManagerFlags.AllowLockWhileScreenOn | WindowManagerFlags.KeepScreenOn | WindowManagerFlags.Fullscreen);
 			}
 
 			if (button != null)

@@ -26,6 +26,8 @@ namespace Android.Views
         AllowLockWhileScreenOn = 0x1,
         KeepScreenOn = 0x80,
         Fullscreen = 0x400,
+        ShowWhenLocked = 0x80000,
+        TurnScreenOn = 0x200000,
     }
 
     [Flags]
