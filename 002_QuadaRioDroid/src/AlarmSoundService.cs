@@ -35,12 +35,26 @@ namespace QuadaRio.Droid
 			{
 				if (intent.Extras != null)
 				{
-					alarmMessageId = intent.Extras.GetInt("message_id", -1);
+					var messageId = intent.Extras.GetInt("message_id", -1);
+					if (alarmMessageId != -1 && alarmMessageId != messageId)
+					{
+						(GetSystemService(NotificationService) as NotificationManager)?.Cancel(alarmMessageId);
+					}
+					alarmMessageId = messageId;
 
-					previousVolume = intent.Extras.GetInt("prev_volume", -1);
+					if (previousVolume == -1)
+					{
+						previousVolume = intent.Extras.GetInt("prev_volume", -1);
+					}
 					// Null when no policy was captured, which leaves the policy unrestored.
-					previousPolicy = intent.Extras!.GetParcelable("prev_policy") as NotificationManager.Policy;
-					previousFilter = (InterruptionFilter)intent.Extras.GetInt("prev_filter");
+					if (previousPolicy == null)
+					{
+						previousPolicy = intent.Extras!.GetParcelable("prev_policy") as NotificationManager.Policy;
+					}
+					if (previousFilter == InterruptionFilter.Unknown)
+					{
+						previousFilter = (InterruptionFilter)intent.Extras.GetInt("prev_filter");
+					}
 				}
 
 				Start();

@@ -143,12 +143,15 @@ namespace QuadaRio.Tests
         {
             App.SignedOut();
             Phone.AudioManager.SetStreamVolume(Stream.Notification, 3, 0);
-            var (id, _) = FireAlarm();
+            var (first, _) = FireAlarm();
             App.WaitFor(() => Sounding, "the alarm sound");
             Assert.Equal(5, Volume);
+            // A second alarm while the first sounds takes its place; the user's volume still comes back.
+            var (id, _) = FireAlarm();
             Notifications.Dismiss(id);
             App.WaitFor(() => !Sounding, "the sound stopped");
             Assert.Equal(3, Volume);
+            Assert.False(Notifications.ActiveNotifications.ContainsKey(first));
 
             Phone.Locked = true;
             try
