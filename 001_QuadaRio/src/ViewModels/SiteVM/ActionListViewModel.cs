@@ -83,7 +83,7 @@ namespace QuadaRio.ViewModels.SiteVM
             });
             AuthorizeCommand = new AsyncCommand(DoCriticalAuthorize);
             // A language change rebuilds the static label lists from the current I18n strings.
-            LocalizationResourceManager.Current.PropertyChanged += (_, _) => UpdateLists();
+            LocalizationResourceManager.Current.PropertyChanged += LanguageChanged;
             UpdateLists();
 
         }
@@ -137,8 +137,11 @@ namespace QuadaRio.ViewModels.SiteVM
             OnPropertyChanged(null);
         }
 
+        private void LanguageChanged(object _, System.ComponentModel.PropertyChangedEventArgs __) => UpdateLists();
+
         public override void Dispose()
         {
+            LocalizationResourceManager.Current.PropertyChanged -= LanguageChanged;
             ActionViewModels?.DisposeItems();
             base.Dispose();
         }

@@ -84,7 +84,15 @@ namespace QuadaRio.ViewModels.SiteVM
 			UpdateItems().FireAndForget();
 			// A language change rebuilds the page so the day headings use the new culture and
 			// translations.
-			Xamarin.CommunityToolkit.Helpers.LocalizationResourceManager.Current.PropertyChanged += (object _, System.ComponentModel.PropertyChangedEventArgs _) => { UpdateItems().FireAndForget(); };
+			Xamarin.CommunityToolkit.Helpers.LocalizationResourceManager.Current.PropertyChanged += LanguageChanged;
+		}
+
+		private void LanguageChanged(object _, System.ComponentModel.PropertyChangedEventArgs __) => UpdateItems().FireAndForget();
+
+		public override void Dispose()
+		{
+			Xamarin.CommunityToolkit.Helpers.LocalizationResourceManager.Current.PropertyChanged -= LanguageChanged;
+			base.Dispose();
 		}
 
 		public override void OnChangeSignaled(object source, string[] changes)

@@ -153,7 +153,7 @@ namespace QuadaRio.ViewModels.SiteVM
 
 			// Only the text-bearing properties are refreshed on a language change; the charts keep
 			// their existing address names.
-			Xamarin.CommunityToolkit.Helpers.LocalizationResourceManager.Current.PropertyChanged += (_, _) =>
+			languageChanged = (_, _) =>
 			{
 				GenerateTranslatedText();
 				OnPropertyChanged(nameof(OverviewInfoRow1));
@@ -163,7 +163,10 @@ namespace QuadaRio.ViewModels.SiteVM
 				OnPropertyChanged(nameof(TodayEventsSummaryText));
 				OnPropertyChanged(nameof(SevenDaysEventsSummaryText));
 			};
+			Xamarin.CommunityToolkit.Helpers.LocalizationResourceManager.Current.PropertyChanged += languageChanged;
 		}
+
+		private readonly System.ComponentModel.PropertyChangedEventHandler languageChanged;
 
 		public override void OnChangeSignaled(object source, string[] changes)
 		{
@@ -341,6 +344,7 @@ namespace QuadaRio.ViewModels.SiteVM
 
 		public override void Dispose()
 		{
+			Xamarin.CommunityToolkit.Helpers.LocalizationResourceManager.Current.PropertyChanged -= languageChanged;
 			AlarmSummaryItems.Clear();
 			AlarmChartItems = null;
 			FaultChartItems = null;
