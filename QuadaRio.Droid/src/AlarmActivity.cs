@@ -43,7 +43,7 @@ namespace QuadaRio.Droid
 
 			// API 27 and later use the activity methods; older versions only honour the equivalent
 			// window flags.
-			if ((int)Build.VERSION.SdkInt >= 27)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.OMr1)
 			{
 				SetShowWhenLocked(true);
 				SetTurnScreenOn(true);
@@ -138,7 +138,7 @@ namespace QuadaRio.Droid
 
 			// Reverses whichever lock-screen mechanism was chosen in OnCreate for the same API
 			// level.
-			if ((int)Build.VERSION.SdkInt >= 27)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.OMr1)
 			{
 				SetShowWhenLocked(false);
 				SetTurnScreenOn(false);

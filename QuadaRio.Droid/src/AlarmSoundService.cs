@@ -117,7 +117,7 @@ namespace QuadaRio.Droid
 			var notificationManager = ctx.GetSystemService(NotificationService) as NotificationManager;
 
 			// Requires an unrestricted notification policy filter _if_ the DND mode/do not disturb is active.
-			var requiresDndCheck = (int)Build.VERSION.SdkInt >= 23 && notificationManager != null &&
+			var requiresDndCheck = Build.VERSION.SdkInt >= BuildVersionCodes.M && notificationManager != null &&
 								   notificationManager.CurrentInterruptionFilter > InterruptionFilter.All;
 
 			var hasDndAccess = requiresDndCheck && notificationManager?.IsNotificationPolicyAccessGranted == true;
@@ -157,7 +157,7 @@ namespace QuadaRio.Droid
 
 			// API 26+ refuses background starts of plain services, so the foreground variant is
 			// needed.
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				ctx.StartForegroundService(intent);
 			}

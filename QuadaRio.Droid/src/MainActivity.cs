@@ -62,7 +62,7 @@ namespace QuadaRio.Droid
         {
             base.OnActivityResult(requestCode, resultCode, data);
             // IsNotificationPolicyAccessGranted exists only on API 23 and later.
-            if (requestCode == DND_REQUEST_CODE && (int)global::Android.OS.Build.VERSION.SdkInt >= 23)
+            if (requestCode == DND_REQUEST_CODE && global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 var notificationManager = (NotificationManager)GetSystemService(NotificationService);
                 if (notificationManager != null && notificationManager.IsNotificationPolicyAccessGranted)

@@ -32,7 +32,7 @@ namespace QuadaRio.Droid
 		// settings the user has changed.
 		public static void CreateChannel(Context ctx)
 		{
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				try
 				{

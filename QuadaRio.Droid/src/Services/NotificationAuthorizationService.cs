@@ -24,7 +24,7 @@ namespace QuadaRio.Droid.Services
 		public Task<bool> IsCriticalAuthorizedAsync()
 		{
 			// There is no do-not-disturb access to grant before API 23.
-			if ((int)Build.VERSION.SdkInt < 23)
+			if (Build.VERSION.SdkInt < BuildVersionCodes.M)
 				return Task.FromResult(true);
 
 			var notificationManager = Application.Context.GetSystemService(Context.NotificationService) as NotificationManager;

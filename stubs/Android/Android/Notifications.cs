@@ -207,7 +207,7 @@ namespace Android.App
         {
             lock (gate)
             {
-                if ((int)Build.VERSION.SdkInt >= 26 && !channels.ContainsKey(notification.ChannelId ?? ""))
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O && !channels.ContainsKey(notification.ChannelId ?? ""))
                 {
                     Console.Error.WriteLine($"NotificationService: No Channel found for channel \"{notification.ChannelId}\", notification #{id} not posted");
                     return;
