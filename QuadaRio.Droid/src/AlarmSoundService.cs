@@ -84,14 +84,13 @@ namespace QuadaRio.Droid
 
 		private void Start()
 		{
-			Intent deleteIntent = GetStopIntent(this);
 			// Tapping the service's own notification sends the stop action.
-			var deletePendingIntent = PendingIntent.GetService(this, 0, deleteIntent, PendingIntentFlags.Immutable);
+			var stopPendingIntent = PendingIntent.GetService(this, 0, GetStopIntent(this), PendingIntentFlags.Immutable);
 
 			var notification = new NotificationCompat.Builder(ApplicationContext, X2FirebaseService.DefaultChannelID)
 				.SetContentTitle("BravaLor Alarm")
 				.SetSmallIcon(Resource.Drawable.ic_alarm)
-				.SetContentIntent(deletePendingIntent)
+				.SetContentIntent(stopPendingIntent)
 				.Build();
 
 			// Must follow a foreground-service start within the system time limit, or API 26+ ends
@@ -143,8 +142,8 @@ namespace QuadaRio.Droid
 					previousVolume = audioManager.GetStreamVolume(Stream.Notification);
 
 					// 80% of the maximum, truncated: a maximum of 7 gives 5.6, so 5.
-					var maxVol = audioManager.GetStreamMaxVolume(Stream.Notification) * 0.8;
-					audioManager.SetStreamVolume(Stream.Notification, (int)maxVol, 0);
+					var alarmVolume = audioManager.GetStreamMaxVolume(Stream.Notification) * 0.8;
+					audioManager.SetStreamVolume(Stream.Notification, (int)alarmVolume, 0);
 				}
 			}
 
