@@ -7,7 +7,7 @@ using QuadaRio.ViewModels.Settings.Zone;
 using QuadaRio.Views.Settings;
 using Xamarin.Forms;
 using Xunit;
-using Area = CloudServer.State.Address;
+using CloudAddress = CloudServer.State.Address;
 
 namespace QuadaRio.Tests
 {
@@ -33,7 +33,7 @@ namespace QuadaRio.Tests
             return zones;
         }
 
-        static Area Cloud(string id)
+        static CloudAddress Cloud(string id)
         {
             lock (App.Store.Sync)
                 return App.Store.FindAddress(id);
@@ -45,7 +45,7 @@ namespace QuadaRio.Tests
             App.Boot();
             var id = $"X2.VIRTUAL.AREA.1.{n}";
             lock (App.Store.Sync)
-                App.Store.Addresses.Add(new Area { Id = id, Name = name, Type = -2, System = "AREA", SignalType = "area", SiteId = 1, Changed = App.Store.Now, Status = { "area:disabled" } });
+                App.Store.Addresses.Add(new CloudAddress { Id = id, Name = name, Type = -2, System = "AREA", SignalType = "area", SiteId = 1, Changed = App.Store.Now, Status = { "area:disabled" } });
             return id;
         }
 
@@ -73,7 +73,7 @@ namespace QuadaRio.Tests
         {
             App.Boot();
             lock (App.Store.Sync)
-                App.Store.Addresses.Add(new Area { Id = "X2.ZONE.1.3", Name = "Garden", Type = -3, SiteId = 1, Changed = App.Store.Now });
+                App.Store.Addresses.Add(new CloudAddress { Id = "X2.ZONE.1.3", Name = "Garden", Type = -3, SiteId = 1, Changed = App.Store.Now });
             try
             {
                 var list = OpenZones();
