@@ -14,7 +14,7 @@ using Xunit;
 
 namespace QuadaRio.Tests
 {
-    // The main screen and the site view (issue 6): the site menu, the site tabs and what they show.
+    // The main screen and the site view: the site menu, the site tabs and what they show.
     public class SiteViewTests
     {
         static T Vm<T>(BindableObject view) => Phone.Invoke(() => (T)view.BindingContext);
