@@ -74,15 +74,15 @@ namespace QuadaRio.Controls
 			var path = new SKPath();
 			for (var i = 1; i <= 3; i++)
 			{
-				var outer_radius = stroke * i * 2;
-				var inner_radius = outer_radius + stroke;
-				var outer_rect = new SKRect(x - outer_radius, y - outer_radius, x + outer_radius, y + outer_radius);
+				var inner_radius = stroke * i * 2;
+				var outer_radius = inner_radius + stroke;
 				var inner_rect = new SKRect(x - inner_radius, y - inner_radius, x + inner_radius, y + inner_radius);
+				var outer_rect = new SKRect(x - outer_radius, y - outer_radius, x + outer_radius, y + outer_radius);
 				// Ring i spans 2i to 2i+1 strokes. The innermost ring spins three times as fast as
 				// the outermost.
 				var start_angle = angle * (4 - i) - 90;
-                path.ArcTo(outer_rect, start_angle, 90.0f, true);
-                path.ArcTo(inner_rect, start_angle + 90, -90.0f, false);
+                path.ArcTo(inner_rect, start_angle, 90.0f, true);
+                path.ArcTo(outer_rect, start_angle + 90, -90.0f, false);
             }
 
 			canvas.DrawPath(path, paint);

@@ -33,7 +33,7 @@ namespace QuadaRio.Model
 
     public interface IEnumStringConfig : IEnumConfig
     {
-        string Suffix { get; }
+        string Prefix { get; }
     }
 
     public class EnumConfig<T> : IEnumConfig
@@ -78,11 +78,11 @@ namespace QuadaRio.Model
     public class EnumStringConfig<T> : EnumConfig<T>, IEnumStringConfig
         where T : Enum
     {
-        public string Suffix { get; }
+        public string Prefix { get; }
 
-        public EnumStringConfig(string suffix)
+        public EnumStringConfig(string prefix)
         {
-            Suffix = suffix;
+            Prefix = prefix;
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace QuadaRio.Model
         /// </summary>
         public override object ServerToInternal(object value)
         {
-            return Enum.Parse(typeof(T), $"{Suffix}{value}");
+            return Enum.Parse(typeof(T), $"{Prefix}{value}");
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace QuadaRio.Model
         /// </summary>
         public override object InternalToServer(object value)
         {
-            return value.ToString().Replace(Suffix, "");
+            return value.ToString().Replace(Prefix, "");
         }
     }
 

@@ -608,14 +608,14 @@ namespace QuadaRio.Model
             }
 
             var display_type_before = drawing.DisplayType;
-            var image_id_before = drawing.Image;
+            var image_id = drawing.Image;
 
             // if the drawing showed an image that is replaced or no longer shown, the old image is removed
             if (display_type_before == DrawingDisplayType.IMAGE && displayType != null
                 && (displayType != DrawingDisplayType.IMAGE || imageFile is object))
             {
                 await Cloud.DeleteDrawingImage(ID, drawing.ID); 
-                image_id_before = "";
+                image_id = "";
             }
 
             // An upload happens only when the new display type is IMAGE and a file is given; the
@@ -624,11 +624,11 @@ namespace QuadaRio.Model
             {
                 using var str = await imageFile.OpenReadAsync();
                 using var buff = new BufferedStream(str);
-                image_id_before = await Cloud.UploadDrawingImage(ID, drawing.ID, buff, imageFile.FileName);
+                image_id = await Cloud.UploadDrawingImage(ID, drawing.ID, buff, imageFile.FileName);
             }
 
             drawing.Update(name ?? drawing.Name, type ?? drawing.Type,
-                            displayType ?? drawing.DisplayType, image_id_before,
+                            displayType ?? drawing.DisplayType, image_id,
                             position ?? drawing.Coordinates);
 
             // this will be updated by the API upload image call

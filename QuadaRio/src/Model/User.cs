@@ -193,12 +193,11 @@ namespace QuadaRio.Model
       Cloud.Logout();
     }
 
-    public async Task<(bool wrong_password, string message)> DeleteAccount(string password)
+    public async Task<(bool success, string message)> DeleteAccount(string password)
     {
       try
       {
-        // Any exception is logged and reported as (false, "internal_error"), meaning not a wrong
-        // password.
+        // Any exception is logged and reported as (false, "internal_error").
         return (await Cloud.DeleteSelf(password));
       }
       catch (Exception e)

@@ -268,18 +268,18 @@ namespace QuadaRio.Plots
                 // which puts the label on the right.
                 if (items.Length == 1)
                     lineAngle = angle + sweepAngle / 3.0f;
-                var rightSide = (float)Math.Cos(lineAngle / 180.0 * Math.PI);
-                var ySign = (float)Math.Sin(lineAngle / 180.0 * Math.PI);
+                var dirX = (float)Math.Cos(lineAngle / 180.0 * Math.PI);
+                var dirY = (float)Math.Sin(lineAngle / 180.0 * Math.PI);
 
-                float lineStartX = centerX + rightSide * circleRadius;
-                float lineStartY = centerY + ySign * circleRadius;
-                float lineMidX = lineStartX + rightSide * 5.0f;
-                float lineMidY = lineStartY + ySign * 5.0f;
+                float lineStartX = centerX + dirX * circleRadius;
+                float lineStartY = centerY + dirY * circleRadius;
+                float lineMidX = lineStartX + dirX * 5.0f;
+                float lineMidY = lineStartY + dirY * 5.0f;
 
                 float lineEndX;
                 float lineEndY;
                 SKRect labelRect;
-                if (rightSide > 0)
+                if (dirX > 0)
                 {
                     lineEndX = rightLabelOffset;
                     lineEndY = Math.Max(lineMidY, rightLabelY + 15.0f);
@@ -300,8 +300,8 @@ namespace QuadaRio.Plots
                 linePath.LineTo(lineEndX, lineEndY);
 
                 // Moves a quarter radius inward, to the middle of the ring between r/2 and r.
-                float numberX = lineStartX - rightSide * circleRadius / 4.0f;
-                float numberY = lineStartY - ySign * circleRadius / 4.0f;
+                float numberX = lineStartX - dirX * circleRadius / 4.0f;
+                float numberY = lineStartY - dirY * circleRadius / 4.0f;
 
                 itemDescriptions.Add(new ItemDescription() {
                     item = item,
@@ -311,7 +311,7 @@ namespace QuadaRio.Plots
                     linePath = linePath,
                     labelBounds = labelRect,
                     labelAnchor = new SKPoint(lineEndX, lineEndY),
-                    leftSide = rightSide <= 0.0f,
+                    leftSide = dirX <= 0.0f,
                     value = value,
                     numberAnchor = new SKPoint(numberX, numberY)
                 });

@@ -183,9 +183,9 @@ namespace QuadaRio.Plots
             // land just above maximumValue.
             for (var value = minimumValue; value <= maximumValue + 0.001; value += intervals)
             {
-                var clampedValue = (value - minimumValue) / (maximumValue - minimumValue);
+                var fraction = (value - minimumValue) / (maximumValue - minimumValue);
 
-                var x = (float)(centerX + ((rightX - centerX) * clampedValue));
+                var x = (float)(centerX + ((rightX - centerX) * fraction));
 
                 canvas.DrawLine(x, topY - 4, x, topY, linePaint);
 
@@ -198,7 +198,7 @@ namespace QuadaRio.Plots
                 // middle ones proportionally in between, so text stays inside the axis span.
                 canvas.DrawText(
                     text,
-                    x - (clampedValue * width),
+                    x - (fraction * width),
                     topY - 5,
                     labelPaint);
             }
@@ -207,9 +207,9 @@ namespace QuadaRio.Plots
             {
                 var (Name, Value) = elements[idx];
 
-                float clampedValue = ((float)Value - minimumValue) / (maximumValue - minimumValue);
+                float fraction = ((float)Value - minimumValue) / (maximumValue - minimumValue);
 
-                var x = (float)(centerX + ((rightX - centerX) * clampedValue));
+                var x = (float)(centerX + ((rightX - centerX) * fraction));
 
                 float y = (float)(topY + spacing + ((rowHeight + spacing) * idx));
                 var bottomY = y + rowHeight;
@@ -255,9 +255,9 @@ namespace QuadaRio.Plots
 
             if (TargetValue.HasValue)
             {
-                float clampedValue = (TargetValue.Value - minimumValue) / (maximumValue - minimumValue);
+                float fraction = (TargetValue.Value - minimumValue) / (maximumValue - minimumValue);
 
-                var x = (float)(centerX + ((rightX - centerX) * clampedValue));
+                var x = (float)(centerX + ((rightX - centerX) * fraction));
 
                 canvas.DrawLine(x, topY, x, (float)(Height - padding.Bottom), linePaint);
             }

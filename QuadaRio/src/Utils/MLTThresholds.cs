@@ -58,27 +58,27 @@ namespace QuadaRio.Utils
         }
 
         /// <summary>
-        /// Each axis is 22 hex characters: 6 for high, then 8 for attention, then 8 for warning.
-        /// Only the high level is built with the true flag.
+        /// Each axis is 22 hex characters: 6 for RMS velocity, then 8 for RMS acceleration, then 8
+        /// for zero-to-peak acceleration. Only the velocity levels are built with the true flag.
         /// </summary>
         static MLTAxisThreshold ParseAxis(string input)
         {
-            var highHex = input.Substring(0, 6);
-            var attentionHex = input.Substring(6, 8);
-            var warningHex = input.Substring(14, 8);
+            var rmsVelocityHex = input.Substring(0, 6);
+            var rmsAccelerationHex = input.Substring(6, 8);
+            var zeroPeakHex = input.Substring(14, 8);
 
             // this is not a typo! the bits don't start at the start of the number because they're
             // technically out of range for int, but this causes it to start at the end instead
-            var high = new BitVector32(int.Parse(highHex, NumberStyles.HexNumber));
+            var rmsVelocity = new BitVector32(int.Parse(rmsVelocityHex, NumberStyles.HexNumber));
             // Eight hex digits above 7FFFFFFF parse to a negative int rather than overflowing; for
             // example, FFFFFFFF gives -1.
-            var attention = new BitVector32(int.Parse(attentionHex, NumberStyles.HexNumber));
-            var warning = new BitVector32(int.Parse(warningHex, NumberStyles.HexNumber));
+            var rmsAcceleration = new BitVector32(int.Parse(rmsAccelerationHex, NumberStyles.HexNumber));
+            var zeroPeak = new BitVector32(int.Parse(zeroPeakHex, NumberStyles.HexNumber));
 
             return new MLTAxisThreshold(
-                new MLTThresholdLevels(high, true),
-                new MLTThresholdLevels(attention, false),
-                new MLTThresholdLevels(warning, false));
+                new MLTThresholdLevels(rmsVelocity, true),
+                new MLTThresholdLevels(rmsAcceleration, false),
+                new MLTThresholdLevels(zeroPeak, false));
         }
 
         /// <summary>

@@ -19,16 +19,15 @@ namespace QuadaRio.Model.Stats {
             for (int i = 0; i < len; i++) {
                 Points[i] = new DataPoint(raw.Data[i, 0], raw.Data[i, 1]);
             }
-            // Despite its name, should_sort ends up true when the points are already in order, so
-            // the sort only runs when some point is earlier than its predecessor.
-            bool should_sort = true;
+            // The sort only runs when some point is earlier than its predecessor.
+            bool is_sorted = true;
             for (int i = 1; i < Points.Length; i++) {
                 if (Points[i].DT < Points[i - 1].DT) {
-                    should_sort = false;
+                    is_sorted = false;
                     break;
                 }
             }
-            if (!should_sort) {
+            if (!is_sorted) {
                 Points = Points.OrderBy(pt => pt.DT).ToArray();
             }
             // With no explicit bounds the segment spans its first to last point; an empty Data

@@ -210,10 +210,10 @@ namespace QuadaRio.Model.Stats {
                 var nextPt = points[i];
                 // Trapezoid rule: each step adds the mean of its two ends times its length.
                 var ptAvg = (pt.Value + nextPt.Value) / 2.0; // average from pt -> nextPt
-                // Despite the name this is in days, and the mean divides by days too, so the units
-                // cancel and give a time-weighted average.
-                var deltaHours = (nextPt.DT - pt.DT).TotalDays;
-                weightedTotalSum += ptAvg * deltaHours;
+                // The mean divides by days too, so the units cancel and give a time-weighted
+                // average.
+                var deltaDays = (nextPt.DT - pt.DT).TotalDays;
+                weightedTotalSum += ptAvg * deltaDays;
                 if (double.IsNaN(max) || nextPt.Value > max) max = nextPt.Value;
                 if (double.IsNaN(min) || nextPt.Value < min) min = nextPt.Value;
             }

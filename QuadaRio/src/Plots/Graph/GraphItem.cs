@@ -31,11 +31,7 @@ namespace QuadaRio.Plots.Graph
         public static readonly BindableProperty RemoveCommandProperty =
             BindableProperty.Create("RemoveCommand", typeof(ICommand), typeof(GraphItem), null, BindingMode.TwoWay);
 
-        /// <summary>
-        /// The property is registered under the name "IsAlarmsVisible", which is the name bindings
-        /// must use, not the field name.
-        /// </summary>
-        public static readonly BindableProperty AlarmLevelsProperty =
+        public static readonly BindableProperty IsAlarmsVisibleProperty =
             BindableProperty.Create("IsAlarmsVisible", typeof(bool), typeof(GraphItem), false, BindingMode.TwoWay,
                 null, VisibilityChanged);
 
@@ -83,10 +79,10 @@ namespace QuadaRio.Plots.Graph
         }
         public bool IsAlarmsVisible
         {
-            get { return (bool)GetValue(AlarmLevelsProperty); }
+            get { return (bool)GetValue(IsAlarmsVisibleProperty); }
             set
             {
-                SetValue(AlarmLevelsProperty, value);
+                SetValue(IsAlarmsVisibleProperty, value);
             }
         }
         private static void ColorChanged(BindableObject obj, object old_value, object new_value)

@@ -305,32 +305,32 @@ namespace QuadaRio.Plots.Graph
 					// thresholds; the others get a min/max pair from address config, with per-key
 					// defaults.
 					if (address.IsMLT) {
+						object prewarnColor;
+						App.Current.Resources.TryGetValue("FaultColor", out prewarnColor);
 						object warnColor;
-						App.Current.Resources.TryGetValue("FaultColor", out warnColor);
+						App.Current.Resources.TryGetValue("WarningColor", out warnColor);
 						object alarmColor;
-						App.Current.Resources.TryGetValue("WarningColor", out alarmColor);
-						object maxColor;
-						App.Current.Resources.TryGetValue("AlarmColor", out maxColor);
+						App.Current.Resources.TryGetValue("AlarmColor", out alarmColor);
 
 						(decimal prewarnValue, decimal warnValue, decimal alarmValue) = MltMinMaxValues(series.SeriesKey, address);
 						annotations.Add(new HorizontalLineAnnotation {
 							Y1 = (double) prewarnValue,
 							IsVisible = ShowAlarms,
-							StrokeColor = warnColor != null ? (Color) warnColor : Color.Yellow,
+							StrokeColor = prewarnColor != null ? (Color) prewarnColor : Color.Yellow,
 							StrokeWidth = 5,
 							Text = GetAlarmLabel(series.Name, true, 0)
 						});
 						annotations.Add(new HorizontalLineAnnotation {
 							Y1 = (double) warnValue,
 							IsVisible = ShowAlarms,
-							StrokeColor = alarmColor != null ? (Color) alarmColor : Color.Orange,
+							StrokeColor = warnColor != null ? (Color) warnColor : Color.Orange,
 							StrokeWidth = 5,
 							Text = GetAlarmLabel(series.Name, true, 1)
 						});
 						annotations.Add(new HorizontalLineAnnotation {
 							Y1 = (double) alarmValue,
 							IsVisible = ShowAlarms,
-							StrokeColor = maxColor != null ? (Color) maxColor : Color.Red,
+							StrokeColor = alarmColor != null ? (Color) alarmColor : Color.Red,
 							StrokeWidth = 5,
 							Text = GetAlarmLabel(series.Name, true, 2)
 						});

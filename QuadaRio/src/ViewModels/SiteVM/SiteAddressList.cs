@@ -29,7 +29,7 @@ namespace QuadaRio.ViewModels.SiteVM {
             propertyChanged: SearchTextChanged);
 
         public static readonly BindableProperty IsFlatListProperty = BindableProperty.Create(nameof(IsFlatList), typeof(bool), typeof(SiteAddressList), false,
-        propertyChanged: FlatMapTextChanged);
+        propertyChanged: IsFlatListChanged);
 
         public IReadOnlyCollection<StringAddressGrouping> GroupedAddresses {get; private set;}
         public AsyncCommand ShowAddress {get;}
@@ -199,7 +199,7 @@ namespace QuadaRio.ViewModels.SiteVM {
             list.OnPropertyChanged(nameof(FilterIconType));
         }
 
-        private static void FlatMapTextChanged(BindableObject obj, object old_value, object new_value) {
+        private static void IsFlatListChanged(BindableObject obj, object old_value, object new_value) {
             SiteAddressList list = (SiteAddressList)obj;
             list.OnPropertyChanged(nameof(SensorViewIcon));
         }

@@ -158,7 +158,7 @@ namespace QuadaRio.ViewModels.SiteVM
         {
             // The histograms and the warmest/coldest lists use indoor plus outdoor points, while
             // the four means keep indoor and outdoor apart.
-            var indoor = GetRelevantIndoorAddresses().Concat(GetRelevantOutdoorAddresses());
+            var indoorAndOutdoor = GetRelevantIndoorAddresses().Concat(GetRelevantOutdoorAddresses());
             var indoorOnly = GetRelevantIndoorAddresses();
             var outdoorOnly = GetRelevantOutdoorAddresses(); 
 
@@ -178,7 +178,7 @@ namespace QuadaRio.ViewModels.SiteVM
 
             var temperatures = new List<HistogramItem>();
             var humidity = new List<HistogramItem>();
-            foreach (var address in indoor)
+            foreach (var address in indoorAndOutdoor)
             {
                 var temp = AddressValues.ExtractNumericTemperature(address);
                 if (temp != null)
@@ -207,12 +207,12 @@ namespace QuadaRio.ViewModels.SiteVM
 
             // Points without a temperature are left out. Fewer than five readings give a shorter
             // list. The sort is stable, so ties keep drawing order.
-            WarmestItems = indoor.Select(addr => (addr,AddressValues.ExtractNumericTemperature(addr))).Where(pair => pair.Item2 != null).OrderByDescending(pair => pair.Item2.Value).Take(5).Select(pair => new ChartItem()
+            WarmestItems = indoorAndOutdoor.Select(addr => (addr,AddressValues.ExtractNumericTemperature(addr))).Where(pair => pair.Item2 != null).OrderByDescending(pair => pair.Item2.Value).Take(5).Select(pair => new ChartItem()
             {
                 Name = pair.addr.Name,
                 Value = (float)pair.Item2.Value
             }).ToArray();
-            ColdestItems = indoor.Select(addr => (addr,AddressValues.ExtractNumericTemperature(addr))).Where(pair => pair.Item2 != null).OrderBy(pair => pair.Item2.Value).Take(5).Select(pair => new ChartItem()
+            ColdestItems = indoorAndOutdoor.Select(addr => (addr,AddressValues.ExtractNumericTemperature(addr))).Where(pair => pair.Item2 != null).OrderBy(pair => pair.Item2.Value).Take(5).Select(pair => new ChartItem()
             {
                 Name = pair.addr.Name,
                 Value = (float)pair.Item2.Value

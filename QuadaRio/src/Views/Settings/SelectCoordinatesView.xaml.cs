@@ -48,7 +48,7 @@ namespace QuadaRio.Views.Settings
         {
             var hasLocationPermission = await Utils.Permission.Location.CheckAndRequestPermissionAsync(false) ==
                                         PermissionStatus.Granted;
-            var webMessageWithLocationExists = false;
+            var hasSavedPosition = false;
 
             if (this.map == null)
             {
@@ -56,24 +56,24 @@ namespace QuadaRio.Views.Settings
 
                 // Radius in kilometres for the first view: 10 around the default centre, 0.1
                 // around a saved point.
-                double miles = 10;
+                double radiusKm = 10;
                 if (this.ViewModel != null)
                 {
-                    var lastMarker = this.ViewModel.LatLngValue;
+                    var savedPosition = this.ViewModel.LatLngValue;
 
                     //Fix a problem where old location value was stored in the database as 0,0
-                    if (lastMarker.Latitude != 0 && lastMarker.Longitude != 0)
+                    if (savedPosition.Latitude != 0 && savedPosition.Longitude != 0)
                     {
-                        mapCenter = lastMarker;
-                        miles = 0.1;
-                        webMessageWithLocationExists = true;
+                        mapCenter = savedPosition;
+                        radiusKm = 0.1;
+                        hasSavedPosition = true;
                     }
                 }
 
-                this.map = new Map(MapSpan.FromCenterAndRadius(mapCenter, Distance.FromKilometers(miles)))
+                this.map = new Map(MapSpan.FromCenterAndRadius(mapCenter, Distance.FromKilometers(radiusKm)))
                 {
                     // On UWP the user's position is hidden whenever a saved point exists.
-                    IsShowingUser = hasLocationPermission && !(Device.RuntimePlatform == "UWP" && webMessageWithLocationExists),
+                    IsShowingUser = hasLocationPermission && !(Device.RuntimePlatform == "UWP" && hasSavedPosition),
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalOptions = LayoutOptions.FillAndExpand,
                     MapType = MapType.Street
@@ -105,7 +105,7 @@ namespace QuadaRio.Views.Settings
             {
                 // The flag is only set when the map is first built, so later appearances with
                 // permission recentre on the device location.
-                if (!webMessageWithLocationExists && hasLocationPermission)
+                if (!hasSavedPosition && hasLocationPermission)
                 {
                     var request = new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10));
                     this.locationCts = new CancellationTokenSource();
@@ -115,7 +115,7 @@ namespace QuadaRio.Views.Settings
                     this.SetMapCenter(await Geolocation.GetLastKnownLocationAsync());
                     this.SetMapCenter(await Geolocation.GetLocationAsync(request, this.locationCts.Token));
                 }
-                else if (webMessageWithLocationExists)
+                else if (hasSavedPosition)
                 {
                     this.map.MoveToRegion(MapSpan.FromCenterAndRadius(this.ViewModel.LatLngValue,
                                                                       Distance.FromKilometers(0.1)));
