@@ -1,5 +1,5 @@
 // Stand-in for the cloud API: the JSON shapes of its replies, with the names the app's [JsonProperty]
-// attributes read (API/csproj.cs, AddressInfo.cs, ActionInfo.cs), made from the Store's state.
+// attributes read (API/CloudObjects.cs, AddressInfo.cs, ActionInfo.cs), made from the Store's state.
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 
