@@ -85,12 +85,12 @@ namespace QuadaRio.API
 
 		bool isDisposed;
 
-		Cloud(string b, string u, string p)
+		Cloud(string baseAddress, string username, string password)
 		{
-			this.baseAddress = b;
+			this.baseAddress = baseAddress;
 
-			this.loggedInUsername = u;
-			this.loggedInPassword = p;
+			this.loggedInUsername = username;
+			this.loggedInPassword = password;
 
 			this.CreateClient();
 		}
@@ -123,11 +123,11 @@ namespace QuadaRio.API
 				{"Username", username},
 			};
 
-			foreach (string c in BaseAddresses)
+			foreach (string address in BaseAddresses)
 			{
 				try
 				{
-					var instance = new Cloud(c, username, password);
+					var instance = new Cloud(address, username, password);
 					var response = await instance.PostAsync<LoginResponse>("login", new Dictionary<string, string>
 					{
 						{ "u", username },
@@ -853,13 +853,13 @@ namespace QuadaRio.API
 
 			// The stream is rewound inside the builder so a retried upload sends the whole image
 			// again.
-			var me = await PostAsync<JToken>($"site/{siteId}/drawing/{drawingId}/image", content =>
+			var reply = await PostAsync<JToken>($"site/{siteId}/drawing/{drawingId}/image", content =>
 			{
 				imageStream.Seek(0, SeekOrigin.Begin);
 				content.Add(new StreamContent(imageStream), "image", fileName);
 			});
 			// Expects an object with an Image key in the reply.
-			return me["Image"].ToObject<string>();
+			return reply["Image"].ToObject<string>();
 		}
 
 		public Task DeleteDrawingImage(int siteId, int drawingId)
@@ -990,8 +990,8 @@ namespace QuadaRio.API
 				{"datefrom", from.ToUTCString()},
 				{"dateto", to.ToUTCString()},
 			};
-			var me = await GetAsync<StatResponse>(endpoint, values);
-			return me.Series;
+			var reply = await GetAsync<StatResponse>(endpoint, values);
+			return reply.Series;
 		}
 
 		[Serializable]

@@ -458,10 +458,10 @@ namespace QuadaRio.Model
                     if (Address.GetRawConfig("config_master_polltime") is string masterPolltimeStr &&
                         double.TryParse(masterPolltimeStr, NumberStyles.Number, CultureInfo.InvariantCulture, out double masterPolltime))
                     {
-                        string str2 = (DateTime.Now - dt.ToLocalTime()).ToHumanDisplayString();
-                        if (!string.IsNullOrEmpty(str2))
+                        string age = (DateTime.Now - dt.ToLocalTime()).ToHumanDisplayString();
+                        if (!string.IsNullOrEmpty(age))
                         {
-                            return str2;
+                            return age;
                         }
                         return dt.ToInvariantString();
                     }

@@ -240,11 +240,11 @@ namespace QuadaRio.Plots
             for (int i = 0; i < count; i++)
             {
                 // Each bin scans all items, so this step costs items × bins.
-                IValueItem[] disp = items.Where(item => item.BinIndex == i).ToArray();
+                IValueItem[] binItems = items.Where(item => item.BinIndex == i).ToArray();
                 bins[i] = new Bin()
                 {
-                    items = disp,
-                    count = disp.Length,
+                    items = binItems,
+                    count = binItems.Length,
                     color = ComputeColor(i, 0, count - 1, Colors)
                 };
             }

@@ -41,8 +41,8 @@ namespace QuadaRio.Utils
             X2Log.WriteDebugLine($"ChangeSignalService: {subscriptions.Count} subscriptions");
             subscriptions.ForEach(s =>
             {
-                bool gotV = s.TryGet(out object v, out IChangeSignalResponder h);
-                X2Log.WriteDebugLine($"ChangeSignalService: {gotV} = {v} -> {h}");
+                bool gotTargets = s.TryGet(out object source, out IChangeSignalResponder responder);
+                X2Log.WriteDebugLine($"ChangeSignalService: {gotTargets} = {source} -> {responder}");
             });
         }
 

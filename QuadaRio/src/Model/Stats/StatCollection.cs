@@ -18,10 +18,10 @@ namespace QuadaRio.Model.Stats {
         /// </summary>
         public StatSeries this[string key] {
             get {
-                if (!allSeries.TryGetValue(key, out var c)) {
+                if (!allSeries.TryGetValue(key, out var series)) {
                     return allSeries.Values.FirstOrDefault(s => s.ExtraKey == key);
                 }
-                return c;
+                return series;
             }
         }
 
@@ -47,11 +47,11 @@ namespace QuadaRio.Model.Stats {
         /// requested.
         /// </summary>
         public Task GetOrExpandSeries(string key, DateTime from, DateTime to) {
-            var table = this[key];
-            if (table == null) {
+            var series = this[key];
+            if (series == null) {
                 return GetSeries(key, from, to);
             } else {
-                return ExpandSeries(table, from, to);
+                return ExpandSeries(series, from, to);
             }
         }
 

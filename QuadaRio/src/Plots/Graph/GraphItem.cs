@@ -130,13 +130,13 @@ namespace QuadaRio.Plots.Graph
             IsVisible = !IsVisible;
         }
 
-        public GraphItem(Address a, StatSeries s, FastLineSeries p, FastScatterSeries m, 
+        public GraphItem(Address address, StatSeries statSeries, FastLineSeries plotSeries, FastScatterSeries markerSeries, 
             List<HorizontalLineAnnotation> annotations, GraphViewModel vm)
         {
-            Address = a;
-            StatSeries = s;
-            PlotSeries = p;
-            MarkerSeries = m;
+            Address = address;
+            StatSeries = statSeries;
+            PlotSeries = plotSeries;
+            MarkerSeries = markerSeries;
             HorizontalAnnotations = annotations;
             ViewModel = vm;
 

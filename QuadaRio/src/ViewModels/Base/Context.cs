@@ -57,7 +57,7 @@ namespace QuadaRio.ViewModels.Base
             {
                 // A cancelled cloud call is stored as no exception, so a user cancel never
                 // surfaces as an error.
-                if (value?.Exception is QuadaRio.API.CloudException x && x.Code == QuadaRio.API.ErrorCodes.canceled)
+                if (value?.Exception is QuadaRio.API.CloudException cloudException && cloudException.Code == QuadaRio.API.ErrorCodes.canceled)
                 {
                     value = null;
                 }
@@ -65,8 +65,6 @@ namespace QuadaRio.ViewModels.Base
                 _exception = value;
                 OnPropertyChanged(nameof(Exception));
                 OnPropertyChanged(nameof(HasException));
-
-                var x2 = Exception;
             }
         }
         public ICommand ClearException => new Command(() =>

@@ -184,8 +184,8 @@ namespace QuadaRio.ViewModels.SiteVM
 
 		private async Task DoSelectAlarmNotification()
 		{
-			var dummy_action = new ActionListViewModel(Ctx, Ctx.ActiveSite);
-			var detail = new AlarmActionViewModel(dummy_action, new Action(Ctx.ActiveSite));
+			var actionList = new ActionListViewModel(Ctx, Ctx.ActiveSite);
+			var detail = new AlarmActionViewModel(actionList, new Action(Ctx.ActiveSite));
 			await Ctx.Push(new AlarmActionViewModel(detail.Parent, new Action(detail.Parent.Site)));
 			OnPropertyChanged(nameof(ShowAlarmNotificationError));
 		}
@@ -194,14 +194,14 @@ namespace QuadaRio.ViewModels.SiteVM
 		{
 			// Builds the status texts and also returns the filtered history used for the charts.
 			// These are entries on known addresses, without restore events.
-			var entries2 = GenerateTranslatedText();
+			var relevantEntries = GenerateTranslatedText();
 
 			SensorCount = Site.Addresses.Count(address => address.Type >= 0).ToString();
 
 			// The window runs from the start of the day 30 days ago up to now. Example: on the
 			// 31st it starts at the 1st, 00:00.
 			var thirtyDaysBack = System.DateTime.Today.AddDays(-30);
-			var past30DaysEntries = entries2.Where(entry => entry.DateTime.Date >= thirtyDaysBack).ToArray();
+			var past30DaysEntries = relevantEntries.Where(entry => entry.DateTime.Date >= thirtyDaysBack).ToArray();
 
 			AlarmChartItems = past30DaysEntries
 				.Where(entry => entry.RawStatus?.StartsWith("alarm") ?? false)
@@ -311,14 +311,14 @@ namespace QuadaRio.ViewModels.SiteVM
 
 			// Events for addresses no longer on the site, and alarm or fault restore events, are
 			// left out of both the summaries and the charts.
-			var entries2 = entries
+			var relevantEntries = entries
 				.Where(entry => Site.Addresses.Any(address => address.ID == entry.Address))
 				.Where(entry => entry.Type != LogType.AlarmRestored && entry.Type != LogType.FaultRestored).ToArray();
 
-			var today = entries2.Where(entry => entry.DateTime.Date == System.DateTime.Today).ToArray();
+			var today = relevantEntries.Where(entry => entry.DateTime.Date == System.DateTime.Today).ToArray();
 
 			var sevenDaysBack = System.DateTime.Today.AddDays(-7);
-			var pastSevenDays = entries2.Where(entry => entry.DateTime.Date >= sevenDaysBack).ToArray();
+			var pastSevenDays = relevantEntries.Where(entry => entry.DateTime.Date >= sevenDaysBack).ToArray();
 
 			string SummarizeEvents(System.Collections.Generic.IEnumerable<LogEntry> entries)
 			{
@@ -339,7 +339,7 @@ namespace QuadaRio.ViewModels.SiteVM
 			TodayEventsSummaryText = SummarizeEvents(today);
 			SevenDaysEventsSummaryText = SummarizeEvents(pastSevenDays);
 
-			return entries2;
+			return relevantEntries;
 		}
 
 		public override void Dispose()
