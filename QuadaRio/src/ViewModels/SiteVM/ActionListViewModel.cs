@@ -40,7 +40,7 @@ namespace QuadaRio.ViewModels.SiteVM
                 _fireAlarmLevel = value;
                 // Every set persists the value truncated to int, including the two assignments in
                 // the constructor.
-                AlarmLevelHelper.SaveLevel("fire_alarm_level", (int)value);
+                AlarmLevelHelper.SaveLevel(AlarmLevelHelper.FireAlarmLevel, (int)value);
                 OnPropertyChanged(nameof(FireAlarmLevel));
             }
         }
@@ -52,7 +52,7 @@ namespace QuadaRio.ViewModels.SiteVM
             set
             {
                 _burglaryAlarmLevel = value;
-                AlarmLevelHelper.SaveLevel("burglary_alarm_level", (int)value);
+                AlarmLevelHelper.SaveLevel(AlarmLevelHelper.BurglaryAlarmLevel, (int)value);
                 OnPropertyChanged(nameof(BurglaryAlarmLevel));
             }
         }
@@ -67,8 +67,8 @@ namespace QuadaRio.ViewModels.SiteVM
             // Kept alive across navigation. Child view models are disposed only when the list is
             // rebuilt or in Dispose.
             DisposeOnNavigation = false;
-            FireAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel("fire_alarm_level", AlarmLevel.FullAlarm);
-            BurglaryAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel("burglary_alarm_level", AlarmLevel.PartialAlarm);
+            FireAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel(AlarmLevelHelper.FireAlarmLevel, AlarmLevel.FullAlarm);
+            BurglaryAlarmLevel = (int)AlarmLevelHelper.GetSavedLevel(AlarmLevelHelper.BurglaryAlarmLevel, AlarmLevel.PartialAlarm);
 
             // If no authorization service is registered, RequireCriticalAuthorization stays false.
             // The continuation can run off the UI thread, so the property update is marshalled
