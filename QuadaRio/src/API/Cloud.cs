@@ -731,8 +731,7 @@ namespace QuadaRio.API
 			{
 				{"e", email}
 			};
-			var request = PostAsync<JToken>("forgotpassword", values);
-			return request;
+			return PostAsync<JToken>("forgotpassword", values);
 		}
 
 		public async Task ChangeForgottonPassword(string token, string password)

@@ -78,8 +78,7 @@ namespace QuadaRio.Model
         Address.UserInfo.TryGetValue(template.Key, out var value);
         // A missing entry shows as empty, so every entry the user has rights to is listed.
         if (value == null) value = "";
-        var current = template.Instantiate(Address, value, null);
-        yield return current;
+        yield return template.Instantiate(Address, value, null);
       }
     }
 

@@ -50,8 +50,7 @@ namespace QuadaRio.Model
 		{
 			// Address null is sent as "*" instead of an address ID. The returned ID replaces the
 			// current one, so a new action (ID -1) gets its cloud ID here.
-			int id = await Cloud.UpsertAction(Site.ID, ID, Address?.ID ?? "*", Triggers.ToArray(), Receivers.Select((r) => r.ID).ToArray());
-			ID = id;
+			ID = await Cloud.UpsertAction(Site.ID, ID, Address?.ID ?? "*", Triggers.ToArray(), Receivers.Select((r) => r.ID).ToArray());
 			OnPropertyChanged(nameof(ID));
 		}
 

@@ -365,9 +365,9 @@ namespace QuadaRio.Model
             // The window starts at midnight six days back, so a first fetch covers today plus six
             // earlier days; after that it starts at the previous fetch. Example: last fetch at
             // 10:02 and now 10:05 gives 3 minutes and returns early without a request.
-            if (LastStatUpdate is DateTime t && from < LastStatUpdate)
+            if (LastStatUpdate is DateTime t && from < t)
             {
-                from = (DateTime) LastStatUpdate;
+                from = t;
             }
             var now = DateTime.Now;
 

@@ -251,8 +251,7 @@ namespace QuadaRio.Model
       customer.AssignFrom(info);
       // Builds a new list instead of changing the old one, so bindings holding the previous
       // collection are not changed under them.
-      var all_customers = Customers.Concat(new[] { customer }).OrderBy(c => c.Name, StringComparer).ToList();
-      Customers = all_customers;
+      Customers = Customers.Concat(new[] { customer }).OrderBy(c => c.Name, StringComparer).ToList();
       OnPropertyChanged("Customers");
       return customer;
     }

@@ -252,7 +252,7 @@ namespace QuadaRio.Plots
       // range gives 4 ticks.
       for (int h = 0; h <= timeRange; h++)
       {
-        float tickX = h / (float)timeRange * width + paddingLeft;
+        float tickX = h / timeRange * width + paddingLeft;
         canvas.DrawLine(tickX, lineY, tickX, lineY + TickHeight, p);
 
         DateTime tickDateTime = this.minDateTime + new TimeSpan(h, 0, 0);

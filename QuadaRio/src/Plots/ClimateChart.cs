@@ -520,11 +520,9 @@ namespace QuadaRio.Plots {
 			///
 			/// Dates (X)
 			///
-			var tmpData = VisibleSeries.SelectMany(s => s.DataPoints).Select(p => p.DT.ToUnixMs()).ToList();
-			var tmpMin = tmpData.Min();
-			var tmpMax = tmpData.Max();
-			xMin = (float)tmpMin;
-			xMax = (float)tmpMax;
+			var timestamps = VisibleSeries.SelectMany(s => s.DataPoints).Select(p => p.DT.ToUnixMs()).ToList();
+			xMin = (float)timestamps.Min();
+			xMax = (float)timestamps.Max();
 			xHeight = TickSize + TickLabelSize + 2;
 
 			// The plot sits between the two Y gutters and above the X strip, with a 1 px border to

@@ -236,9 +236,9 @@ namespace QuadaRio.Plots
             for (int index = 0; index < items.Length; ++index)
             {
                 var item = items[index];
-                var name = (item as IItem)?.Name;
-                var color = ComputeColor((item as IItem)?.Value ?? 0f, min, max, ReferenceColors);
-                var value = (item as IItem)?.Value ?? 0f;
+                var name = item?.Name;
+                var color = ComputeColor(item?.Value ?? 0f, min, max, ReferenceColors);
+                var value = item?.Value ?? 0f;
                 // Keeps the full ring's total sweep just under 360 degrees.
                 var sweepAngle = value / total * 359.99f;
 
@@ -336,9 +336,8 @@ namespace QuadaRio.Plots
             };
             var boundsRect = new SKRect();
 
-            foreach (var itemdesc in itemDescriptions)
+            foreach (var item in itemDescriptions)
             {
-                var item = itemdesc;
                 var sectorPaint = new SKPaint {
                     Color = item.color,
                     Style = SKPaintStyle.Fill,

@@ -185,7 +185,7 @@ namespace QuadaRio.Plots
             {
                 var fraction = (value - minimumValue) / (maximumValue - minimumValue);
 
-                var x = (float)(centerX + ((rightX - centerX) * fraction));
+                var x = centerX + ((rightX - centerX) * fraction);
 
                 canvas.DrawLine(x, topY - 4, x, topY, linePaint);
 
@@ -209,9 +209,9 @@ namespace QuadaRio.Plots
 
                 float fraction = ((float)Value - minimumValue) / (maximumValue - minimumValue);
 
-                var x = (float)(centerX + ((rightX - centerX) * fraction));
+                var x = centerX + ((rightX - centerX) * fraction);
 
-                float y = (float)(topY + spacing + ((rowHeight + spacing) * idx));
+                float y = topY + spacing + ((rowHeight + spacing) * idx);
                 var bottomY = y + rowHeight;
 
                 var labelBounds = new SKRect(leftX, y, centerX - spacing, bottomY);
@@ -257,7 +257,7 @@ namespace QuadaRio.Plots
             {
                 float fraction = (TargetValue.Value - minimumValue) / (maximumValue - minimumValue);
 
-                var x = (float)(centerX + ((rightX - centerX) * fraction));
+                var x = centerX + ((rightX - centerX) * fraction);
 
                 canvas.DrawLine(x, topY, x, (float)(Height - padding.Bottom), linePaint);
             }

@@ -103,8 +103,7 @@ namespace QuadaRio.Model.Stats {
         }
 
         public void AddSegment(RawStatData raw_data, DateTime? from = null, DateTime? to = null) {
-            var new_segment = new DataSegment(raw_data, from, to);
-            AddSegment(new_segment);
+            AddSegment(new DataSegment(raw_data, from, to));
         }
 
         /// <summary>

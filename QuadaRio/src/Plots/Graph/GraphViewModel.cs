@@ -358,7 +358,7 @@ namespace QuadaRio.Plots.Graph
 					// All alarm labels share the primary text color, falling back to white when
 					// the resource is absent.
 					annotations.ForEach(annotation =>
-							((ShapeAnnotation)annotation).LabelStyle.TextColor = primaryTextColor != null ? (Color)primaryTextColor : Color.White);
+							annotation.LabelStyle.TextColor = primaryTextColor != null ? (Color)primaryTextColor : Color.White);
 
 					item = new GraphItem (address, series, line, marker, annotations, this) {
 						IsVisible 		 = true,
@@ -447,7 +447,7 @@ namespace QuadaRio.Plots.Graph
 		}
 		private static (double min, double max) DefaultMinMax(string key)
 		{
-			var (min, max) = key switch
+			return key switch
 			{
 				"extra_raw_temp" => (-20, 80),
 				"extra_raw_pressure" => (1, 30),
@@ -455,7 +455,6 @@ namespace QuadaRio.Plots.Graph
 				"extra_raw_humid_extern" => (0, 100),
 				_ => (0, 0)
 			};
-			return (min, max);
 		}
 
 		private static void OnShowMarkersChanged (BindableObject obj, object oldValue, object newValue)

@@ -113,8 +113,7 @@ namespace QuadaRio.ViewModels.SiteVM {
             // The tree view shows only the current drawing's direct addresses; the flat list shows
             // every address below the root regardless of the current drawing.
             if (!IsFlatList) {
-                IEnumerable<Address> treeStructure = CurrentSensorDrawing.ChildAddresses;
-                addresses = treeStructure;
+                addresses = CurrentSensorDrawing.ChildAddresses;
             }
             else {
                 addresses = Site.RootDrawing.DescendantAddresses;

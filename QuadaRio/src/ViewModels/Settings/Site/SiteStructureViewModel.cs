@@ -152,8 +152,7 @@ namespace QuadaRio.ViewModels.Settings.Site
             if (string.IsNullOrWhiteSpace(name))
                 return;
 
-            var drawing = await Site.CreateDrawing(name.Trim(), ActiveDrawing);
-            _activeDrawing = drawing;
+            _activeDrawing = await Site.CreateDrawing(name.Trim(), ActiveDrawing);
             Done();
         }
 
