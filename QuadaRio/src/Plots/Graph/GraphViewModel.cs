@@ -835,7 +835,7 @@ namespace QuadaRio.Plots.Graph
 					return;
 
 				var typeIndex = 0;
-				var x = 0;
+				var index = 0;
 				var hasIndex = false;
 
 				// The first accepted series seeds the group list; the scan below then finds it at
@@ -853,11 +853,11 @@ namespace QuadaRio.Plots.Graph
 				{
 					if (series.Description == element.Description && series.Type == element.Type)
 					{
-						typeIndex = x;
+						typeIndex = index;
 						hasIndex = true;
 					}
 
-					x++;
+					index++;
 				});
 			
 				if (!hasIndex)
@@ -880,10 +880,10 @@ namespace QuadaRio.Plots.Graph
 		private void CreateAverageSegmentAndSeries()
 		{
 			var statIndex = 0;
-			SortedPoints.ForEach(series =>
+			SortedPoints.ForEach(groupPoints =>
 			{
 				// Empty groups still advance statIndex so it keeps matching StatsOfTheSeries.
-				if (series.Count == 0)
+				if (groupPoints.Count == 0)
 				{
 					statIndex++;
 					return;
@@ -892,7 +892,7 @@ namespace QuadaRio.Plots.Graph
 				var averageDataPoints = new List<DataPoint>();
 
 				var points = new List<DataPoint>();
-				series.ForEach(point => points.Add(point));
+				groupPoints.ForEach(point => points.Add(point));
 				// Points from all segments of all merged series are pooled and sorted by time, so
 				// overlapping series of the same kind are averaged together.
 				var segmentPoints = points.OrderBy(pt => pt.DT).ToArray();
@@ -900,7 +900,7 @@ namespace QuadaRio.Plots.Graph
 				var startMeasure = segmentPoints[0].DT;
 				var pointAverage = 0d;
 				var count = 0;
-				var tempCount = 0;
+				var windowCount = 0;
 
 				segmentPoints.ForEach(point =>
 				{
@@ -913,12 +913,12 @@ namespace QuadaRio.Plots.Graph
 						{
 							pointAverage += point.Value;
 							count++;
-							tempCount++;
+							windowCount++;
 							return;
 						}
 					}
 					
-					tempCount++;
+					windowCount++;
 					pointAverage += point.Value;
 					// Emits one average per window, stamped at the window start for the first
 					// bucket and otherwise at the point about halfway back through the window just
@@ -926,10 +926,10 @@ namespace QuadaRio.Plots.Graph
 					// the next window starts at its timestamp. Example: interval 12 h, points at
 					// 0, 6, 13 h: 0 and 6 accumulate, 13 closes the window with an average of
 					// three values.
-					averageDataPoints.Add(new DataPoint(averageDataPoints.Count == 0 ? startMeasure : segmentPoints[count - tempCount/2].DT, Math.Round( pointAverage / tempCount, 1)));
+					averageDataPoints.Add(new DataPoint(averageDataPoints.Count == 0 ? startMeasure : segmentPoints[count - windowCount/2].DT, Math.Round( pointAverage / windowCount, 1)));
 					startMeasure = point.DT;
 					pointAverage = 0;
-					tempCount = 0;
+					windowCount = 0;
 					count++;
 				});
 

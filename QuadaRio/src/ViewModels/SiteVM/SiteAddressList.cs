@@ -187,8 +187,8 @@ namespace QuadaRio.ViewModels.SiteVM {
         }
 
         private async Task DoShowAddress(object param) {
-            if (param is AddressListItem targetAddress) {
-                await PushAddress(targetAddress.Address);
+            if (param is AddressListItem item) {
+                await PushAddress(item.Address);
             }
         }
 

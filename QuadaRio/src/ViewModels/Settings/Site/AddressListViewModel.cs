@@ -103,9 +103,9 @@ namespace QuadaRio.ViewModels.Settings.Site
         public void DoSelectButtonAction()
         {
             var selectState = !AddressItems.Any(addr => addr.IsSelected);
-            foreach (var list in AddressItems)
+            foreach (var item in AddressItems)
             {
-                list.IsSelected = selectState;
+                item.IsSelected = selectState;
             }
 
             OnPropertyChanged(null);

@@ -188,8 +188,8 @@ namespace QuadaRio.ViewModels.Settings.Zone
                 {
                     // An empty zone value detaches the detector; Add and Move both assign this
                     // zone's ID.
-                    var v = item.State == DetectorItemState.Remove ? "" : Zone.ID;
-                    tasks.Add(item.Address.ChangeConfig("zone", v, false));
+                    var zoneId = item.State == DetectorItemState.Remove ? "" : Zone.ID;
+                    tasks.Add(item.Address.ChangeConfig("zone", zoneId, false));
                 }
             }
 
@@ -252,7 +252,7 @@ namespace QuadaRio.ViewModels.Settings.Zone
 
         void UpdateItems()
         {
-            var validAddresses = new List<DetectorItem>();
+            var validItems = new List<DetectorItem>();
 
             // Only addresses with a non-negative type count as detectors, sorted by name without
             // regard to case.
@@ -280,17 +280,17 @@ namespace QuadaRio.ViewModels.Settings.Zone
                         item.State = item.State == DetectorItemState.Move ? DetectorItemState.Move : DetectorItemState.Unselected;
                 }
 
-                validAddresses.Add(item);
+                validItems.Add(item);
             }
 
             // Items whose address is no longer listed are disposed before the list is refilled.
-            Items.Except(validAddresses).DisposeItems();
+            Items.Except(validItems).DisposeItems();
 
             Items.Clear();
 
-            foreach (var address in validAddresses)
+            foreach (var item in validItems)
             {
-                Items.Add(address);
+                Items.Add(item);
             }
 
             UpdateGroupedItems();
