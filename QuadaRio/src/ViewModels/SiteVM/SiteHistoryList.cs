@@ -19,6 +19,8 @@ namespace QuadaRio.ViewModels.SiteVM
 	{
 		public const int ItemsPerPage = 100;
 
+		// Counts UpdateItems calls, which like their results run on the main thread; only the
+		// newest call's result is shown.
 		private int updateVersion;
 
 		public Model.Site Site { get { return Model; } }
@@ -125,7 +127,7 @@ namespace QuadaRio.ViewModels.SiteVM
 
 		private async Task UpdateItems()
 		{
-			int version = System.Threading.Interlocked.Increment(ref updateVersion);
+			int version = ++updateVersion;
 			// Page is 1-based, so page 1 starts at offset 0 and page 3 at offset 200.
 			int start = ItemsPerPage * (Page - 1);
 
@@ -167,7 +169,7 @@ namespace QuadaRio.ViewModels.SiteVM
 					.ToArray();
 				Device.InvokeOnMainThreadAsync(() =>
 				{
-					if (version != System.Threading.Volatile.Read(ref updateVersion))
+					if (version != updateVersion)
 						return;
 					GroupedHistory = new_history;
 					OnPropertyChanged(nameof(GroupedHistory));
