@@ -126,19 +126,40 @@ namespace QuadaRio.Tests
             Open("anna", "anna1234", 2, EnergyMeter);
             App.WaitFor(() => Shown().Contains("Energy"), "the energy usage");
             Assert.Contains(Shown(), t => t.EndsWith(" kWh/h)") && t.Contains(" kWh\n("));
-            // A motion sensor's and a door's intervals of today are drawn as bars on their timelines.
+            // A motion sensor's and a door's intervals of today are drawn as bars on their timelines. Each gets one of its own,
+            // since the seed's first of the day comes in the morning.
+            var now = DateTime.UtcNow;
+            var on = now.AddMinutes(-4) > now.Date ? now.AddMinutes(-4) : now.Date;
+            var off = on + (now - on) / 2;
             foreach (var id in new[] { Motion, "X2.LORA.70B3D5E75E00A103" })
             {
-                Open("anna", "anna1234", 1, id);
-                App.WaitFor(() => Phone.Invoke(() => App.Shown<AddressView>().Descendants().OfType<Plots.ActivityChart>().Any(c => c.IsVisible && c.ItemsSource?.Cast<object>().Any() == true
-                    && c.Snapshot != null && SkiaSharp.SKBitmap.FromImage(c.Snapshot).Pixels.Any(p => p.Alpha != 0))), "the activity timeline");
+                lock (App.Store.Sync)
+                {
+                    App.Store.AddSample(Cloud(id), Cloud(id).ActivityMask, on);
+                    App.Store.AddSample(Cloud(id), 0, off);
+                }
+                try
+                {
+                    Open("anna", "anna1234", 1, id);
+                    App.WaitFor(() => Phone.Invoke(() => App.Shown<AddressView>().Descendants().OfType<Plots.ActivityChart>().Any(c => c.IsVisible && c.ItemsSource?.Cast<object>().Any() == true
+                        && c.Snapshot != null && SkiaSharp.SKBitmap.FromImage(c.Snapshot).Pixels.Any(p => p.Alpha != 0))), "the activity timeline");
+                }
+                finally
+                {
+                    lock (App.Store.Sync)
+                    {
+                        Cloud(id).Samples.RemoveAll(x => x.Time == on || x.Time == off);
+                        App.Store.FindSite(1).Logs.RemoveAll(l => l.AddressId == id && (l.Time == on || l.Time == off));
+                    }
+                }
             }
         }
 
         [Fact]
         public void ASmokeTestSilencesTheSmokeAlarmForTenMinutes()
         {
-            var at = DateTime.UtcNow.AddMinutes(-2);
+            // The screen reads today's log, so just after midnight the test happens at midnight.
+            var at = DateTime.UtcNow.AddMinutes(-2) > DateTime.UtcNow.Date ? DateTime.UtcNow.AddMinutes(-2) : DateTime.UtcNow.Date;
             lock (App.Store.Sync)
                 App.Store.AddSample(Cloud(Smoke), 0x8, at);
             try

@@ -280,12 +280,13 @@ namespace QuadaRio.Tests
             Assert.Equal(("Kitchen smoke", "Yard climate"), Phone.Invoke(() => (climate.WarmestItems[0].Name, climate.ColdestItems[0].Name)));
             Assert.Equal((float?)climate.MeanTemperature, Phone.Invoke(() => page.Descendants().OfType<Plots.ClimateGauge>().First().Temperature));
             Assert.All(Phone.Invoke(() => page.Descendants().OfType<Plots.ClimateChart>().Single().TempSeries.ToList()), s => Assert.NotEmpty(s.DataPoints));
-            // The 7-day chart's lines cross its middle in the theme's temperature and humidity colours.
+            // The 7-day chart's lines cross its middle third in the theme's temperature and humidity colours. Where they meet, the
+            // line drawn last covers the other, so each colour is looked for in three columns.
             var sevenDays = Phone.Invoke(() => page.Descendants().OfType<Plots.ClimateChart>().Single());
             var middle = Phone.Invoke(() =>
             {
                 using var bitmap = SKBitmap.FromImage(sevenDays.Snapshot);
-                return Enumerable.Range(0, bitmap.Height).Select(y => bitmap.GetPixel(bitmap.Width / 2, y)).Where(p => p.Alpha > 128).ToList();
+                return new[] { 2, 3, 4 }.SelectMany(column => Enumerable.Range(0, bitmap.Height).Select(y => bitmap.GetPixel(bitmap.Width * column / 6, y))).Where(p => p.Alpha > 128).ToList();
             });
             Assert.All(Phone.Invoke(() => new[] { "TemperatureColor", "HumidityColor" }.Select(key => Application.Current.Resources.TryGetValue(key, out var color) ? (Color)color : default).ToList()), color => Assert.Contains(middle, p =>
                 Math.Abs(p.Red - color.R * 255) < 8 && Math.Abs(p.Green - color.G * 255) < 8 && Math.Abs(p.Blue - color.B * 255) < 8));
