@@ -39,6 +39,13 @@ namespace QuadaRio.Tests
 
         static CloudServer.State.Address Cloud(string id) => App.Store.FindAddress(id);
 
+        // The screen reads today's log, so a sample the test adds is dated the given minutes ago, but not before midnight.
+        static DateTime TodayMinutesAgo(double minutes)
+        {
+            var now = DateTime.UtcNow;
+            return now.AddMinutes(-minutes) > now.Date ? now.AddMinutes(-minutes) : now.Date;
+        }
+
         // The texts of the address screen's visible views.
         static List<string> Shown() => Phone.Invoke(() => Texts(App.Shown<AddressView>().FindByName<View>("DetailView")).ToList());
 
@@ -128,9 +135,8 @@ namespace QuadaRio.Tests
             Assert.Contains(Shown(), t => t.EndsWith(" kWh/h)") && t.Contains(" kWh\n("));
             // A motion sensor's and a door's intervals of today are drawn as bars on their timelines. Each gets one of its own,
             // since the seed's first of the day comes in the morning.
-            var now = DateTime.UtcNow;
-            var on = now.AddMinutes(-4) > now.Date ? now.AddMinutes(-4) : now.Date;
-            var off = on + (now - on) / 2;
+            var on = TodayMinutesAgo(4);
+            var off = on + (DateTime.UtcNow - on) / 2;
             foreach (var id in new[] { Motion, "X2.LORA.70B3D5E75E00A103" })
             {
                 lock (App.Store.Sync)
@@ -158,8 +164,7 @@ namespace QuadaRio.Tests
         [Fact]
         public void ASmokeTestSilencesTheSmokeAlarmForTenMinutes()
         {
-            // The screen reads today's log, so just after midnight the test happens at midnight.
-            var at = DateTime.UtcNow.AddMinutes(-2) > DateTime.UtcNow.Date ? DateTime.UtcNow.AddMinutes(-2) : DateTime.UtcNow.Date;
+            var at = TodayMinutesAgo(2);
             lock (App.Store.Sync)
                 App.Store.AddSample(Cloud(Smoke), 0x8, at);
             try
