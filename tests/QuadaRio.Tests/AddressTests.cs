@@ -40,9 +40,15 @@ namespace QuadaRio.Tests
         static CloudServer.State.Address Cloud(string id) => App.Store.FindAddress(id);
 
         // The screen reads today's log, so a sample the test adds is dated the given minutes ago, but not before midnight.
+        // In the day's last minute the test waits for the next day, so that the screen still reads the day of the sample.
         static DateTime TodayMinutesAgo(double minutes)
         {
             var now = DateTime.UtcNow;
+            while (now.AddMinutes(1).Date > now.Date)
+            {
+                System.Threading.Thread.Sleep(100);
+                now = DateTime.UtcNow;
+            }
             return now.AddMinutes(-minutes) > now.Date ? now.AddMinutes(-minutes) : now.Date;
         }
 
