@@ -43,12 +43,8 @@ namespace QuadaRio.Tests
         // In the day's last minute the test waits for the next day, so that the screen still reads the day of the sample.
         static DateTime TodayMinutesAgo(double minutes)
         {
+            Phone.WaitUntil(() => DateTime.UtcNow.TimeOfDay < TimeSpan.FromDays(1) - TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
             var now = DateTime.UtcNow;
-            while (now.AddMinutes(1).Date > now.Date)
-            {
-                System.Threading.Thread.Sleep(100);
-                now = DateTime.UtcNow;
-            }
             return now.AddMinutes(-minutes) > now.Date ? now.AddMinutes(-minutes) : now.Date;
         }
 
