@@ -268,6 +268,11 @@ namespace QuadaRio.Tests
                 Assert.Equal((14.4, 30.8), (Math.Round(gvm.MinAlarmValue.Value, 1), Math.Round(gvm.MaxAlarmValue.Value, 1)));
                 graph.FindByName<Syncfusion.SfChart.XForms.DateTimeAxis>("primaryAxis").ZoomFactor = 0.25;
             });
+            // The average's remove button takes it off the list and the chart.
+            var average = Phone.Invoke(() => gvm.AverageItems.Single());
+            Phone.Invoke(() => average.RemoveCommand.Execute(null));
+            Assert.Empty(Phone.Invoke(() => gvm.AverageItems.ToList()));
+            Assert.DoesNotContain(average.PlotSeries, Phone.Invoke(() => graph.FindByName<Syncfusion.SfChart.XForms.SfChart>("Plot").Series.ToList()));
             App.Tap("ResetZoom");
             Assert.Equal(1, Phone.Invoke(() => graph.FindByName<Syncfusion.SfChart.XForms.DateTimeAxis>("primaryAxis").ZoomFactor));
             // A from-date after the to-date is refused; a later one within the range is taken.
@@ -288,6 +293,11 @@ namespace QuadaRio.Tests
 
             App.Tap("ShowHelp");
             App.WaitForDialog("Help").Answer("OK");
+            // Reset takes a range after today back to the last seven days.
+            var to = Phone.Invoke(() => graph.Descendants().OfType<DatePicker>().Last());
+            Phone.Invoke(() => { to.Date = DateTime.Today.AddDays(9); from.Date = DateTime.Today.AddDays(7); });
+            App.Tap("Reset");
+            Assert.Equal((DateTime.Today.AddDays(-6), DateTime.Today), Phone.Invoke(() => (gvm.FromDate, gvm.ToDate)));
 
             // A vibration stat: a series per axis, each with its alarm lines at the pump's thresholds.
             vm = Open("anna", "anna1234", 2, Pump);

@@ -283,6 +283,11 @@ namespace QuadaRio.Tests
             App.TapToolbar("LoadInfo");
             App.WaitFor(() => App.Row(I18n.Description).Text == "Changed elsewhere", "the refreshed description");
             Assert.Null(Phone.Invoke(() => QuadaRio.App.Current.Context.Exception));
+
+            // A name the cloud refuses shows its error and keeps the saved name.
+            Enter(I18n.Name, " ");
+            App.WaitFor(() => QuadaRio.App.Current.Context.HasException, "the refused name");
+            Assert.Equal("Sara's place", Phone.Invoke(() => page.Title));
         }
 
         [Fact]

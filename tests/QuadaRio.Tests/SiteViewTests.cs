@@ -388,6 +388,13 @@ namespace QuadaRio.Tests
             Assert.Empty(Service());
             App.TapToolbar("ToggleFilter");
             Assert.Equal(new[] { "+46701234567", "anna@example.com" }, Service());
+
+            // A rebuild that a change of the same groups overtakes publishes nothing: the list shows the changed groups.
+            var groups = new System.Collections.ObjectModel.ObservableCollection<object[]> { Enumerable.Range(0, 50).Cast<object>().ToArray() };
+            var list = Phone.Invoke(() => new Controls.StackGroupedListView { ItemTemplate = new DataTemplate(() => new Label()) });
+            App.Run(() => { list.ItemSource = groups; var older = list.RecreateChildren(); groups[0] = new object[] { 1 }; return older; });
+            App.WaitFor(() => Phone.Invoke(() => list.Content) is StackLayout, "the rebuilt list");
+            Assert.Equal(2, Phone.Invoke(() => ((StackLayout)list.Content).Children.Count));
         }
     }
 }

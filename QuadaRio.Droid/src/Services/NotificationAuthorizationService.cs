@@ -15,11 +15,15 @@ namespace QuadaRio.Droid.Services
 {
 	/// <summary>
 	/// Critical alarms need do-not-disturb (notification policy) access, which the user grants in
-	/// the system settings; DndChangeReceiver reports each change through ChangeCallback.
+	/// the system settings; DndChangeReceiver, registered while a request waits, reports each change
+	/// through ChangeCallback.
 	/// </summary>
 	public class NotificationAuthorizationService : INotificationAuthorizationService
 	{
 		public static Action? ChangeCallback { get; private set; }
+
+		// The system sends the access change to registered receivers alone, not to the manifest's.
+		static DndChangeReceiver? receiver;
 
 		public Task<bool> IsCriticalAuthorizedAsync()
 		{
@@ -34,6 +38,9 @@ namespace QuadaRio.Droid.Services
 		public void RequestCriticalAuthorization(Action callback)
 		{
 			ChangeCallback = callback;
+			if (receiver == null)
+				Application.Context.RegisterReceiver(receiver = new DndChangeReceiver(),
+					new IntentFilter(NotificationManager.ActionNotificationPolicyAccessGrantedChanged));
 			var intent = new Intent(Android.Provider.Settings.ActionNotificationPolicyAccessSettings);
 			Platform.CurrentActivity?.StartActivityForResult(intent, MainActivity.DND_REQUEST_CODE);
 		}
@@ -41,6 +48,9 @@ namespace QuadaRio.Droid.Services
 		public void ClearCallback()
 		{
 			ChangeCallback = null;
+			if (receiver != null)
+				Application.Context.UnregisterReceiver(receiver);
+			receiver = null;
 		}
 	}
 }

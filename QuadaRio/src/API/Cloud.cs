@@ -787,7 +787,7 @@ namespace QuadaRio.API
 
 		/// <summary>
 		/// Only arguments that are set are sent, and a call with none of them makes no request.
-		/// Failures are tracked and swallowed, so callers never see them.
+		/// Failures are tracked and passed on to the caller.
 		/// </summary>
 		public async Task ConfigSite(int id, string name = null, string description = null, string location = null, string address = null, string city = null,
 			Position coordinates = default(Position), string temp_set_point = null,
@@ -825,6 +825,7 @@ namespace QuadaRio.API
 				catch ( Exception err )
 				{
 					X2Log.TrackError(err);
+					throw;
 				}
 			}
 		}

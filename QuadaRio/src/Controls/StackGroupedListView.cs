@@ -94,12 +94,18 @@ namespace QuadaRio.Controls
         /// </summary>
         private List<(View, View)> childCache = new List<(View, View)>();
 
+        /// <summary>
+        /// Counts the rebuilds started; a rebuild that a later one has overtaken stops.
+        /// </summary>
+        private int rebuilds;
+
         public async Task RecreateChildren()
         {
             var totalSw = Stopwatch.StartNew();
             var headerSw = new Stopwatch();
             var childSw = new Stopwatch();
             var batchSw = new Stopwatch();
+            var rebuild = ++rebuilds;
 
             // No source, no groups or no item template clears the content. A missing header
             // template only leaves out headers.
@@ -145,6 +151,8 @@ namespace QuadaRio.Controls
                     // Gives up the thread after each header and each item, so the build is spread
                     // out.
                     await Task.Yield();
+                    if (rebuild != rebuilds)
+                        return;
 
                     // A group that is not enumerable gets only its header.
                     if (group is IEnumerable children)
@@ -188,6 +196,8 @@ namespace QuadaRio.Controls
                             newLayout.Children.Add(divider);
 
                             await Task.Yield();
+                            if (rebuild != rebuilds)
+                                return;
                         }
                         childSw.Stop();
                     }
@@ -196,9 +206,9 @@ namespace QuadaRio.Controls
                 // The content and the cache are swapped together on the main thread.
                 await Device.InvokeOnMainThreadAsync(() =>
                 {
-                    // A rebuild overtaken by a newer source (one started later may finish first)
-                    // publishes nothing.
-                    if (ItemSource != source)
+                    // A rebuild overtaken by a newer source or rebuild (one started later may
+                    // finish first) publishes nothing.
+                    if (ItemSource != source || rebuild != rebuilds)
                         return;
                     batchSw.Start();
                     Content = newLayout;

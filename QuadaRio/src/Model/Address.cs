@@ -182,9 +182,8 @@ namespace QuadaRio.Model
 
         public async Task ChangeConfig(string key, object value, bool hw)
         {
-            // The value is sent as text formatted by string interpolation, which uses the current
-            // culture.
-            await ChangeConfigs(new Dictionary<string, string>() { { key, $"{value}" } }, hw);
+            // The value is sent as text in the invariant culture, which TryGetConfig reads back.
+            await ChangeConfigs(new Dictionary<string, string>() { { key, Convert.ToString(value, CultureInfo.InvariantCulture) } }, hw);
         }
 
         public async Task ChangeConfigs(Dictionary<string, string> values, bool hw)

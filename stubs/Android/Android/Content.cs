@@ -25,6 +25,21 @@ namespace Android.Content
         public void StartForegroundService(Intent intent) => Phone.StartService(intent);
 
         public void SendBroadcast(Intent intent) => Phone.SendBroadcast(intent);
+
+        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
+        {
+            Phone.RegisterReceiver(receiver, filter);
+            return null;
+        }
+
+        public void UnregisterReceiver(BroadcastReceiver receiver) => Phone.UnregisterReceiver(receiver);
+    }
+
+    public class IntentFilter : Java.Lang.Object
+    {
+        public IntentFilter(string action) => Action = action;
+
+        internal string Action { get; }
     }
 
     [Flags]

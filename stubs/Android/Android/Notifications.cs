@@ -151,6 +151,8 @@ namespace Android.App
         // The user grants it in the system settings (Phone.GrantNotificationPolicyAccess).
         public bool IsNotificationPolicyAccessGranted { get; internal set; }
 
+        public const string ActionNotificationPolicyAccessGrantedChanged = "android.app.action.NOTIFICATION_POLICY_ACCESS_GRANTED_CHANGED";
+
         public Policy NotificationPolicy
         {
             get { lock (gate) return policy; }

@@ -116,6 +116,7 @@ namespace Android.Host
         static readonly List<ActivityRecord> stack = new List<ActivityRecord>();
         static readonly Dictionary<Type, ServiceRecord> services = new Dictionary<Type, ServiceRecord>();
         static readonly List<Dialog> dialogs = new List<Dialog>();
+        static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> receivers = new List<(BroadcastReceiver, IntentFilter)>();
         static Thread mainThread;
         static string lastScreen;
         static readonly Lazy<NotificationManager> notificationManager = new Lazy<NotificationManager>(() => new NotificationManager());
@@ -225,6 +226,7 @@ namespace Android.Host
             {
                 stack.Clear();
                 services.Clear();
+                receivers.Clear();
             }
             lock (dialogs)
                 dialogs.Clear();
@@ -627,9 +629,29 @@ namespace Android.Host
 
         internal static void SendBroadcast(Intent intent)
         {
-            foreach (var (type, _) in Filters<BroadcastReceiver>().Where(f => Matches(f.Filter, intent)))
-                if (type.GetCustomAttribute<BroadcastReceiverAttribute>()?.Enabled != false)
-                    Post(() => ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(Android.App.Application.Context, intent));
+            // Android sends the change of do-not-disturb access to registered receivers alone.
+            if (intent.Action != PolicyAccessChanged)
+                foreach (var (type, _) in Filters<BroadcastReceiver>().Where(f => Matches(f.Filter, intent)))
+                    if (type.GetCustomAttribute<BroadcastReceiverAttribute>()?.Enabled != false)
+                        Post(() => ((BroadcastReceiver)Activator.CreateInstance(type)).OnReceive(Android.App.Application.Context, intent));
+            List<BroadcastReceiver> registered;
+            lock (gate)
+                registered = receivers.Where(r => r.Filter.Action == intent.Action).Select(r => r.Receiver).ToList();
+            foreach (var receiver in registered)
+                Post(() => receiver.OnReceive(Android.App.Application.Context, intent));
+        }
+
+        internal static void RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
+        {
+            lock (gate)
+                receivers.Add((receiver, filter));
+        }
+
+        internal static void UnregisterReceiver(BroadcastReceiver receiver)
+        {
+            lock (gate)
+                if (receivers.RemoveAll(r => r.Receiver == receiver) == 0)
+                    throw new ArgumentException($"Receiver not registered: {receiver}");
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using QuadaRio.API;
 using QuadaRio.Utils.Extensions;
 using static System.Environment;
 
@@ -121,6 +122,14 @@ namespace QuadaRio.Model.Stats {
                 if (signalStr != "Series End") {
                     return;
                 }
+                // The first segment makes the series when the address has none under this key; each
+                // segment then merges into it.
+                var key = extra_key + ":" + description;
+                if (segment_count > 0 && address.Stats[key] == null)
+                    address.Stats.UpdateFrom(new RawStatData { Name = raw_name, Description = description, ExtraKey = extra_key, Data = new double[0, 2] },
+                        segments[0].From, segments[0].To);
+                foreach (var segment in segments)
+                    address.Stats[key]?.AddSegment(segment);
             }
         }
     }

@@ -779,6 +779,8 @@ namespace QuadaRio.Plots.Graph
 			suppressFetch = true;
 			ToDate = DateTime.Today;
 			FromDate = DateTime.Today.AddDays (-6);
+			// Set again: a range wholly after today refuses the first ToDate until FromDate moved.
+			ToDate = DateTime.Today;
 			GraphView.ClearSeries();
 			GraphView.ClearAnnotations();
 			suppressFetch = false;
@@ -983,6 +985,7 @@ namespace QuadaRio.Plots.Graph
 			item.RemoveCommand = null;
 			item.PropertyChanged -= Item_PropertyChanged;
 			Items.Remove (item);
+			AverageItems.Remove (item);
 			item.Dispose();
 		}
 

@@ -75,19 +75,16 @@ namespace QuadaRio.Views.Site
 
         private static void CoordinatesChanged(BindableObject obj, object oldValue, object newValue)
         {
-            if (((Position?)newValue).HasValue)
+            MapDisplay mapDisplay = (MapDisplay)obj;
+            if (mapDisplay != null && !mapDisplay.HasCoordinates && mapDisplay.map != null)
             {
-                MapDisplay mapDisplay = (MapDisplay)obj;
-                if (mapDisplay != null && !mapDisplay.HasCoordinates && mapDisplay.map != null)
-                {
-                    mapDisplay.DestroyMapView();
-                    return;
-                }
+                mapDisplay.DestroyMapView();
+                return;
+            }
 
-                if (mapDisplay.ShowMap)
-                {
-                    mapDisplay.SetupMapView().FireAndForget();
-                }
+            if (((Position?)newValue).HasValue && mapDisplay.ShowMap)
+            {
+                mapDisplay.SetupMapView().FireAndForget();
             }
         }
 
