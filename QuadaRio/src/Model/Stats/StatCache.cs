@@ -122,11 +122,11 @@ namespace QuadaRio.Model.Stats {
                 if (signalStr != "Series End") {
                     return;
                 }
-                // The first segment makes the series when the address has none under this key; each
-                // segment then merges into it.
+                // The first segment makes the series when the address has none under this key (the
+                // file holds no type, so it is empty); each segment then merges into it.
                 var key = extra_key + ":" + description;
                 if (segment_count > 0 && address.Stats[key] == null)
-                    address.Stats.UpdateFrom(new RawStatData { Name = raw_name, Description = description, ExtraKey = extra_key, Data = new double[0, 2] },
+                    address.Stats.UpdateFrom(new RawStatData { Name = raw_name, Type = "", Description = description, ExtraKey = extra_key, Data = new double[0, 2] },
                         segments[0].From, segments[0].To);
                 foreach (var segment in segments)
                     address.Stats[key]?.AddSegment(segment);
