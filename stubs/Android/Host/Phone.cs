@@ -93,7 +93,7 @@ namespace Android.Host
     public static class Phone
     {
         const string MessagingEvent = "com.google.firebase.MESSAGING_EVENT";
-        const string PolicyAccessChanged = "android.app.action.NOTIFICATION_POLICY_ACCESS_GRANTED_CHANGED";
+        const string PolicyAccessChanged = NotificationManager.ActionNotificationPolicyAccessGrantedChanged;
 
         sealed class ServiceRecord
         {
@@ -650,8 +650,7 @@ namespace Android.Host
         internal static void UnregisterReceiver(BroadcastReceiver receiver)
         {
             lock (gate)
-                if (receivers.RemoveAll(r => r.Receiver == receiver) == 0)
-                    throw new ArgumentException($"Receiver not registered: {receiver}");
+                receivers.RemoveAll(r => r.Receiver == receiver);
         }
     }
 }
